@@ -41,9 +41,9 @@ namespace FastImageSelector
             // 
             // panelImagesWidget
             // 
+            panelImagesWidget.Controls.Add(panelImageList);
             panelImagesWidget.Controls.Add(panelLineIndex);
             panelImagesWidget.Controls.Add(buttonCancel);
-            panelImagesWidget.Controls.Add(panelImageList);
             panelImagesWidget.Controls.Add(scrollBarImages);
             panelImagesWidget.Dock = DockStyle.Fill;
             panelImagesWidget.Location = new Point(0, 0);

@@ -16,4 +16,8 @@ namespace PRISAREN.Export.Elements
     Flags,
     Dynamic,
   }
+
+  public enum ExportValueType
+  {
+  }
 }
