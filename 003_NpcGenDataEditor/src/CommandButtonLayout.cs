@@ -67,7 +67,7 @@ namespace NpcGenDataEditor
 
                     // DeviceDpi needs no handle, which makes it the fallback for controls that are
                     // not yet shown.
-                    var deviceDpi = control.DeviceDpi;
+                    var deviceDpi = ReadDeviceDpi(control);
                     if (deviceDpi > 0)
                         return deviceDpi;
                 }
@@ -394,6 +394,10 @@ namespace NpcGenDataEditor
             button.Image?.Dispose();
             return squeeze;
         }
+
+        // Its own method, so a runtime without Control.DeviceDpi fails inside GetEffectiveDpi's try.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(Control control) => control.DeviceDpi;
 
         [DllImport("user32.dll", EntryPoint = "GetDpiForWindow")]
         private static extern uint GetDpiForWindow(IntPtr hwnd);

@@ -30,7 +30,10 @@ namespace PRISAREN.Mcp.Tasks
 		Absent,
 		Blocked,
 		Alias,
-		Mixed
+		Mixed,
+		Present = Writable, // consumers' names for declared states: stored and round-trips
+		Stored = Writable,
+		Width = Writable
 	}
 
 	internal enum TaskCountRole
@@ -44,7 +47,10 @@ namespace PRISAREN.Mcp.Tasks
 	{
 		Counted,
 		Fixed,
-		Padded
+		Padded,
+		Presence,
+		Json,
+		Accompanying = Counted // the consumers' name for the arrays that share one count
 	}
 
 	/// <summary>
@@ -83,6 +89,7 @@ namespace PRISAREN.Mcp.Tasks
 		Legacy
 	}
 
+#if TASKS_DUPLICATE_TEXT_ENUMS // TaskTextKind and TaskTextEncoding are declared in TaskTextMember.cs and TaskTextCodec.cs
 	public enum TaskTextKind
 	{
 		Name,
@@ -104,6 +111,7 @@ namespace PRISAREN.Mcp.Tasks
 		Utf16Plain,
 		Gbk
 	}
+#endif
 
 	public enum TaskCollectionShape
 	{

@@ -97,7 +97,7 @@ namespace PRISAREN.Mcp.Tasks
                 "Candidate item groups of quest award blocks (AWARD_DATA.m_CandItems): one row per "
                 + "group, including a group that holds no item.",
                 TaskCollectionShape.Structs, "m_CandItems[*]", new[] { "cand_index" },
-                firstKey: null, scopeKey: null),
+                parentPrefix: null, scopeColumn: null),
 
             new TaskAwardCollection(
                 Items,
@@ -105,7 +105,7 @@ namespace PRISAREN.Mcp.Tasks
                 + "one row per item, with the candidate group it belongs to.",
                 TaskCollectionShape.Structs, "m_CandItems[*].m_AwardItems[*]",
                 new[] { "cand_index", "item_index" },
-                firstKey: "cand", scopeKey: null),
+                parentPrefix: "cand", scopeColumn: null),
 
             new TaskAwardCollection(
                 Summons,
@@ -141,7 +141,7 @@ namespace PRISAREN.Mcp.Tasks
                 + "the stored list: global (m_plChangeKey), person (PersonChangeKey), new "
                 + "(NewChangeKey, purpose not established) or history (m_plHistoryChangeKey).",
                 TaskCollectionShape.Records, string.Empty, new[] { "key_index" },
-                null, scopeKey: "key_scope",
+                null, scopeColumn: "key_scope",
                 scopes: new[]
                 {
                     new TaskCollectionScope("global",
@@ -222,7 +222,7 @@ namespace PRISAREN.Mcp.Tasks
     /// <summary>One stored member feeding a collection cell - its owner, member and exact path.</summary>
     internal sealed class TaskCollectionSource
     {
-        public TaskCollectionSource(string owner, string member, string path, string display, string scope)
+        public TaskCollectionSource(string owner, string member, string path, string display, string scope = null)
         {
             Owner = owner;
             Member = member;
@@ -660,7 +660,7 @@ namespace PRISAREN.Mcp.Tasks
                             null,
                             default(PrisarenInsertRole)),
                         member.Owner + "." + member.Name),
-                    TableName, member.Name));
+                    TableName, new[] { member.Name }));
                 readers.Add(block => read(block.Award));
                 fields.Add(new TaskAwardField(member, column, measured));
             }

@@ -119,7 +119,7 @@ namespace PRISAREN.Mcp.Tasks
         }
 
         internal static TaskAwardTablesProjection ProjectAwardTables(
-            IReadOnlyList<tasks.ATaskTempl> quests, TaskAwardTables tables, long generation)
+            IReadOnlyList<tasks.ATaskTempl> quests, TaskAwardTables tables, long generation = 0)
         {
             return new TaskAwardTablesProjection(tables, ProjectAwards(quests, tables.Awards, generation));
         }

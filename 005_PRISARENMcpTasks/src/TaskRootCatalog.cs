@@ -395,7 +395,7 @@ namespace PRISAREN.Mcp.Tasks
         internal string[] Required { get; set; } = new string[0];
         internal TaskRootTotal[] Totals { get; set; } = new TaskRootTotal[0];
 
-        internal TaskRootList(string scope, TaskRootArray[] arrays, string[] counts)
+        internal TaskRootList(string scope, TaskRootArray[] arrays, params string[] counts)
         {
             Scope = scope;
             Arrays = arrays;

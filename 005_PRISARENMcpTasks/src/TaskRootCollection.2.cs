@@ -125,8 +125,8 @@ namespace PRISAREN.Mcp.Tasks
                     Required = new[] { "m_ulItemTemplId" },
                     Totals = new[]
                     {
-                        new TaskRootTotal("m_ulGivenCmnCount", "m_bCommonItem", common: true, Editor + ":14060 Count_m_ulGivenCmnCount_m_ulGivenTskCount"),
-                        new TaskRootTotal("m_ulGivenTskCount", "m_bCommonItem", common: false, Editor + ":14060 Count_m_ulGivenCmnCount_m_ulGivenTskCount"),
+                        new TaskRootTotal("m_ulGivenCmnCount", "m_bCommonItem", counted: true, Editor + ":14060 Count_m_ulGivenCmnCount_m_ulGivenTskCount"),
+                        new TaskRootTotal("m_ulGivenTskCount", "m_bCommonItem", counted: false, Editor + ":14060 Count_m_ulGivenCmnCount_m_ulGivenTskCount"),
                     },
                 },
                 new TaskRootList("relic", Structs("m_GivenRelicItems"), "m_ulGivenRelicCount", "NewValue227_1")

@@ -24,7 +24,7 @@ namespace PRISAREN.Mcp.Tasks
         private readonly System.Lazy<Compiled> _compiled;
 
         internal TaskRootCollection(string table, string description, string indexColumn,
-            string scopeColumn, TaskRootList[] lists)
+            string scopeColumn, params TaskRootList[] lists)
         {
             Table = table;
             Description = description;

@@ -234,7 +234,7 @@ namespace PRISAREN.Mcp.Tasks
 
     public sealed class TaskRootWriteRoute
     {
-        internal TaskRootWriteRoute(TaskRootWriteRouteKind kind, string column, string reason)
+        internal TaskRootWriteRoute(TaskRootWriteRouteKind kind, string column, string reason = null)
         {
             Kind = kind;
             Column = column;

@@ -707,7 +707,7 @@ namespace PRISAREN.Mcp.Tasks
 
         internal PrisarenCapability ToCapability() => PrisarenCapability.Block(Message, Code);
 
-        internal PrisarenOperationException ToException(string table, string? column)
+        internal PrisarenOperationException ToException(string table, string? column = null)
         {
             var details = new Dictionary<string, string>(StringComparer.Ordinal) { ["phase"] = "plan", ["reason"] = Code, ["table"] = table };
             if (column != null)

@@ -108,7 +108,7 @@ namespace PRISAREN.Mcp.Tasks {
                 // Arrays not stored in this version do not limit the row count.
                 if (!Stored[array]) { continue; }
                 Array stored = _arrays[array].Invoke(quest);
-                if (Declared.Arrays[array].Kind == TaskParserFieldKind.Json) {
+                if (Declared.Arrays[array].Kind == TaskRootArrayKind.Json) {
                     // A JSON-kind array decides the count alone: its length is returned at once
                     // and no count member or cap applies.
                     return stored == null ? 0 : stored.Length;

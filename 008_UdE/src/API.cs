@@ -81,7 +81,7 @@ namespace UdE
                 // for example, starts at 4 + 3 * 20 = 64. The window handle is read from the
                 // slot's first bytes.
                 PRISAREN_API_WINDOW* ptr = (PRISAREN_API_WINDOW*)((byte*)API.ApiConf + 4 + index * 20);
-                IntPtr windowHandle = *(IntPtr*)ptr;
+                IntPtr windowHandle = (IntPtr)(*(int*)ptr);
 
                 if (windowHandle != IntPtr.Zero && Module1.IsWindowVisible(windowHandle) && Module1.IsWindowEnabled(windowHandle))
                 {

@@ -129,6 +129,8 @@ namespace tasks
         /// <summary>UnknownCompletion247_1 records of 20 bytes, kept as stored.</summary>
         public byte[] UnknownCompletion247Records = new byte[0];
 
+        /// <summary>Which award family the quest pays on success and on failure (0 normal, 1 each, 2 ratio, 3 items, ...).</summary>
+        public int m_ulAwardType_S, m_ulAwardType_F;
         public AWARD_DATA m_Award_S = new AWARD_DATA();
         public AWARD_DATA m_Award_F = new AWARD_DATA();
         public AWARD_RATIO_SCALE m_AwByRatio_S = new AWARD_RATIO_SCALE();
@@ -296,6 +298,7 @@ namespace tasks
                 if (UnknownCompletion247Records.Length != 20 * UnknownCompletion247_1) throw new EndOfStreamException();
             }
 
+            m_ulAwardType_S = br.ReadInt32(); m_ulAwardType_F = br.ReadInt32();
             m_Award_S = new AWARD_DATA(); m_Award_S.Read(version, br);
             m_Award_F = new AWARD_DATA(); m_Award_F.Read(version, br);
             m_AwByRatio_S = new AWARD_RATIO_SCALE(); m_AwByRatio_S.Read(version, br);
@@ -382,13 +385,17 @@ namespace tasks
 
             if (version >= 146)
             {
+                TaskIo.Fits(m_PremTitles, m_iPremTitleNumTotal, "m_iPremTitleNumTotal");
                 bw.Write(m_iPremTitleNumTotal);
                 TaskIo.Ints(bw, m_PremTitles, m_iPremTitleNumTotal);
             }
             if (version >= 153)
             {
                 bw.Write(PropMonsterSummonedCnt);
-                TaskIo.Blocks(version, bw, PropMonsterSummoned == null ? null : PropMonsterSummoned.m_Monsters, GlobalFunctions.MaxMonsterSummoned);
+                // All 32 slots are stored whatever the count; a slot the array lacks is written empty.
+                MONSTERS_SUMMONED[] slots = PropMonsterSummoned == null ? null : PropMonsterSummoned.m_Monsters;
+                for (int i = 0; i < GlobalFunctions.MaxMonsterSummoned; i++)
+                    ((ITaskBlock)(slots != null && i < slots.Length && slots[i] != null ? slots[i] : new MONSTERS_SUMMONED())).Write(version, bw);
             }
             if (version >= 176) List(version, bw, m_pVaguePromptInfos, m_ulVaguePromptNumbers);
             if (version >= 146) List(version, bw, m_HomeItemsWanted, m_ulHomeItemsWanted);
@@ -428,11 +435,12 @@ namespace tasks
 
             if (version >= 247)
             {
+                TaskIo.Fits(UnknownCompletion247Records, 20L * UnknownCompletion247_1 > int.MaxValue ? -1 : 20 * UnknownCompletion247_1, "UnknownCompletion247_1 records");
                 bw.Write(UnknownCompletion247_1);
-                for (int i = 0; i < 20 * UnknownCompletion247_1; i++)
-                    bw.Write(UnknownCompletion247Records != null && i < UnknownCompletion247Records.Length ? UnknownCompletion247Records[i] : (byte)0);
+                bw.Write(UnknownCompletion247Records, 0, 20 * UnknownCompletion247_1);
             }
 
+            bw.Write(m_ulAwardType_S); bw.Write(m_ulAwardType_F);
             (m_Award_S ?? new AWARD_DATA()).Write(version, bw);
             (m_Award_F ?? new AWARD_DATA()).Write(version, bw);
             (m_AwByRatio_S ?? new AWARD_RATIO_SCALE()).Write(version, bw);

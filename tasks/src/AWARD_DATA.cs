@@ -204,8 +204,9 @@ namespace tasks
 
             if (version >= 247)
             {
+                // The lines per group are stored only when there is a group.
                 m_uiGroupNum = TaskIo.Count(br, int.MaxValue, "m_uiGroupNum");
-                m_uiNumPerGroup = TaskIo.Count(br, int.MaxValue, "m_uiNumPerGroup");
+                m_uiNumPerGroup = m_uiGroupNum != 0 ? TaskIo.Count(br, int.MaxValue, "m_uiNumPerGroup") : 0;
                 RandomDialogGroups = new short[m_uiGroupNum][][];
                 for (int g = 0; g < m_uiGroupNum; g++)
                 {
@@ -261,33 +262,34 @@ namespace tasks
 
             if (version >= 153)
             {
+                TaskIo.Fits(m_plDisplayKey, m_ulDisplayKeyCnt, "m_ulDisplayKeyCnt");
                 bw.Write(m_ulDisplayKeyCnt);
                 TaskIo.Ints(bw, m_plDisplayKey, m_ulDisplayKeyCnt);
             }
 
             if (version >= 80)
             {
+                TaskIo.Fits(m_pszExp, m_ulExpCnt, "m_ulExpCnt");
                 bw.Write(m_ulExpCnt);
-                for (int i = 0; i < m_ulExpCnt; i++)
-                    TaskIo.Chars(bw, m_pszExp != null && i < m_pszExp.Length ? m_pszExp[i] : null, TextWidth);
+                for (int i = 0; i < m_ulExpCnt; i++) TaskIo.Chars(bw, m_pszExp[i], TextWidth);
             }
 
             if (version >= 140)
             {
+                TaskIo.Fits(m_pTaskChar, m_ulTaskCharCnt, "m_ulTaskCharCnt");
                 bw.Write(m_ulTaskCharCnt);
-                for (int i = 0; i < m_ulTaskCharCnt; i++)
-                    TaskIo.Shorts(bw, m_pTaskChar != null && i < m_pTaskChar.Length ? m_pTaskChar[i] : null, TextWidth);
+                for (int i = 0; i < m_ulTaskCharCnt; i++) TaskIo.Shorts(bw, m_pTaskChar[i], TextWidth);
             }
 
             if (version >= 247)
             {
+                TaskIo.Fits(RandomDialogGroups, m_uiGroupNum, "m_uiGroupNum");
                 bw.Write(m_uiGroupNum);
-                bw.Write(m_uiNumPerGroup);
+                if (m_uiGroupNum != 0) bw.Write(m_uiNumPerGroup);
                 for (int g = 0; g < m_uiGroupNum; g++)
                 {
-                    short[][] group = RandomDialogGroups != null && g < RandomDialogGroups.Length ? RandomDialogGroups[g] : null;
-                    for (int l = 0; l < m_uiNumPerGroup; l++)
-                        TaskIo.Shorts(bw, group != null && l < group.Length ? group[l] : null, TextWidth);
+                    TaskIo.Fits(RandomDialogGroups[g], m_uiNumPerGroup, "m_uiNumPerGroup");
+                    for (int l = 0; l < m_uiNumPerGroup; l++) TaskIo.Shorts(bw, RandomDialogGroups[g][l], TextWidth);
                 }
             }
         }
@@ -303,8 +305,10 @@ namespace tasks
             return count;
         }
 
+        /// <summary>The count must fit the keys; the parallel arrays are padded with 0.</summary>
         internal static void WriteKeys(int version, BinaryWriter bw, int count, int[] keys, int[] values, int[] values2, bool[] types)
         {
+            TaskIo.Fits(keys, count, "change key count");
             bw.Write(count);
             TaskIo.Ints(bw, keys, count);
             TaskIo.Ints(bw, values, count);

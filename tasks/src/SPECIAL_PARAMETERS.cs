@@ -104,6 +104,8 @@ namespace tasks
                 bw.Write(value);
                 if (version >= 176) bw.Write(unk176 != null && i < unk176.Length ? unk176[i] : 0);
             }
+            if (useItems) TaskIo.Fits(UseItemIDs, UseItemCount, "UseItemCount");
+            if (completeTasks) TaskIo.Fits(CompleteTaskIDs, CompleteTaskCount, "CompleteTaskCount");
             TaskIo.Ints(bw, UseItemIDs, useItems ? UseItemCount : 0);
             TaskIo.Ints(bw, CompleteTaskIDs, completeTasks ? CompleteTaskCount : 0);
             if (version >= 153) TaskIo.Ints(bw, CompleteTaskIDsSpace, completeTasks ? CompleteTaskCount : 0);

@@ -34,9 +34,9 @@ namespace tasks
         {
             bw.Write(id_talk);
             TaskIo.Shorts(bw, text, TextWidth);
+            TaskIo.Fits(windows, num_window, "num_window");
             bw.Write(num_window);
-            for (int i = 0; i < num_window; i++)
-                (windows != null && i < windows.Length && windows[i] != null ? windows[i] : new window()).Write(version, bw);
+            for (int i = 0; i < num_window; i++) (windows[i] ?? new window()).Write(version, bw);
         }
     }
 
@@ -71,11 +71,12 @@ namespace tasks
         {
             bw.Write(id);
             bw.Write(id_parent);
+            TaskIo.Fits(talk_text, talk_text_len, "talk_text_len");
             bw.Write(talk_text_len);
             TaskIo.Shorts(bw, talk_text, talk_text_len);
+            TaskIo.Fits(options, num_option, "num_option");
             bw.Write(num_option);
-            for (int i = 0; i < num_option; i++)
-                (options != null && i < options.Length && options[i] != null ? options[i] : new option()).Write(version, bw);
+            for (int i = 0; i < num_option; i++) (options[i] ?? new option()).Write(version, bw);
         }
     }
 

@@ -43,14 +43,19 @@ namespace tasks
             return items;
         }
 
-        /// <summary>Writes count elements; an element missing from the array is written as a new one.</summary>
+        /// <summary>Refuses to write a count outside 0 and the length of the array it counts.</summary>
+        public static void Fits(Array items, int count, string what)
+        {
+            if (count < 0 || count > Length(items))
+                throw new InvalidDataException(what + " " + count + " does not fit the " + Length(items) + " elements held.");
+        }
+
+        /// <summary>Writes the first count elements; a null element is written as a new one.</summary>
         public static void Blocks<T>(int version, BinaryWriter bw, T[] items, int count) where T : class, ITaskBlock, new()
         {
+            Fits(items, count, typeof(T).Name + " count");
             for (int i = 0; i < count; i++)
-            {
-                T item = items != null && i < items.Length ? items[i] : null;
-                (item ?? new T()).Write(version, bw);
-            }
+                (items[i] ?? new T()).Write(version, bw);
         }
 
         public static int[] Ints(BinaryReader br, int count)
@@ -60,6 +65,7 @@ namespace tasks
             return values;
         }
 
+        /// <summary>Writes count values; missing ones (a shorter parallel or fixed array) as 0.</summary>
         public static void Ints(BinaryWriter bw, int[] values, int count)
         {
             for (int i = 0; i < count; i++) bw.Write(values != null && i < values.Length ? values[i] : 0);

@@ -79,11 +79,11 @@ namespace tasks.Tests
             { "Dialog", q => q.Dialog[0] = 0x4241 },
             { "unk176", q => q.SpecialParameters.unk176 = new[] { 9 } },
             { "AwByCarrierHp_S", q => q.AwByCarrierHp_S.m_Awards = new[] { new AWARD_DATA() } },
-            { "NewValue223_6", q => q.NewValue223_6 = 1 },
+            { "NewValue223_6", q => { q.NewValue223_6 = 1; q.NewData16 = new[] { new NEW_DATA16() }; } },
             { "NewValue227_1", q => q.NewValue227_1 = 1 },
             { "m_plChangeKeyValue2", q => q.m_plChangeKeyValue2 = new[] { 9 } },
             { "NewChangeKeyCnt", q => { q.m_Award_S.NewChangeKeyCnt = 1; q.m_Award_S.NewChangeKey = new[] { 3 }; } },
-            { "UnknownCompletion247_1", q => q.UnknownCompletion247_1 = 1 },
+            { "UnknownCompletion247_1", q => { q.UnknownCompletion247_1 = 1; q.UnknownCompletion247Records = new byte[20]; } },
         };
 
         [Theory]
@@ -138,18 +138,12 @@ namespace tasks.Tests
             if (version >= 219) expected.Add("m_ulHistoryChangeCnt");
             if (version >= 223) expected.Add("AwardFactionTarget");
             if (version >= 242) expected.Add("NewChangeKeyCnt");
+            if (version >= 247) expected.Add("m_uiGroupNum");
             Assert.Equal(expected, grown);
-
-            // The fixed data grows its lists the same way: one wanted item from a count of 1.
-            var quest = new ATaskTemplFixedData { m_ulItemsWanted = 1 };
-            var back = new ATaskTemplFixedData();
-            using (var ms = new MemoryStream(Standalone(typeof(ATaskTemplFixedData), version, quest)))
-                TaskRecordCodec.Read(typeof(ATaskTemplFixedData), version, new BinaryReader(ms), back);
-            Assert.Single(back.m_ItemsWanted);
         }
 
         [Fact]
-        public void SpecialParameterCountsAreTheTypedEntriesValues()
+        public void SpecialParameterCountsAreTheTypedEntriesValuesAndTheWriterRefusesMisfits()
         {
             var quest = new ATaskTemplFixedData();
             Special(quest, 3, 6);
@@ -165,6 +159,9 @@ namespace tasks.Tests
             Assert.Equal(new[] { 7, 8 }, back.SpecialParameters.UseItemIDs);
             Assert.Equal(2, back.SpecialParametersCount);
             Assert.False(SPECIAL_PARAMETERS.CheckParameter(146, 9));
+            // The writer refuses a count beyond the ids it holds, and a type the version does not store.
+            quest.SpecialParameters.UseItemCount = 4;
+            Assert.Throws<InvalidDataException>(() => Standalone(typeof(ATaskTemplFixedData), 247, quest));
             Special(quest, 12);
             Assert.Throws<InvalidDataException>(() => Standalone(typeof(ATaskTemplFixedData), 222, quest));
         }
@@ -237,23 +234,29 @@ namespace tasks.Tests
             q.m_ulTimetable = 1; q.m_tmType[0] = 2;
             q.m_tmStart = new[] { new task_tm { year = 2020, month = 1 } }; q.m_tmEnd = new[] { new task_tm { year = 2021 } };
             q.m_ulItemsWanted = 2; q.m_ItemsWanted = new[] { new ITEM_WANTED { m_ulItemTemplId = 11 }, new ITEM_WANTED { m_ulItemTemplId = 12, m_bCommonItem = true } };
-            q.m_ulSubmitItemsWanted = 1; q.m_ulPremItems = 1; q.m_ulGivenItems = 1; q.m_ulGivenCmnCount = 1; q.m_ulHomeItemsWanted = 1;
+            q.m_ulSubmitItemsWanted = 1; q.m_SubmitItemsWanted = Items(13); q.m_ulPremItems = 1; q.m_PremItems = Items(14);
+            q.m_ulGivenItems = 1; q.m_GivenItems = Items(15); q.m_ulGivenCmnCount = 1; q.m_ulHomeItemsWanted = 1; q.m_HomeItemsWanted = Items(16);
             q.m_ulMonsterWanted = 1; q.m_MonsterWanted = new[] { new MONSTER_WANTED { m_ulMonsterTemplId = 21 } };
-            q.m_ulMonsterUnwanted = 1; q.m_ulMonsterContribCnt = 1;
+            q.m_ulMonsterUnwanted = 1; q.m_MonsterUnwanted = new[] { new MONSTER_WANTED() };
+            q.m_ulMonsterContribCnt = 1; q.m_MonstersContrib = new[] { new MONSTER_WANTED() };
             q.m_ulPlayerWanted = 1; q.m_PlayerWanted = new[] { new PLAYER_WANTED { m_Requirements = { m_ulOccupations = 1023 } } };
-            q.m_ulTeamMemsWanted = 2;
+            q.m_ulTeamMemsWanted = 2; q.m_TeamMemsWanted = new[] { new TEAM_MEM_WANTED(), new TEAM_MEM_WANTED { m_ulOccupation = 3 } };
             q.m_ulDelvWorld = 1; q.m_ulDelvRegionCnt = 1;
             q.m_pDelvRegion = new[] { new Task_Region { MapID = 1, zvMin = { v = new[] { -1f, -2f, -3f } }, zvMax = { v = new[] { 1f, 2f, 3f } } } };
-            q.m_ulReachSiteCnt = 1; q.m_iPremTitleNumTotal = 2; q.m_PremTitles = new[] { 5, 6 };
+            q.m_ulReachSiteCnt = 1; q.m_pReachSite = new[] { new Task_Region() }; q.m_iPremTitleNumTotal = 2; q.m_PremTitles = new[] { 5, 6 };
             q.PropMonsterSummonedCnt = 1; q.PropMonsterSummoned.m_Monsters[0].m_ulMonsterTemplId = 31;
-            q.m_ulVaguePromptNumbers = 1; q.TaskEventMonsterCount = 1; q.TaskEventMineCount = 1; q.TaskEventTaskCount = 1;
+            q.m_ulVaguePromptNumbers = 1; q.m_pVaguePromptInfos = new[] { new VAGUE_PROMPT_INFO { m_fRadius = 2f } };
+            q.TaskEventMonsterCount = 1; q.TaskEventMonsterData = new[] { new TASK_EVENT_TARGET { m_ulTemplId = 61 } };
+            q.TaskEventMineCount = 1; q.TaskEventMineData = new[] { new TASK_EVENT_TARGET() };
+            q.TaskEventTaskCount = 1; q.TaskEventTaskData = new[] { new TASK_EVENT_TARGET() };
             q.m_ulChangeKeyCnt = 1; q.m_plChangeKey = new[] { 1 }; q.m_plChangeKeyValue = new[] { 2 }; q.m_plChangeKeyValue2 = new[] { 3 }; q.m_pbChangeType = new[] { true };
-            q.PersonChangeKeyCnt = 1; q.HistoryChangeKeyCnt = 1;
+            q.PersonChangeKeyCnt = 1; q.PersonChangeKey = new[] { 4 }; q.HistoryChangeKeyCnt = 1; q.HistoryChangeKey = new[] { 5 };
             Special(q, version >= 153 ? new[] { 0, 3, 6, 14 } : new[] { 0, 3, 6 });
             q.SpecialParameters.UseItemCount = 2; q.SpecialParameters.UseItemIDs = new[] { 7, 8 };
             q.SpecialParameters.CompleteTaskCount = 1; q.SpecialParameters.CompleteTaskIDs = new[] { 9 }; q.SpecialParameters.CompleteTaskIDsSpace = new[] { 1 };
-            q.NewValue223_6 = 1; q.NewValue223_8 = 1;
-            q.NewValue227_1 = 1; q.m_ulGivenRelicCount = 1; q.NewValue227_2 = 1; q.m_ulGivenDongluCmnCount = 1;
+            q.NewValue223_6 = 1; q.NewData16 = new[] { new NEW_DATA16 { Value4 = 4 } }; q.NewValue223_8 = 1; q.NewData8 = new[] { new NEW_DATA8() };
+            q.NewValue227_1 = 1; q.m_ulGivenRelicCount = 1; q.m_GivenRelicItems = Items(17);
+            q.NewValue227_2 = 1; q.m_ulGivenDongluCmnCount = 1; q.m_GivenDongluRegions = new[] { new Task_Region { MapID = 2 } };
             q.UnknownCompletion247_1 = 1; q.UnknownCompletion247Records = Enumerable.Range(1, 20).Select(i => (byte)i).ToArray();
 
             q.m_Award_S = Award();
@@ -277,6 +280,8 @@ namespace tasks.Tests
             return q;
         }
 
+        private static ITEM_WANTED[] Items(int id) { return new[] { new ITEM_WANTED { m_ulItemTemplId = id } }; }
+
         private static AWARD_DATA Award()
         {
             var a = new AWARD_DATA { m_ulCandItems = 1 };
@@ -284,12 +289,15 @@ namespace tasks.Tests
                 m_AwardItems = new[] { new ITEM_WANTED { m_ulItemTemplId = 41 }, new ITEM_WANTED { m_ulItemTemplId = 42 } } } };
             a.m_ulSummonedMonsters = 1;
             a.m_SummonedMonsters.m_Monsters = new[] { new MONSTERS_SUMMONED { m_ulMonsterTemplId = 51, m_ulMonsterNum = 1, m_fSummonProb = 1f } };
-            a.m_ulPQRankingAwardCnt = 1; a.m_ulTitleNum = 1; a.AwardFactionTarget = 1;
-            a.m_ulChangeKeyCnt = 1; a.PersonChangeKeyCnt = 1; a.NewChangeKeyCnt = 1; a.m_ulHistoryChangeCnt = 1;
+            a.m_ulPQRankingAwardCnt = 1; a.m_PQRankingAward.m_RankingAward = new[] { new RANKING_AWARD { m_ulAwardItemId = 71 } };
+            a.m_ulTitleNum = 1; a.m_pTitleAward = new[] { new TITLE_AWARD { m_ulTitleID = 81 } };
+            a.AwardFactionTarget = 1; a.AwardFactionTargetData = new[] { new FACTION_TARGET { FactionTargetId = 91 } };
+            a.m_ulChangeKeyCnt = 1; a.m_plChangeKey = new[] { 1 }; a.PersonChangeKeyCnt = 1; a.PersonChangeKey = new[] { 2 };
+            a.NewChangeKeyCnt = 1; a.NewChangeKey = new[] { 3 }; a.m_ulHistoryChangeCnt = 1; a.m_plHistoryChangeKey = new[] { 4 };
             a.m_ulDisplayKeyCnt = 2; a.m_plDisplayKey = new[] { 1, 2 };
             a.m_ulExpCnt = 1; a.m_pszExp = new[] { "a+b".ToCharArray() };
             a.m_ulTaskCharCnt = 1; a.m_pTaskChar = new[] { new short[] { 0x48, 0x69 } };
-            a.m_uiGroupNum = 2; a.m_uiNumPerGroup = 1;
+            a.m_uiGroupNum = 2; a.m_uiNumPerGroup = 1; a.RandomDialogGroups = new[] { new[] { new short[] { 0x41 } }, new[] { new short[] { 0x42 } } };
             return a;
         }
 

@@ -278,7 +278,12 @@ public sealed class LocalizationManager
         {
             // Every non-empty string Tag is treated as a key. A control that keeps other text in
             // Tag gets its Text replaced by that lookup.
-            control.Text = Localize(key);
+            // SetLocalizationKey with a context stores "Context:Key"; keys themselves may hold ": ",
+            // so only a colon followed directly by text after a one-word context splits.
+            int sep = key.IndexOf(':');
+            control.Text = sep > 0 && sep + 1 < key.Length && !char.IsWhiteSpace(key[sep + 1]) && key.IndexOf(' ', 0, sep) < 0
+                ? Localize(key.Substring(sep + 1), key.Substring(0, sep))
+                : Localize(key);
         }
 
         // Handle ToolStrip items
