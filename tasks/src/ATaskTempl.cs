@@ -7,9 +7,9 @@ using Microsoft.Extensions.Logging;
 namespace tasks
 {
     /// <summary>
-    /// One quest record with its sub-quests. A record is an Int32 body length, the body (the fixed data,
-    /// the four length-prefixed texts and the five talks), an Int32 sub-quest count and the sub-quests,
-    /// each a record of the same form.
+    /// One quest record with its sub-quests. A record is the body (the fixed data, the four
+    /// length-prefixed texts and the five talks), an Int32 sub-quest count and the sub-quests, each a
+    /// record of the same form. It stores no length of its own (005 proves its edits on these bytes).
     /// </summary>
     public class ATaskTempl : ATaskTemplFixedData
     {
@@ -33,13 +33,12 @@ namespace tasks
         public ATaskTempl[] pSub = new ATaskTempl[0];
 
         /// <summary>
-        /// The body could not be decoded at the version: the record keeps its body bytes and writes them
-        /// back unchanged. Runtime state, never stored.
+        /// The body could not be decoded at the version. Runtime state, never stored; a record has no
+        /// length to be skipped by, so the reader refuses such a record and never sets it.
         /// </summary>
         public bool IsOpaqueRecord;
 
         private bool _adjusted;
-        private byte[] _opaqueBody;
 
         /// <summary>
         /// The record's texts carry byte counts instead of unit counts in their length prefix; the
@@ -58,29 +57,18 @@ namespace tasks
         /// </summary>
         public ATaskTempl(int version, BinaryReader br, int depth, ILogger logger, int index, object realignment)
         {
-            int length = TaskIo.Count(br, int.MaxValue, "record body");
-            byte[] body = br.ReadBytes(length);
-            if (body.Length != length) throw new EndOfStreamException("The record body ends early.");
-
-            int id = length >= 4 ? BitConverter.ToInt32(body, 0) : 0;
+            long start = br.BaseStream.Position;
+            int id = br.ReadInt32();
             var sequence = realignment as PwstrRealignmentSequence;
             bool adjustedFirst = sequence != null && sequence.AdjustedFor(id);
 
-            ATaskTempl decoded = Decode(version, body, adjustedFirst) ?? Decode(version, body, !adjustedFirst);
-            if (decoded != null)
-            {
-                CopyFrom(decoded);
-                if (_adjusted && logger != null)
-                    logger.LogWarning("Quest {Id} (depth {Depth}, index {Index}): texts read with byte-count prefixes.", id, depth, index);
-            }
-            else
-            {
-                m_ID = id;
-                IsOpaqueRecord = true;
-                _opaqueBody = body;
-                if (logger != null)
-                    logger.LogWarning("Quest {Id} (depth {Depth}, index {Index}): body of {Length} bytes does not decode at version {Version}; kept opaque.", id, depth, index, length, version);
-            }
+            // Each text layout is read from the record's start.
+            ATaskTempl decoded = Decode(version, br, start, adjustedFirst) ?? Decode(version, br, start, !adjustedFirst);
+            if (decoded == null)
+                throw new InvalidDataException("Quest " + id + " (depth " + depth + ", index " + index + ") does not decode at version " + version + ".");
+            CopyFrom(decoded);
+            if (_adjusted && logger != null)
+                logger.LogWarning("Quest {Id} (depth {Depth}, index {Index}): texts read with byte-count prefixes.", id, depth, index);
 
             m_nSubCount = TaskIo.Count(br, int.MaxValue, "m_nSubCount");
             pSub = new ATaskTempl[m_nSubCount];
@@ -91,9 +79,7 @@ namespace tasks
         /// <summary>Writes the record and, when saveSubQuests, its sub-quests (otherwise a count of 0).</summary>
         public void Write(int version, BinaryWriter bw, bool saveSubQuests)
         {
-            byte[] body = IsOpaqueRecord && _opaqueBody != null ? _opaqueBody : Encode(version, _adjusted);
-            bw.Write(body.Length);
-            bw.Write(body);
+            bw.Write(Encode(version, _adjusted));
 
             ATaskTempl[] subs = saveSubQuests && pSub != null ? pSub : new ATaskTempl[0];
             bw.Write(subs.Length);
@@ -128,22 +114,18 @@ namespace tasks
             if (sequence != null) sequence.Active = false;
         }
 
-        private static ATaskTempl Decode(int version, byte[] body, bool adjusted)
+        private static ATaskTempl Decode(int version, BinaryReader br, long start, bool adjusted)
         {
             var quest = new ATaskTempl();
             try
             {
-                using (var ms = new MemoryStream(body, false))
-                using (var br = new BinaryReader(ms))
-                {
-                    quest.Read(version, br);
-                    quest.m_pwstrDescript = ReadPwstr(br, adjusted);
-                    quest.m_pwstrOkText = ReadPwstr(br, adjusted);
-                    quest.m_pwstrNoText = ReadPwstr(br, adjusted);
-                    if (version >= 80) quest.m_pwstrTribute = ReadPwstr(br, adjusted);
-                    foreach (talk_proc talk in quest.Talks()) talk.Read(version, br, quest.m_ID);
-                    if (ms.Position != ms.Length) return null;
-                }
+                br.BaseStream.Position = start;
+                quest.Read(version, br);
+                quest.m_pwstrDescript = ReadPwstr(br, adjusted);
+                quest.m_pwstrOkText = ReadPwstr(br, adjusted);
+                quest.m_pwstrNoText = ReadPwstr(br, adjusted);
+                if (version >= 80) quest.m_pwstrTribute = ReadPwstr(br, adjusted);
+                foreach (talk_proc talk in quest.Talks()) talk.Read(version, br, quest.m_ID);
             }
             catch (IOException) { return null; }
             catch (InvalidDataException) { return null; }

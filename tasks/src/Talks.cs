@@ -81,8 +81,8 @@ namespace tasks
     }
 
     /// <summary>
-    /// A window option: id, param (a window id when &gt;= 0, a service code 0x8000xxxx when negative)
-    /// and a 64-unit text.
+    /// A window option, stored as param (a window id when &gt;= 0, a service code 0x8000xxxx when negative),
+    /// a 64-unit text, then id (the order 005's TaskTalkMutator proves an appended option by).
     /// </summary>
     public class option
     {
@@ -94,16 +94,16 @@ namespace tasks
         internal void Read(int version, BinaryReader br, int key)
         {
             crypt_key = key;
-            id = br.ReadInt32();
             param = br.ReadInt32();
             text = TaskIo.Shorts(br, talk_proc.TextWidth);
+            id = br.ReadInt32();
         }
 
         internal void Write(int version, BinaryWriter bw)
         {
-            bw.Write(id);
             bw.Write(param);
             TaskIo.Shorts(bw, text, talk_proc.TextWidth);
+            bw.Write(id);
         }
     }
 }

@@ -167,22 +167,14 @@ namespace tasks.Tests
         }
 
         [Fact]
-        public void UndecodableBodyStaysOpaqueAndWritesBack()
+        public void UndecodableRecordIsRefused()
         {
             var quest = new ATaskTempl { m_ID = 77, pSub = new[] { new ATaskTempl { m_ID = 78 } } };
             byte[] bytes = Write(quest, 247);
-            // The body length grows by 4 bytes that no field accounts for.
-            byte[] broken = new byte[bytes.Length + 4];
-            int length = BitConverter.ToInt32(bytes, 0);
-            BitConverter.GetBytes(length + 4).CopyTo(broken, 0);
-            Array.Copy(bytes, 4, broken, 4, length);
-            Array.Copy(bytes, 4 + length, broken, 8 + length, bytes.Length - 4 - length);
+            // The record ends before its last talk: no text layout decodes it, and it has no length to be skipped by.
+            byte[] broken = bytes.Take(bytes.Length / 4).ToArray();
 
-            ATaskTempl read = Read(broken, 247, null, out _);
-            Assert.True(read.IsOpaqueRecord);
-            Assert.Equal(77, read.m_ID);
-            Assert.Equal(78, read.pSub.Single().m_ID);
-            Assert.Equal(broken, Write(read, 247));
+            Assert.Throws<InvalidDataException>(() => Read(broken, 247, null, out _));
         }
 
         [Fact]
