@@ -46,7 +46,7 @@ namespace NpcGenDataEditor
         internal readonly Label PrisarenStatusLabel = new Label { Name = "PrisarenStatusLabel" };
         internal readonly TextBox Npcgen_textbox = new TextBox { Name = "Npcgen_textbox", ReadOnly = true };
         internal readonly NpcgenListView NpcMobsGrid = List("NpcMobsGrid"), ResourcesGrid = List("ResourcesGrid"),
-            DynamicGrid = List("DynamicGrid"), TriggersGrid = List("TriggersGrid");
+            DynamicGrid = List("DynamicGrid", "Trigger"), TriggersGrid = List("TriggersGrid");
         internal readonly DataGridView NpcsGroupGrid = Grid("NpcsGroupGrid", "#", "Id", "Name"),
             ResourcesGroupGrid = Grid("ResourcesGroupGrid", "#", "Id", "Name"),
             SearchGrid = Grid("SearchGrid", "#", "Section", "Id", "Name"),
@@ -78,12 +78,12 @@ namespace NpcGenDataEditor
             UpdateState();
         }
 
-        static NpcgenListView List(string name)
+        static NpcgenListView List(string name, string third = "Name")
         {
             var list = new NpcgenListView { Name = name };
             list.Columns.Add("#");
             list.Columns.Add("Id");
-            list.Columns.Add("Name");
+            list.Columns.Add(third);
             return list;
         }
 
@@ -201,10 +201,10 @@ namespace NpcGenDataEditor
             dyn.Controls.AddRange(new Control[] { DynamicGrid, Button("DynObjectsCloneButton", "Clone"), Button("DynObjectsRemoveButton", "Remove"),
                 Button("DynObjectsInsertCordsFromGame", "Coordinates from game") });
             Func<ClassDynamicObject?> d = () => Selected(DynamicGrid, doc?.DynamicsList);
-            Table(Box(dyn, "groupBox7", "Object"), ("Id", Num(dyn, "DynId", d, "Id")), ("X", Num(dyn, "DynX", d, "X_position")),
+            Table(Box(dyn, "groupBox7", "Object"), 2, ("Id", Num(dyn, "DynId", d, "Id")), ("X", Num(dyn, "DynX", d, "X_position")),
                 ("Y", Num(dyn, "DynY", d, "Y_position")), ("Z", Num(dyn, "DynZ", d, "Z_position")),
                 ("Trigger", Num(dyn, "DynTrigger", d, "TriggerId")), ("Scale", Num(dyn, "DynScale", d, "Scale")));
-            Table(Box(dyn, "groupBox10", "Rotation"), ("Incline 1", Num(dyn, "DynInCline1", d, "InCline1")),
+            Table(Box(dyn, "groupBox10", "Rotation"), 2, ("Incline 1", Num(dyn, "DynInCline1", d, "InCline1")),
                 ("Incline 2", Num(dyn, "DynInCline2", d, "InCline2")), ("Rotation", Num(dyn, "DynRotation", d, "Rotation")));
 
             // Triggers.
@@ -215,12 +215,12 @@ namespace NpcGenDataEditor
             var name = new TextBox { Name = "TrigName" };
             Bind(name, t, "TrigName");
             name.TextChanged += (_, _) => Store(name, t(), typeof(ClassTrigger).GetField("TrigName"), name.Text);
-            Table(Box(trig, "groupBox12", "Trigger"), ("Id", Num(trig, "TrigId", t, "Id")), ("GM id", Num(trig, "TrigGmId", t, "GmID")),
+            Table(Box(trig, "groupBox12", "Trigger"), 1, ("Id", Num(trig, "TrigId", t, "Id")), ("GM id", Num(trig, "TrigGmId", t, "GmID")),
                 ("Name", name), ("", Chk(trig, "TrigAutoStart", "Auto start", t, "AutoStart")),
                 ("Wait before start", Num(trig, "TrigWaitStart", t, "WaitWhileStart")), ("Wait before stop", Num(trig, "TrigWaitStop", t, "WaitWhileStop")),
                 ("Duration", Num(trig, "TrigDuration", t, "Duration")));
             foreach (var (box, title, prefix) in new[] { ("groupBox16", "Start", "Start"), ("groupBox17", "Stop", "Stop") })
-                Table(Box(trig, box, title), ("", Chk(trig, "Trig" + prefix + "BySchedule", "By schedule", t, prefix + "BySchedule")),
+                Table(Box(trig, box, title), 1, ("", Chk(trig, "Trig" + prefix + "BySchedule", "By schedule", t, prefix + "BySchedule")),
                     ("Year", Num(trig, "Trig" + prefix + "Year", t, prefix + "Year")), ("Month", Num(trig, "Trig" + prefix + "Month", t, prefix + "Month")),
                     ("Week day", Num(trig, "Trig" + prefix + "WeekDay", t, prefix + "WeekDay")), ("Day", Num(trig, "Trig" + prefix + "Day", t, prefix + "Day")),
                     ("Hour", Num(trig, "Trig" + prefix + "Hour", t, prefix + "Hour")), ("Minute", Num(trig, "Trig" + prefix + "Minute", t, prefix + "Minute")));
@@ -286,12 +286,15 @@ namespace NpcGenDataEditor
             parent.Controls.Add(editor);
         }
 
-        /// <summary>Label/editor rows for the boxes ThemeManager only docks.</summary>
-        static void Table(GroupBox box, params (string Key, Control Editor)[] rows)
+        /// <summary>Label/editor rows, the given number of pairs to a row, for the boxes ThemeManager only docks.</summary>
+        static void Table(GroupBox box, int pairs, params (string Key, Control Editor)[] rows)
         {
-            var table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true };
-            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130f));
-            table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            var table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 * pairs, RowCount = (rows.Length + pairs - 1) / pairs + 1, AutoScroll = true };
+            for (int i = 0; i < pairs; i++)
+            {
+                table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130f));
+                table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            }
             foreach (var (key, editor) in rows)
             {
                 editor.Dock = DockStyle.Fill;
@@ -388,8 +391,8 @@ namespace NpcGenDataEditor
         {
             DocumentMenu.OpenRequested += () => { using var dialog = new OpenFileDialog { Filter = "npcgen.data|*.data|*.*|*.*" }; if (dialog.ShowDialog(this) == DialogResult.OK) OpenDocument(dialog.FileName); };
             DocumentMenu.SaveRequested += () => _ = SaveDocumentAsync(loadedPath, version);
-            DocumentMenu.SaveAsRequested += () => SaveWithDialog(version);
-            DocumentMenu.ExportRequested += v => SaveWithDialog(v);
+            DocumentMenu.SaveAsRequested += () => SaveWithDialog(version, true);
+            DocumentMenu.ExportRequested += v => SaveWithDialog(v, false);
             DocumentMenu.CloseRequested += Close;
             Find<Button>("OpenFiles").Click += (_, _) => DocumentMenu.Items.OfType<ToolStripMenuItem>().First().DropDownItems["OpenDocument"].PerformClick();
             Find<Button>("SaveFile").Click += (_, _) => _ = SaveDocumentAsync(loadedPath, version);
@@ -527,6 +530,7 @@ namespace NpcGenDataEditor
 
         internal bool OpenDocument(string path)
         {
+            if (IsDirty && Ask(L.Localize("Discard unsaved changes?", "Document")) != DialogResult.Yes) return false;
             transient = DocumentStatusKind.Loading;
             UpdateState();
             try
@@ -553,17 +557,17 @@ namespace NpcGenDataEditor
             return transient != DocumentStatusKind.FailedLoad;
         }
 
-        void SaveWithDialog(int targetVersion)
+        void SaveWithDialog(int targetVersion, bool saveAs)
         {
             using var dialog = new SaveFileDialog { FileName = Path.GetFileName(loadedPath), Filter = "npcgen.data|*.data|*.*|*.*" };
-            if (dialog.ShowDialog(this) == DialogResult.OK) _ = SaveDocumentAsync(dialog.FileName, targetVersion);
+            if (dialog.ShowDialog(this) == DialogResult.OK) _ = SaveDocumentAsync(dialog.FileName, targetVersion, saveAs);
         }
 
         /// <summary>
         /// Writes the document for a version after the loss prompts. Saving to the loaded file (or
         /// Save as) makes the target the loaded file and version; an export elsewhere leaves them.
         /// </summary>
-        internal async Task<bool> SaveDocumentAsync(string path, int targetVersion)
+        internal async Task<bool> SaveDocumentAsync(string path, int targetVersion, bool saveAs = false)
         {
             if (doc == null || string.IsNullOrEmpty(path) || !bridgeAvailable) return false;
             int triggers = doc.TriggersList.Count, durations = NpcGenSaveGuard.CountTriggersWithDuration(doc.TriggersList);
@@ -573,7 +577,7 @@ namespace NpcGenDataEditor
             if (NpcGenSaveGuard.FileStoresTriggers(targetVersion) && NpcGenSaveGuard.IsLossyDurationSave(targetVersion, durations)
                 && Ask(L.LocalizeFormat("Document", "Version {0} cannot store trigger durations: {1} durations will be lost. Save anyway?", targetVersion, durations)) != DialogResult.Yes)
                 return false;
-            bool becomesLoaded = targetVersion == version || NpcgenDocumentSave.IsSamePath(path, loadedPath);
+            bool becomesLoaded = saveAs || NpcgenDocumentSave.IsSamePath(path, loadedPath);
             var save = new NpcgenDocumentSave(doc, path, targetVersion);
             transient = DocumentStatusKind.Saving;
             UpdateState();
@@ -784,14 +788,14 @@ namespace NpcGenDataEditor
             ErrorsGrid.Rows.Add(errors.Count, section, type, message);
         }
 
-        /// <summary>Removes the erroneous members; a group left without members goes too.</summary>
+        /// <summary>Removes the listed members whose ids PRISAREN still does not know; a group left without members goes too.</summary>
         internal void RemoveAllErrors()
         {
             if (doc == null || errors.Count == 0) return;
             foreach (var (group, member) in errors)
             {
-                if (group is ClassDefaultMonsters g) { g.MobDops.Remove((ClassExtraMonsters)member); if (g.MobDops.Count == 0) doc.NpcMobList.Remove(g); }
-                if (group is ClassDefaultResources r) { r.ResExtra.Remove((ClassExtraResources)member); if (r.ResExtra.Count == 0) doc.ResourcesList.Remove(r); }
+                if (group is ClassDefaultMonsters g && member is ClassExtraMonsters m && Elementsdata.GetMobName(m.Id) == "NOT FOUND!") { g.MobDops.Remove(m); if (g.MobDops.Count == 0) doc.NpcMobList.Remove(g); }
+                if (group is ClassDefaultResources r && member is ClassExtraResources e && Elementsdata.GetMineName(e.Id) == "NOT FOUND!") { r.ResExtra.Remove(e); if (r.ResExtra.Count == 0) doc.ResourcesList.Remove(r); }
             }
             NpcMobsGrid.SelectedIndices.Clear();
             ResourcesGrid.SelectedIndices.Clear();

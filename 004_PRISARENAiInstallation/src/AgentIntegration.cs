@@ -108,9 +108,11 @@ namespace PRISAREN.Ai.Installation
                 case "claude":
                     text = SetJson(text, record, profile, new JObject { ["type"] = "http", ["url"] = url, ["headers"] = headers }, "mcpServers", ServerName);
                     break;
-                default:
+                case "cursor":
                     text = SetJson(text, record, profile, new JObject { ["url"] = url, ["headers"] = headers }, "mcpServers", ServerName);
                     break;
+                default:
+                    throw new InvalidDataException("Unknown PRISAREN AI agent: " + profile.Id);
             }
             transaction.Text(profile.ConfigPath, text);
             Created(created, profile.ConfigPath);

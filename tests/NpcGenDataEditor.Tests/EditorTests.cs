@@ -279,6 +279,26 @@ public sealed class EditorTests : IClassFixture<PrisarenStandIn>
     }
 
     [Fact]
+    public void Open_WithUnsavedEdits_AsksAndKeepsTheDocumentOnNo()
+    {
+        string document = Write(Sample(12)), other = Write(Sample(11));
+        Run(document, form =>
+        {
+            var asked = new System.Collections.Generic.List<string>();
+            form.Ask = text => { asked.Add(text); return DialogResult.No; };
+            form.NpcMobsGrid.FocusRow(0);
+            Find<NumericUpDown>(form, "Amount_numeric").Value = 9;
+            Assert.False(form.OpenDocument(other));
+            Assert.Equal("Discard unsaved changes?", asked.Single());
+            Assert.Equal(document, form.LoadedPath);
+            Assert.Equal(9, form.Document!.NpcMobList[0].MobDops[0].Amount);
+            form.Ask = _ => DialogResult.Yes;
+            Assert.True(form.OpenDocument(other));
+            Assert.Equal(other, form.LoadedPath);
+        });
+    }
+
+    [Fact]
     public void Edit_AddCloneRemove_MarkTheTitleUnsaved()
     {
         Run(Write(Sample(12)), form =>
@@ -349,7 +369,7 @@ public sealed class EditorTests : IClassFixture<PrisarenStandIn>
 
             // Save as moves the document; reopening gives the same data.
             string copy = Path.Combine(Folder, "copy.data");
-            Assert.True(Pump(form.SaveDocumentAsync(copy, 12)));
+            Assert.True(Pump(form.SaveDocumentAsync(copy, 12, saveAs: true)));
             Assert.Equal(copy, form.LoadedPath);
             Assert.Equal(form.Document!.WriteNpcgenToBytes(12), NpcGen.ReadNpcgen(copy).WriteNpcgenToBytes(12));
 
@@ -362,6 +382,22 @@ public sealed class EditorTests : IClassFixture<PrisarenStandIn>
             Find<NumericUpDown>(form, "TrigDuration").Value = -1;
             Assert.DoesNotContain("*", form.Text);
             Assert.Equal(form.Document.WriteNpcgenToBytes(7), File.ReadAllBytes(copy));
+        });
+    }
+
+    [Fact]
+    public void Export_ToTheLoadedVersionElsewhere_LeavesTheLoadedFile()
+    {
+        string document = Write(Sample(11)), export = Path.Combine(Folder, "export11.data");
+        Run(document, form =>
+        {
+            form.NpcMobsGrid.FocusRow(0);
+            Find<NumericUpDown>(form, "Amount_numeric").Value = 9;
+            Assert.True(Pump(form.SaveDocumentAsync(export, 11)));
+            Assert.Equal(9, NpcGen.ReadNpcgen(export).NpcMobList[0].MobDops[0].Amount);
+            Assert.Equal(document, form.LoadedPath);
+            Assert.Equal(11, form.LoadedVersion);
+            Assert.Contains(" *", form.Text);
         });
     }
 
@@ -388,6 +424,20 @@ public sealed class EditorTests : IClassFixture<PrisarenStandIn>
             form.RemoveAllErrors();
             Assert.Equal("No errors found.", status.Text);
             Assert.Equal(2, form.Document!.NpcMobList.Count);
+            Assert.Equal(new[] { 3002 }, form.Document.ResourcesList[1].ResExtra.Select(e => e.Id));
+        });
+    }
+
+    [Fact]
+    public void RemoveAllErrors_KeepsMembersCorrectedAfterTheScan()
+    {
+        Run(Write(Sample(12)), form =>
+        {
+            form.ScanErrors();
+            form.NpcMobsGrid.FocusRow(2);
+            Find<NumericUpDown>(form, "Id_numeric").Value = 1002;
+            form.RemoveAllErrors();
+            Assert.Equal(new[] { 1002 }, form.Document!.NpcMobList[2].MobDops.Select(m => m.Id));
             Assert.Equal(new[] { 3002 }, form.Document.ResourcesList[1].ResExtra.Select(e => e.Id));
         });
     }

@@ -140,6 +140,21 @@ namespace PRISAREN.Ai.Installation.Tests
         }
 
         [Fact]
+        public void Commit_RefusesAnUnknownAgentIdAndWritesNothing()
+        {
+            using (var home = Home.WithAllAgents())
+            {
+                var agents = home.Agents("claude");
+                agents.Add(new AgentProfile { Id = "windsurf", Name = "Windsurf", ConfigPath = home[".codeium/windsurf/mcp_config.json"], SkillDirectory = home[".codeium/windsurf/skills"] });
+                var before = home.Snapshot();
+
+                Assert.Contains("windsurf", Assert.Throws<InvalidDataException>(() => home.Commit(agents)).Message);
+                Assert.Equal(before, home.Snapshot());
+                Assert.False(home.Installation.IsInstalled);
+            }
+        }
+
+        [Fact]
         public void InstallAsync_IsRefusedWithoutLicenceLiveInstanceOrValidAgents()
         {
             using (var home = Home.WithAllAgents())
