@@ -9,12 +9,12 @@ namespace TasksModuleHost
 {
     /// <summary>
     /// Runs every job of the MCP tasks module the way its host does, on the quests of
-    /// <see cref="Quests"/> at v187 and v223 (either side of the v219 gate), and prints short results.
+    /// <see cref="Quests"/> at v219 and v223 (the first versions of two layouts), and prints short results.
     /// `--regenerate &lt;folder&gt;` instead rewrites the module's generated data files.
     /// </summary>
     internal static class Program
     {
-        private static readonly int[] Versions = { 187, 223 };
+        private static readonly int[] Versions = { 219, 223 };
         private const long Generation = 1;
 
         private static int Main(string[] args)
@@ -96,6 +96,13 @@ namespace TasksModuleHost
                 Say(table.Name + "[0]: " + Show(first, "quest_id", "item_list", "item_index", "item_templ_id", "common_item"));
                 Say("locator: " + rows.GetLocator(0) + " guard " + rows.GetLocator(0).Guard);
             }
+            foreach (string name in new[] { TaskRootCollections.WantedMonsters, TaskRootCollections.Regions })
+            {
+                var child = tables.FindChild(name).Table;
+                using (IPrisarenRowSource rows = projection.OpenRows(child.Name))
+                    Say(child.Name + " of " + Quests.WolfHunt + ": " + string.Join("; ", Host.Rows(rows, child).Where(r => r["quest_id"].AsInt64 == Quests.WolfHunt)
+                        .Select(r => string.Join(", ", r.Where(c => c.Key != "quest_id").Take(4).Select(c => c.Key + "=" + c.Value)))));
+            }
         }
 
         // 3. Award tables with AWARD_DATA evidence measured at run time.
@@ -144,7 +151,7 @@ namespace TasksModuleHost
             var extension = TaskRootProjector.ExtendTasksTable(Host.TasksTable(), version);
             var writable = mutator.PublishWrites(extension).Columns.Where(c => c.Writable && c.Kind == PrisarenValueKind.Integer).Select(c => c.Name).ToList();
             Say("writable: " + string.Join(", ", writable));
-            string column = writable.FirstOrDefault(c => c.EndsWith("_world")) ?? writable[0];
+            string column = writable.FirstOrDefault(c => c == "leave_region_world") ?? writable[0];
             long old = extension.TryRead(quest, column, out var value) ? value.AsInt64 : 0;
             byte[] before = Quests.Bytes(quest, version);
             var plan = new TaskRootChangeSet();
@@ -172,19 +179,22 @@ namespace TasksModuleHost
             using (var source = rows.OpenRows(table)) first = Host.Locate(source, schema, r => r["item_list"].AsString == "wanted");
             RootCollectionRound(mutator, quest, new PrisarenPrepareRequest(table, PrisarenOperationKind.Update, first, new[] { Host.Set("item_templ_id", 4199) }));
             RootCollectionRound(mutator, quest, new PrisarenPrepareRequest(table, PrisarenOperationKind.Delete, first, null));
+            RootCollectionRound(mutator, quest, new PrisarenPrepareRequest(TaskRootCollections.Regions, PrisarenOperationKind.Insert, null,
+                new[] { Host.Set("quest_id", quest.m_ID), Host.Set("region_kind", "delv") }), q => q.m_pDelvRegion.Length + " delv region(s)");
             Say("bytes restored: " + Host.SameBytes(before, Quests.Bytes(quest, version)));
         }
 
-        private static void RootCollectionRound(TaskRootCollectionsMutator mutator, ATaskTempl quest, PrisarenPrepareRequest request)
+        private static void RootCollectionRound(TaskRootCollectionsMutator mutator, ATaskTempl quest, PrisarenPrepareRequest request, Func<ATaskTempl, string> show = null)
         {
-            string items = string.Join(" ", quest.m_ItemsWanted.Select(i => i.m_ulItemTemplId));
+            show = show ?? (q => "wanted items " + string.Join(" ", q.m_ItemsWanted.Select(i => i.m_ulItemTemplId)));
+            string items = show(quest);
             var plan = new TaskRootCollectionsChangeSet();
             var preparation = mutator.Prepare(plan, quest, request, Generation);
             var receipt = mutator.ApplyRecord(plan, quest, Host.Record(preparation, request.Kind), Generation);
-            string applied = string.Join(" ", quest.m_ItemsWanted.Select(i => i.m_ulItemTemplId));
+            string applied = show(quest);
             mutator.Revert(quest, receipt, Generation);
-            Say((request.Kind == PrisarenOperationKind.Insert ? "INSERT " : request.Kind == PrisarenOperationKind.Delete ? "DELETE " : "UPDATE ") + (request.Locator?.ToString() ?? request.Table) + ": wanted items [" + items + "] -> [" + applied
-                + "], reverted to [" + string.Join(" ", quest.m_ItemsWanted.Select(i => i.m_ulItemTemplId)) + "]");
+            Say((request.Kind == PrisarenOperationKind.Insert ? "INSERT " : request.Kind == PrisarenOperationKind.Delete ? "DELETE " : "UPDATE ") + (request.Locator?.ToString() ?? request.Table) + ": [" + items + "] -> [" + applied
+                + "], reverted to [" + show(quest) + "]");
         }
 
         // 6c. Award cells: TaskGraphMutator plan / apply, undone with the receipt's inverse writes.

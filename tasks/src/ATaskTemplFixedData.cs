@@ -171,14 +171,18 @@ namespace tasks
             return values;
         }
 
-        /// <summary>ReadATaskTemplFixedData: the fixed part at a version.</summary>
+        /// <summary>
+        /// ReadATaskTemplFixedData: the fixed part at a version. First the fixed block (every scalar,
+        /// fixed-size array and count, and the special parameters, in member order), then the award blocks, then the lists in the
+        /// order of their counts, and last the signature while m_bHasSign is set. A list thus never moves
+        /// a member of the fixed block, and a count alone decides its list's length.
+        /// </summary>
         internal void Read(int version, BinaryReader br)
         {
             _readVersion = version;
             m_ID = br.ReadInt32();
             m_szName = TaskIo.Shorts(br, MaxTaskNameLen);
             m_bHasSign = TaskIo.Bool(br);
-            m_pszSignature = m_bHasSign ? TaskIo.Shorts(br, MaxTaskNameLen) : new short[MaxTaskNameLen];
             m_bTeamwork = TaskIo.Bool(br);
             if (version >= 80) DiscardedTask = TaskIo.Bool(br);
             if (version >= 140) TaskEventChar = TaskIo.Shorts(br, MaxTaskNameLen);
@@ -204,42 +208,35 @@ namespace tasks
             int slots = GlobalFunctions.GetMaxTimetableSize(version);
             m_ulTimetable = TaskIo.Count(br, slots, "m_ulTimetable");
             m_tmType = Fixed(br, GlobalFunctions.MaxTimetableSize, slots);
-            m_tmStart = TaskIo.Blocks<task_tm>(version, br, m_ulTimetable);
-            m_tmEnd = TaskIo.Blocks<task_tm>(version, br, m_ulTimetable);
 
-            m_ItemsWanted = List<ITEM_WANTED>(version, br, out m_ulItemsWanted, "m_ulItemsWanted");
-            if (version >= 140) m_SubmitItemsWanted = List<ITEM_WANTED>(version, br, out m_ulSubmitItemsWanted, "m_ulSubmitItemsWanted");
-            m_PremItems = List<ITEM_WANTED>(version, br, out m_ulPremItems, "m_ulPremItems");
-            m_GivenItems = List<ITEM_WANTED>(version, br, out m_ulGivenItems, "m_ulGivenItems");
+            m_ulItemsWanted = Count(br, "m_ulItemsWanted");
+            if (version >= 140) m_ulSubmitItemsWanted = Count(br, "m_ulSubmitItemsWanted");
+            m_ulPremItems = Count(br, "m_ulPremItems");
+            m_ulGivenItems = Count(br, "m_ulGivenItems");
             m_ulGivenCmnCount = br.ReadInt32();
             m_ulGivenTskCount = br.ReadInt32();
 
-            m_MonsterWanted = List<MONSTER_WANTED>(version, br, out m_ulMonsterWanted, "m_ulMonsterWanted");
-            if (version >= 176) m_MonsterUnwanted = List<MONSTER_WANTED>(version, br, out m_ulMonsterUnwanted, "m_ulMonsterUnwanted");
-            if (version >= 146) m_MonstersContrib = List<MONSTER_WANTED>(version, br, out m_ulMonsterContribCnt, "m_ulMonsterContribCnt");
-            if (version >= 80) m_PlayerWanted = List<PLAYER_WANTED>(version, br, out m_ulPlayerWanted, "m_ulPlayerWanted");
-            // The team rules are stored only while the teamwork flag is set.
-            if (m_bTeamwork) m_TeamMemsWanted = List<TEAM_MEM_WANTED>(version, br, out m_ulTeamMemsWanted, "m_ulTeamMemsWanted");
+            m_ulMonsterWanted = Count(br, "m_ulMonsterWanted");
+            if (version >= 176) m_ulMonsterUnwanted = Count(br, "m_ulMonsterUnwanted");
+            if (version >= 146) m_ulMonsterContribCnt = Count(br, "m_ulMonsterContribCnt");
+            if (version >= 80) m_ulPlayerWanted = Count(br, "m_ulPlayerWanted");
+            m_ulTeamMemsWanted = Count(br, "m_ulTeamMemsWanted");
 
             if (version >= 80)
             {
                 m_ulDelvWorld = br.ReadInt32();
-                m_pDelvRegion = List<Task_Region>(version, br, out m_ulDelvRegionCnt, "m_ulDelvRegionCnt");
+                m_ulDelvRegionCnt = Count(br, "m_ulDelvRegionCnt");
                 m_ulEnterRegionWorld = br.ReadInt32();
-                m_pEnterRegion = List<Task_Region>(version, br, out m_ulEnterRegionCnt, "m_ulEnterRegionCnt");
+                m_ulEnterRegionCnt = Count(br, "m_ulEnterRegionCnt");
                 m_ulLeaveRegionWorld = br.ReadInt32();
-                m_pLeaveRegion = List<Task_Region>(version, br, out m_ulLeaveRegionCnt, "m_ulLeaveRegionCnt");
+                m_ulLeaveRegionCnt = Count(br, "m_ulLeaveRegionCnt");
                 m_ulReachSiteId = br.ReadInt32();
-                m_pReachSite = List<Task_Region>(version, br, out m_ulReachSiteCnt, "m_ulReachSiteCnt");
+                m_ulReachSiteCnt = Count(br, "m_ulReachSiteCnt");
                 m_ulLeaveSiteId = br.ReadInt32();
-                m_pLeaveSite = List<Task_Region>(version, br, out m_ulLeaveSiteCnt, "m_ulLeaveSiteCnt");
+                m_ulLeaveSiteCnt = Count(br, "m_ulLeaveSiteCnt");
             }
 
-            if (version >= 146)
-            {
-                m_iPremTitleNumTotal = TaskIo.Count(br, int.MaxValue, "m_iPremTitleNumTotal");
-                m_PremTitles = TaskIo.Ints(br, m_iPremTitleNumTotal);
-            }
+            if (version >= 146) m_iPremTitleNumTotal = Count(br, "m_iPremTitleNumTotal");
             if (version >= 153)
             {
                 PropMonsterSummonedCnt = TaskIo.Count(br, GlobalFunctions.MaxMonsterSummoned, "PropMonsterSummonedCnt");
@@ -249,20 +246,18 @@ namespace tasks
                     m_Monsters = TaskIo.Blocks<MONSTERS_SUMMONED>(version, br, GlobalFunctions.MaxMonsterSummoned),
                 };
             }
-            if (version >= 176) m_pVaguePromptInfos = List<VAGUE_PROMPT_INFO>(version, br, out m_ulVaguePromptNumbers, "m_ulVaguePromptNumbers");
-            if (version >= 146) m_HomeItemsWanted = List<ITEM_WANTED>(version, br, out m_ulHomeItemsWanted, "m_ulHomeItemsWanted");
+            if (version >= 176) m_ulVaguePromptNumbers = Count(br, "m_ulVaguePromptNumbers");
+            if (version >= 146) m_ulHomeItemsWanted = Count(br, "m_ulHomeItemsWanted");
             if (version >= 140)
             {
-                TaskEventMonsterData = List<TASK_EVENT_TARGET>(version, br, out TaskEventMonsterCount, "TaskEventMonsterCount");
-                TaskEventMineData = List<TASK_EVENT_TARGET>(version, br, out TaskEventMineCount, "TaskEventMineCount");
-                TaskEventTaskData = List<TASK_EVENT_TARGET>(version, br, out TaskEventTaskCount, "TaskEventTaskCount");
+                TaskEventMonsterCount = Count(br, "TaskEventMonsterCount");
+                TaskEventMineCount = Count(br, "TaskEventMineCount");
+                TaskEventTaskCount = Count(br, "TaskEventTaskCount");
             }
 
-            m_ulChangeKeyCnt = AWARD_DATA.ReadKeys(version, br, out m_plChangeKey, out m_plChangeKeyValue, out m_plChangeKeyValue2, out m_pbChangeType);
-            if (version >= 176)
-                PersonChangeKeyCnt = AWARD_DATA.ReadKeys(version, br, out PersonChangeKey, out PersonChangeKeyValue, out PersonChangeKeyValue2, out PersonChangeType);
-            if (version >= 219)
-                HistoryChangeKeyCnt = AWARD_DATA.ReadKeys(version, br, out HistoryChangeKey, out HistoryChangeKeyValue, out HistoryChangeKeyValue2, out HistoryChangeType);
+            m_ulChangeKeyCnt = Count(br, "m_ulChangeKeyCnt");
+            if (version >= 176) PersonChangeKeyCnt = Count(br, "PersonChangeKeyCnt");
+            if (version >= 219) HistoryChangeKeyCnt = Count(br, "HistoryChangeKeyCnt");
 
             if (version >= 146)
             {
@@ -272,31 +267,24 @@ namespace tasks
 
             if (version >= 223)
             {
-                NewData16 = List<NEW_DATA16>(version, br, out NewValue223_6, "NewValue223_6");
-                NewData8 = List<NEW_DATA8>(version, br, out NewValue223_8, "NewValue223_8");
+                NewValue223_6 = Count(br, "NewValue223_6");
+                NewValue223_8 = Count(br, "NewValue223_8");
             }
 
             if (version >= 242)
             {
-                m_GivenRelicItems = List<ITEM_WANTED>(version, br, out NewValue227_1, "NewValue227_1");
-                m_ulGivenRelicCount = NewValue227_1;
-                m_GivenDongluRegions = List<Task_Region>(version, br, out NewValue227_2, "NewValue227_2");
-                m_ulGivenDongluCmnCount = NewValue227_2;
+                m_ulGivenRelicCount = NewValue227_1 = Count(br, "NewValue227_1");
+                m_ulGivenDongluCmnCount = NewValue227_2 = Count(br, "NewValue227_2");
             }
             else if (version >= 227)
             {
                 NewValue227_1 = br.ReadInt32();
-                m_GivenRelicItems = List<ITEM_WANTED>(version, br, out m_ulGivenRelicCount, "m_ulGivenRelicCount");
+                m_ulGivenRelicCount = Count(br, "m_ulGivenRelicCount");
                 NewValue227_2 = br.ReadInt32();
-                m_GivenDongluRegions = List<Task_Region>(version, br, out m_ulGivenDongluCmnCount, "m_ulGivenDongluCmnCount");
+                m_ulGivenDongluCmnCount = Count(br, "m_ulGivenDongluCmnCount");
             }
 
-            if (version >= 247)
-            {
-                UnknownCompletion247_1 = TaskIo.Count(br, int.MaxValue / 20, "UnknownCompletion247_1");
-                UnknownCompletion247Records = br.ReadBytes(20 * UnknownCompletion247_1);
-                if (UnknownCompletion247Records.Length != 20 * UnknownCompletion247_1) throw new EndOfStreamException();
-            }
+            if (version >= 247) UnknownCompletion247_1 = TaskIo.Count(br, int.MaxValue / 20, "UnknownCompletion247_1");
 
             m_ulAwardType_S = br.ReadInt32(); m_ulAwardType_F = br.ReadInt32();
             m_Award_S = new AWARD_DATA(); m_Award_S.Read(version, br);
@@ -320,15 +308,70 @@ namespace tasks
                 AwByVar_S = new AWARD_VAR_SCALE(); AwByVar_S.Read(version, br);
                 AwByVar_F = new AWARD_VAR_SCALE(); AwByVar_F.Read(version, br);
             }
+
+            m_tmStart = TaskIo.Blocks<task_tm>(version, br, m_ulTimetable);
+            m_tmEnd = TaskIo.Blocks<task_tm>(version, br, m_ulTimetable);
+            m_ItemsWanted = TaskIo.Blocks<ITEM_WANTED>(version, br, m_ulItemsWanted);
+            if (version >= 140) m_SubmitItemsWanted = TaskIo.Blocks<ITEM_WANTED>(version, br, m_ulSubmitItemsWanted);
+            m_PremItems = TaskIo.Blocks<ITEM_WANTED>(version, br, m_ulPremItems);
+            m_GivenItems = TaskIo.Blocks<ITEM_WANTED>(version, br, m_ulGivenItems);
+            m_MonsterWanted = TaskIo.Blocks<MONSTER_WANTED>(version, br, m_ulMonsterWanted);
+            if (version >= 176) m_MonsterUnwanted = TaskIo.Blocks<MONSTER_WANTED>(version, br, m_ulMonsterUnwanted);
+            if (version >= 146) m_MonstersContrib = TaskIo.Blocks<MONSTER_WANTED>(version, br, m_ulMonsterContribCnt);
+            if (version >= 80) m_PlayerWanted = TaskIo.Blocks<PLAYER_WANTED>(version, br, m_ulPlayerWanted);
+            m_TeamMemsWanted = TaskIo.Blocks<TEAM_MEM_WANTED>(version, br, m_ulTeamMemsWanted);
+            if (version >= 80)
+            {
+                m_pDelvRegion = TaskIo.Blocks<Task_Region>(version, br, m_ulDelvRegionCnt);
+                m_pEnterRegion = TaskIo.Blocks<Task_Region>(version, br, m_ulEnterRegionCnt);
+                m_pLeaveRegion = TaskIo.Blocks<Task_Region>(version, br, m_ulLeaveRegionCnt);
+                m_pReachSite = TaskIo.Blocks<Task_Region>(version, br, m_ulReachSiteCnt);
+                m_pLeaveSite = TaskIo.Blocks<Task_Region>(version, br, m_ulLeaveSiteCnt);
+            }
+            if (version >= 146) m_PremTitles = TaskIo.Ints(br, m_iPremTitleNumTotal);
+            if (version >= 176) m_pVaguePromptInfos = TaskIo.Blocks<VAGUE_PROMPT_INFO>(version, br, m_ulVaguePromptNumbers);
+            if (version >= 146) m_HomeItemsWanted = TaskIo.Blocks<ITEM_WANTED>(version, br, m_ulHomeItemsWanted);
+            if (version >= 140)
+            {
+                TaskEventMonsterData = TaskIo.Blocks<TASK_EVENT_TARGET>(version, br, TaskEventMonsterCount);
+                TaskEventMineData = TaskIo.Blocks<TASK_EVENT_TARGET>(version, br, TaskEventMineCount);
+                TaskEventTaskData = TaskIo.Blocks<TASK_EVENT_TARGET>(version, br, TaskEventTaskCount);
+            }
+
+            AWARD_DATA.ReadKeys(version, br, m_ulChangeKeyCnt, out m_plChangeKey, out m_plChangeKeyValue, out m_plChangeKeyValue2, out m_pbChangeType);
+            if (version >= 176)
+                AWARD_DATA.ReadKeys(version, br, PersonChangeKeyCnt, out PersonChangeKey, out PersonChangeKeyValue, out PersonChangeKeyValue2, out PersonChangeType);
+            if (version >= 219)
+                AWARD_DATA.ReadKeys(version, br, HistoryChangeKeyCnt, out HistoryChangeKey, out HistoryChangeKeyValue, out HistoryChangeKeyValue2, out HistoryChangeType);
+
+            if (version >= 223)
+            {
+                NewData16 = TaskIo.Blocks<NEW_DATA16>(version, br, NewValue223_6);
+                NewData8 = TaskIo.Blocks<NEW_DATA8>(version, br, NewValue223_8);
+            }
+            if (version >= 227)
+            {
+                m_GivenRelicItems = TaskIo.Blocks<ITEM_WANTED>(version, br, m_ulGivenRelicCount);
+                m_GivenDongluRegions = TaskIo.Blocks<Task_Region>(version, br, m_ulGivenDongluCmnCount);
+            }
+            if (version >= 247)
+            {
+                UnknownCompletion247Records = br.ReadBytes(20 * UnknownCompletion247_1);
+                if (UnknownCompletion247Records.Length != 20 * UnknownCompletion247_1) throw new EndOfStreamException();
+            }
+
+            m_pszSignature = m_bHasSign ? TaskIo.Shorts(br, MaxTaskNameLen) : new short[MaxTaskNameLen];
         }
 
-        /// <summary>WriteATaskTemplFixedData: the mirror of <see cref="Read"/>.</summary>
+        /// <summary>
+        /// WriteATaskTemplFixedData: the mirror of <see cref="Read"/>. The team rows are stored only while
+        /// m_bTeamwork is set; without it their count is stored as 0.
+        /// </summary>
         internal void Write(int version, BinaryWriter bw)
         {
             bw.Write(m_ID);
             TaskIo.Shorts(bw, m_szName, MaxTaskNameLen);
             TaskIo.Bool(bw, m_bHasSign);
-            if (m_bHasSign) TaskIo.Shorts(bw, m_pszSignature, MaxTaskNameLen);
             TaskIo.Bool(bw, m_bTeamwork);
             if (version >= 80) TaskIo.Bool(bw, DiscardedTask);
             if (version >= 140) TaskIo.Shorts(bw, TaskEventChar, MaxTaskNameLen);
@@ -353,42 +396,36 @@ namespace tasks
 
             bw.Write(m_ulTimetable);
             TaskIo.Ints(bw, m_tmType, GlobalFunctions.GetMaxTimetableSize(version));
-            TaskIo.Blocks(version, bw, m_tmStart, m_ulTimetable);
-            TaskIo.Blocks(version, bw, m_tmEnd, m_ulTimetable);
 
-            List(version, bw, m_ItemsWanted, m_ulItemsWanted);
-            if (version >= 140) List(version, bw, m_SubmitItemsWanted, m_ulSubmitItemsWanted);
-            List(version, bw, m_PremItems, m_ulPremItems);
-            List(version, bw, m_GivenItems, m_ulGivenItems);
+            bw.Write(m_ulItemsWanted);
+            if (version >= 140) bw.Write(m_ulSubmitItemsWanted);
+            bw.Write(m_ulPremItems);
+            bw.Write(m_ulGivenItems);
             bw.Write(m_ulGivenCmnCount);
             bw.Write(m_ulGivenTskCount);
 
-            List(version, bw, m_MonsterWanted, m_ulMonsterWanted);
-            if (version >= 176) List(version, bw, m_MonsterUnwanted, m_ulMonsterUnwanted);
-            if (version >= 146) List(version, bw, m_MonstersContrib, m_ulMonsterContribCnt);
-            if (version >= 80) List(version, bw, m_PlayerWanted, m_ulPlayerWanted);
-            if (m_bTeamwork) List(version, bw, m_TeamMemsWanted, m_ulTeamMemsWanted);
+            bw.Write(m_ulMonsterWanted);
+            if (version >= 176) bw.Write(m_ulMonsterUnwanted);
+            if (version >= 146) bw.Write(m_ulMonsterContribCnt);
+            if (version >= 80) bw.Write(m_ulPlayerWanted);
+            int team = m_bTeamwork ? m_ulTeamMemsWanted : 0;
+            bw.Write(team);
 
             if (version >= 80)
             {
                 bw.Write(m_ulDelvWorld);
-                List(version, bw, m_pDelvRegion, m_ulDelvRegionCnt);
+                bw.Write(m_ulDelvRegionCnt);
                 bw.Write(m_ulEnterRegionWorld);
-                List(version, bw, m_pEnterRegion, m_ulEnterRegionCnt);
+                bw.Write(m_ulEnterRegionCnt);
                 bw.Write(m_ulLeaveRegionWorld);
-                List(version, bw, m_pLeaveRegion, m_ulLeaveRegionCnt);
+                bw.Write(m_ulLeaveRegionCnt);
                 bw.Write(m_ulReachSiteId);
-                List(version, bw, m_pReachSite, m_ulReachSiteCnt);
+                bw.Write(m_ulReachSiteCnt);
                 bw.Write(m_ulLeaveSiteId);
-                List(version, bw, m_pLeaveSite, m_ulLeaveSiteCnt);
+                bw.Write(m_ulLeaveSiteCnt);
             }
 
-            if (version >= 146)
-            {
-                TaskIo.Fits(m_PremTitles, m_iPremTitleNumTotal, "m_iPremTitleNumTotal");
-                bw.Write(m_iPremTitleNumTotal);
-                TaskIo.Ints(bw, m_PremTitles, m_iPremTitleNumTotal);
-            }
+            if (version >= 146) bw.Write(m_iPremTitleNumTotal);
             if (version >= 153)
             {
                 bw.Write(PropMonsterSummonedCnt);
@@ -397,47 +434,41 @@ namespace tasks
                 for (int i = 0; i < GlobalFunctions.MaxMonsterSummoned; i++)
                     ((ITaskBlock)(slots != null && i < slots.Length && slots[i] != null ? slots[i] : new MONSTERS_SUMMONED())).Write(version, bw);
             }
-            if (version >= 176) List(version, bw, m_pVaguePromptInfos, m_ulVaguePromptNumbers);
-            if (version >= 146) List(version, bw, m_HomeItemsWanted, m_ulHomeItemsWanted);
+            if (version >= 176) bw.Write(m_ulVaguePromptNumbers);
+            if (version >= 146) bw.Write(m_ulHomeItemsWanted);
             if (version >= 140)
             {
-                List(version, bw, TaskEventMonsterData, TaskEventMonsterCount);
-                List(version, bw, TaskEventMineData, TaskEventMineCount);
-                List(version, bw, TaskEventTaskData, TaskEventTaskCount);
+                bw.Write(TaskEventMonsterCount);
+                bw.Write(TaskEventMineCount);
+                bw.Write(TaskEventTaskCount);
             }
 
-            AWARD_DATA.WriteKeys(version, bw, m_ulChangeKeyCnt, m_plChangeKey, m_plChangeKeyValue, m_plChangeKeyValue2, m_pbChangeType);
-            if (version >= 176)
-                AWARD_DATA.WriteKeys(version, bw, PersonChangeKeyCnt, PersonChangeKey, PersonChangeKeyValue, PersonChangeKeyValue2, PersonChangeType);
-            if (version >= 219)
-                AWARD_DATA.WriteKeys(version, bw, HistoryChangeKeyCnt, HistoryChangeKey, HistoryChangeKeyValue, HistoryChangeKeyValue2, HistoryChangeType);
+            bw.Write(m_ulChangeKeyCnt);
+            if (version >= 176) bw.Write(PersonChangeKeyCnt);
+            if (version >= 219) bw.Write(HistoryChangeKeyCnt);
 
             if (version >= 146) (SpecialParameters ?? new SPECIAL_PARAMETERS()).Write(version, bw);
 
             if (version >= 223)
             {
-                List(version, bw, NewData16, NewValue223_6);
-                List(version, bw, NewData8, NewValue223_8);
+                bw.Write(NewValue223_6);
+                bw.Write(NewValue223_8);
             }
 
-            if (version >= 242)
+            int relics = version >= 242 ? NewValue227_1 : m_ulGivenRelicCount;
+            int donglu = version >= 242 ? NewValue227_2 : m_ulGivenDongluCmnCount;
+            if (version >= 227)
             {
-                List(version, bw, m_GivenRelicItems, NewValue227_1);
-                List(version, bw, m_GivenDongluRegions, NewValue227_2);
-            }
-            else if (version >= 227)
-            {
-                bw.Write(NewValue227_1);
-                List(version, bw, m_GivenRelicItems, m_ulGivenRelicCount);
-                bw.Write(NewValue227_2);
-                List(version, bw, m_GivenDongluRegions, m_ulGivenDongluCmnCount);
+                if (version < 242) bw.Write(NewValue227_1);
+                bw.Write(relics);
+                if (version < 242) bw.Write(NewValue227_2);
+                bw.Write(donglu);
             }
 
             if (version >= 247)
             {
                 TaskIo.Fits(UnknownCompletion247Records, 20L * UnknownCompletion247_1 > int.MaxValue ? -1 : 20 * UnknownCompletion247_1, "UnknownCompletion247_1 records");
                 bw.Write(UnknownCompletion247_1);
-                bw.Write(UnknownCompletion247Records, 0, 20 * UnknownCompletion247_1);
             }
 
             bw.Write(m_ulAwardType_S); bw.Write(m_ulAwardType_F);
@@ -462,18 +493,64 @@ namespace tasks
                 (AwByVar_S ?? new AWARD_VAR_SCALE()).Write(version, bw);
                 (AwByVar_F ?? new AWARD_VAR_SCALE()).Write(version, bw);
             }
+
+            TaskIo.Blocks(version, bw, m_tmStart, m_ulTimetable);
+            TaskIo.Blocks(version, bw, m_tmEnd, m_ulTimetable);
+            TaskIo.Blocks(version, bw, m_ItemsWanted, m_ulItemsWanted);
+            if (version >= 140) TaskIo.Blocks(version, bw, m_SubmitItemsWanted, m_ulSubmitItemsWanted);
+            TaskIo.Blocks(version, bw, m_PremItems, m_ulPremItems);
+            TaskIo.Blocks(version, bw, m_GivenItems, m_ulGivenItems);
+            TaskIo.Blocks(version, bw, m_MonsterWanted, m_ulMonsterWanted);
+            if (version >= 176) TaskIo.Blocks(version, bw, m_MonsterUnwanted, m_ulMonsterUnwanted);
+            if (version >= 146) TaskIo.Blocks(version, bw, m_MonstersContrib, m_ulMonsterContribCnt);
+            if (version >= 80) TaskIo.Blocks(version, bw, m_PlayerWanted, m_ulPlayerWanted);
+            TaskIo.Blocks(version, bw, m_TeamMemsWanted, team);
+            if (version >= 80)
+            {
+                TaskIo.Blocks(version, bw, m_pDelvRegion, m_ulDelvRegionCnt);
+                TaskIo.Blocks(version, bw, m_pEnterRegion, m_ulEnterRegionCnt);
+                TaskIo.Blocks(version, bw, m_pLeaveRegion, m_ulLeaveRegionCnt);
+                TaskIo.Blocks(version, bw, m_pReachSite, m_ulReachSiteCnt);
+                TaskIo.Blocks(version, bw, m_pLeaveSite, m_ulLeaveSiteCnt);
+            }
+            if (version >= 146)
+            {
+                TaskIo.Fits(m_PremTitles, m_iPremTitleNumTotal, "m_iPremTitleNumTotal");
+                TaskIo.Ints(bw, m_PremTitles, m_iPremTitleNumTotal);
+            }
+            if (version >= 176) TaskIo.Blocks(version, bw, m_pVaguePromptInfos, m_ulVaguePromptNumbers);
+            if (version >= 146) TaskIo.Blocks(version, bw, m_HomeItemsWanted, m_ulHomeItemsWanted);
+            if (version >= 140)
+            {
+                TaskIo.Blocks(version, bw, TaskEventMonsterData, TaskEventMonsterCount);
+                TaskIo.Blocks(version, bw, TaskEventMineData, TaskEventMineCount);
+                TaskIo.Blocks(version, bw, TaskEventTaskData, TaskEventTaskCount);
+            }
+
+            AWARD_DATA.WriteKeys(version, bw, m_ulChangeKeyCnt, m_plChangeKey, m_plChangeKeyValue, m_plChangeKeyValue2, m_pbChangeType, false);
+            if (version >= 176)
+                AWARD_DATA.WriteKeys(version, bw, PersonChangeKeyCnt, PersonChangeKey, PersonChangeKeyValue, PersonChangeKeyValue2, PersonChangeType, false);
+            if (version >= 219)
+                AWARD_DATA.WriteKeys(version, bw, HistoryChangeKeyCnt, HistoryChangeKey, HistoryChangeKeyValue, HistoryChangeKeyValue2, HistoryChangeType, false);
+
+            if (version >= 223)
+            {
+                TaskIo.Blocks(version, bw, NewData16, NewValue223_6);
+                TaskIo.Blocks(version, bw, NewData8, NewValue223_8);
+            }
+            if (version >= 227)
+            {
+                TaskIo.Blocks(version, bw, m_GivenRelicItems, relics);
+                TaskIo.Blocks(version, bw, m_GivenDongluRegions, donglu);
+            }
+            if (version >= 247) bw.Write(UnknownCompletion247Records, 0, 20 * UnknownCompletion247_1);
+
+            if (m_bHasSign) TaskIo.Shorts(bw, m_pszSignature, MaxTaskNameLen);
         }
 
-        private static T[] List<T>(int version, BinaryReader br, out int count, string what) where T : ITaskBlock, new()
+        private static int Count(BinaryReader br, string what)
         {
-            count = TaskIo.Count(br, int.MaxValue, what);
-            return TaskIo.Blocks<T>(version, br, count);
-        }
-
-        private static void List<T>(int version, BinaryWriter bw, T[] items, int count) where T : class, ITaskBlock, new()
-        {
-            bw.Write(count);
-            TaskIo.Blocks(version, bw, items, count);
+            return TaskIo.Count(br, int.MaxValue, what);
         }
     }
 }

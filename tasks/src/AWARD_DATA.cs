@@ -297,7 +297,12 @@ namespace tasks
         /// <summary>A change-key scope: count, keys, values, second values (v236+) and change types.</summary>
         internal static int ReadKeys(int version, BinaryReader br, out int[] keys, out int[] values, out int[] values2, out bool[] types)
         {
-            int count = TaskIo.Count(br, int.MaxValue, "change keys");
+            return ReadKeys(version, br, TaskIo.Count(br, int.MaxValue, "change keys"), out keys, out values, out values2, out types);
+        }
+
+        /// <summary>The arrays of a change-key scope whose count was read before them.</summary>
+        internal static int ReadKeys(int version, BinaryReader br, int count, out int[] keys, out int[] values, out int[] values2, out bool[] types)
+        {
             keys = TaskIo.Ints(br, count);
             values = TaskIo.Ints(br, count);
             values2 = version >= 236 ? TaskIo.Ints(br, count) : new int[0];
@@ -305,11 +310,11 @@ namespace tasks
             return count;
         }
 
-        /// <summary>The count must fit the keys; the parallel arrays are padded with 0.</summary>
-        internal static void WriteKeys(int version, BinaryWriter bw, int count, int[] keys, int[] values, int[] values2, bool[] types)
+        /// <summary>The count must fit the keys; the parallel arrays are padded with 0. Without withCount the count was written before.</summary>
+        internal static void WriteKeys(int version, BinaryWriter bw, int count, int[] keys, int[] values, int[] values2, bool[] types, bool withCount = true)
         {
             TaskIo.Fits(keys, count, "change key count");
-            bw.Write(count);
+            if (withCount) bw.Write(count);
             TaskIo.Ints(bw, keys, count);
             TaskIo.Ints(bw, values, count);
             if (version >= 236) TaskIo.Ints(bw, values2, count);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using PRISAREN.Mcp.Abstractions;
 using PRISAREN.Mcp.Tasks;
@@ -34,6 +35,26 @@ namespace PRISAREN.Mcp.Tasks.Tests
             Assert.Contains("tasks v80", absent.Reason);
             Assert.True(TaskRootProjector.ExtendTasksTable(Host.TasksTable(), 80).Handles("discarded_task"));
             Assert.False(TaskRootProjector.ExtendTasksTable(Host.TasksTable(), Below).Handles("needed_task_count"));
+        }
+
+        // The measured evidence declares a root table absent only where the parser stores no list of it.
+        [Fact]
+        public void VersionGate_EveryListTheParserStoresHasItsTable()
+        {
+            string[] removed = { "task_objectives", "task_reward_items" };
+            var notYetStored = new Dictionary<int, string[]>
+            {
+                [153] = new[] { TaskRootCollections.UnwantedMonsters, TaskRootCollections.VaguePrompts, TaskRootCollections.NewData16, TaskRootCollections.NewData8 },
+                [219] = new[] { TaskRootCollections.NewData16, TaskRootCollections.NewData8 },
+                [223] = new string[0],
+                [236] = new string[0],
+            };
+            foreach (var version in notYetStored)
+            {
+                var tables = TaskRootTables.For(version.Key);
+                Assert.Equal(removed.Concat(version.Value).OrderBy(n => n), tables.AbsentTables.Select(a => a.Name).OrderBy(n => n));
+                Assert.Single(Rows(tables.Tables, tables.Project(Flat(version.Key), Gen).OpenRows, TaskRootCollections.Regions).Where(r => r["quest_id"].AsInt64 == Quests.WolfHunt));
+            }
         }
 
         [Fact]
