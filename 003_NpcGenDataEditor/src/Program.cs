@@ -95,7 +95,10 @@ internal static class Program
     static void HookGlobalExceptionLogging()
     {
         Application.ThreadException += (_, e) =>
+        {
             HandleFatalException(e.Exception, "Unhandled UI thread exception");
+            Environment.Exit(1);
+        };
 
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
