@@ -279,6 +279,12 @@ namespace PRISAREN.Mcp.Tasks
             // Staging happens only after verification succeeds. An edit that fails leaves the plan
             // unchanged.
             TaskCollectionMutator.Verified checked_ = ExecuteVerified(draft, verification, op, out Outcome outcome);
+            if (outcome.Gone)
+            {
+                // The row went with its enclosing entry, whose removal already carries it.
+                return new PrisarenPreparation(Locator(child, op.KeyValues(), op.Guard, generation),
+                    new List<PrisarenPreparedWrite>(), new List<PrisarenPreparedRecord>());
+            }
             plan.Stage(op);
             return Preparation(op, outcome, checked_, generation);
         }

@@ -163,6 +163,13 @@ namespace PRISAREN.Mcp.Tasks.Tests
             Assert.Equal(new[] { 5002 }, quest.m_Award_S.m_CandItems[0].m_AwardItems.Select(i => i.m_ulItemTemplId));
             mutator.Revert(quest, delete, Gen);
             Assert.Equal(before, Quests.Bytes(quest, Above));
+
+            // A plan that removes a candidate entry and then a row nested in it: the row goes with its entry.
+            PrisarenRecordLocator candidate;
+            using (var source = TaskGraphProjector.ProjectAwardTables(new[] { quest }, Above, Gen).OpenRows("task_award_candidates")) candidate = source.GetLocator(0);
+            var plan = new TaskAwardChangeSet();
+            mutator.Prepare(plan, quest, new PrisarenPrepareRequest(candidate.Table, PrisarenOperationKind.Delete, candidate, null), Gen);
+            Assert.Empty(mutator.Prepare(plan, quest, new PrisarenPrepareRequest("task_award_items", PrisarenOperationKind.Delete, first, null), Gen).Records);
         }
 
         [Fact]
