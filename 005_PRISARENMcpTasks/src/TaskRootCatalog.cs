@@ -258,7 +258,7 @@ namespace PRISAREN.Mcp.Tasks
                 {
                     foreach (TaskCatalogSource sub in ElementLeaves(member.Type, top))
                         yield return new TaskCatalogSource(sub.Owner, sub.Member,
-                        member.Name + "." + sub.Path, top + "." + member.Name + "." + sub.Member);
+                        member.Name + "." + sub.Path, top + "." + member.Name + "." + sub.Path);
                     continue;
                 }
 
