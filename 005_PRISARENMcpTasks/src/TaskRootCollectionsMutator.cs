@@ -495,6 +495,13 @@ namespace PRISAREN.Mcp.Tasks {
       List<CellEdit> edits = ResolveEdits(child, list, values, false);
       string table = child.Table.Name;
       CellVerified verified = VerifyCells(SerializeLive(quest, table, "The write of " + table + " of quest " + quest.m_ID.ToString(CultureInfo.InvariantCulture)), child, list, position, edits, quest.m_ID, quest);
+      // Arrays that hold twin leaves are saved whole before the edit, so a revert gives the twins
+      // back the values they had.
+      var arrays = new List<KeyValuePair<string, Array>>();
+      foreach (CellEdit edit in edits) {
+        if (edit.Field.Twins.Length == 0 || arrays.Exists(a => string.Equals(a.Key, edit.Field.Binding.Declared.Path, StringComparison.Ordinal))) continue;
+        arrays.Add(new KeyValuePair<string, Array>(edit.Field.Binding.Declared.Path, (Array)edit.Field.Binding.GetArray(quest).Clone()));
+      }
       // Cells are changed on the live quest only after the draft passed. The live bytes must then
       // match the draft, or the cells are put back.
       CellUndo undo = SetCells(quest, child, list, position, edits);
@@ -514,7 +521,7 @@ namespace PRISAREN.Mcp.Tasks {
       }
       var members = new List<KeyValuePair<string, object>>();
       foreach (KeyValuePair<string, object> member in undo.Members) members.Add(member);
-      return new TaskRootCollectionsApplyReceipt(applied, PrisarenOperationKind.Update, true, undoWrites.Count == 0 ? new PrisarenPreparedRecord[0] : new PrisarenPreparedRecord[] { new PrisarenPreparedRecord(applied, PrisarenOperationKind.Update, undoWrites, false) }, members, new List<KeyValuePair<string, object>>(), new List<KeyValuePair<string, Array>>(), verified.Findings);
+      return new TaskRootCollectionsApplyReceipt(applied, PrisarenOperationKind.Update, true, undoWrites.Count == 0 ? new PrisarenPreparedRecord[0] : new PrisarenPreparedRecord[] { new PrisarenPreparedRecord(applied, PrisarenOperationKind.Update, undoWrites, false) }, members, new List<KeyValuePair<string, object>>(), arrays, verified.Findings);
     }
 
     TaskRootOp InsertOp(tasks.ATaskTempl quest, TaskRootChildSchema child, IReadOnlyList<PrisarenFieldValue> values) {
