@@ -325,7 +325,7 @@ namespace PRISAREN.Mcp.Tasks
                 // take.
                 readers[columns.Count] = field.Read;
                 byName.Add(field.Column, field.Read);
-                columns.Add(Decorate(field.Definition, field.Definition, claimed));
+                columns.Add(Decorate(field.Definition.WithAliases(new List<string>()), field.Definition, claimed));
             }
             var extended = tasks.WithColumns(columns);
             extended = Declare(extended);
