@@ -272,8 +272,8 @@ namespace PRISAREN.Mcp.Tasks
                 {
                     if (at.Member.Kind == TaskTextKind.Signature)
                     {
-                        // A signature edit without a gate is taken to mean a clear gate.
-                        var wantSign = edit.HasSign.GetValueOrDefault();
+                        // A signature edit without a gate keeps the gate the quest already has.
+                        var wantSign = edit.HasSign ?? again.m_bHasSign;
                         if (stored.m_bHasSign != wantSign)
                             throw mutator.Unsafe(at, $"the quest's signature gate (m_bHasSign) reads back {(stored.m_bHasSign ? "set" : "clear")} on {TaskCatalogText.At(version)}, not {(wantSign ? "set" : "clear")}; the version does not store it as the editor expects");
                         // With the gate clear, the text is not compared, since no payload is then
