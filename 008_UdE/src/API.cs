@@ -698,7 +698,11 @@ namespace UdE
         public static Bitmap LoadImageW(byte[] bytes)
         {
             MemoryStream memoryStream = new MemoryStream(bytes);
-            Bitmap result = new Bitmap(memoryStream);
+            Bitmap result;
+            using (Bitmap streamBitmap = new Bitmap(memoryStream))
+            {
+                result = new Bitmap(streamBitmap);
+            }
             memoryStream.Close();
             return result;
         }
@@ -967,12 +971,13 @@ namespace UdE
 
             if (!API.bItemSelected)
             {
-                // Waits with no timeout and no visibility check; it leaves only when the selection
-                // callback sets the flag.
+                // Waits with no timeout; it leaves when the selection callback sets the flag or the
+                // dialog hides.
                 while (true)
                 {
+                    Module1.Sleep(10u);
                     Application.DoEvents();
-                    if (API.bItemSelected)
+                    if (API.bItemSelected || !Module1.IsWindowVisible(API.SelectItemDialog_hWnd))
                     {
                         break;
                     }

@@ -178,6 +178,15 @@ namespace UdE.Tests
             Assert.Equal(3002, API.ShowSelectItemDialogByID_WM(ItemType.Mine, 3002));
             Assert.False(API.LastSelectItemDialogBridgeFailure);
 
+            // A list without items closes the dialog unchosen; the call comes back.
+            string monsters = Path.GetTempFileName();
+            File.WriteAllText(monsters, "Monster;1001;Wolf;0\n");
+            this.editor.Load(monsters);
+            Thread call = new Thread(() => API.ShowSelectItemDialogByID_WM(ItemType.Mine, 3002)) { IsBackground = true };
+            call.Start();
+            Assert.True(call.Join(5000));
+            File.Delete(monsters);
+
             API.DestroySelectItemDialog();
             Assert.False(API.IsSelectItemDialogCreated());
             Assert.Null(API.ShowSelectItemDialogByID_Map(ItemType.Monster, 1002, false, ref list));
