@@ -2,752 +2,627 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using PRISAREN.Mcp.Abstractions;
+using tasks;
 
 namespace PRISAREN.Mcp.Tasks
 {
-    /// <summary>
-    /// One edit to a row of a list a quest record holds.
-    /// </summary>
-    internal sealed class TaskRootOp
+    // The declarative shapes of the quest root collections the typed staging classes write one row at a
+    // time: wanted and given items and monsters, premise, mutex and needed quests, regions, occupations,
+    // team members and timetable windows.
+    //
+    // Each list names the ATaskTempl arrays it spans and the member that stores its count. The needed
+    // quests are the exception: on v219+ layouts their rows are the non-zero ids rather than the
+    // positions below a stored count.
+
+    public static class TaskRootCollections
     {
-        public TaskRootOp(int questId, PrisarenOperationKind kind, TaskRootChildSchema child, int list)
-        {
-            QuestId = questId; Kind = kind; Child = child; List = list;
-        }
+        // The tables the shapes are bound to, named after the member each one writes.
+        public const string WantedItems      = "task_wanted_items";
+        public const string WantedMonsters   = "task_wanted_monsters";
+        public const string PremiseItems     = "task_premise_items";
+        public const string GivenItems       = "task_given_items";
+        public const string QuestLinks       = "task_quest_links";
+        public const string Occupations      = "task_occupations";
+        public const string TeamMembers      = "task_team_members";
+        public const string Regions          = "task_regions";
+        public const string Timetable        = "task_timetable";
+        public const string WantedPlayers    = "task_wanted_players";
+        public const string UnwantedMonsters = "task_unwanted_monsters";
+        public const string MonsterContrib   = "task_monster_contrib";
+        public const string HomeItems        = "task_home_items";
+        public const string EventTargets     = "task_event_targets";
+        public const string ChangeKeys       = "task_change_keys";
+        public const string PremiseTitles    = "task_premise_titles";
+        public const string SummonedMonsters = "task_summoned_monsters";
+        public const string VaguePrompts     = "task_vague_prompts";
+        public const string NewData16        = "task_new_data_16b";
+        public const string NewData8         = "task_new_data_8b";
+        public const string SpecialParameters = "task_special_parameters";
 
-        public int QuestId { get; }
-        public PrisarenOperationKind Kind { get; }
-        public TaskRootChildSchema Child { get; }
-        public int List { get; }
-        public int? RequestedIndex { get; set; }
-        public int Index { get; set; } = -1;
-        public int Anchor { get; set; } = -1;
-        public IReadOnlyList<PrisarenFieldValue> Values { get; set; } = new PrisarenFieldValue[0];
-        public string Guard { get; set; }
-        public bool Prepared { get; set; }
-
-        /// <summary>The sub-table suffix of a list that lives in one of several tables.</summary>
-        public string ScopeName => Child.ScopeName(List);
-
-        /// <summary>The key cells of the row this operation addresses.</summary>
-        public IReadOnlyList<PrisarenValue> KeyValues() { return Keys(Index); }
-        public IReadOnlyList<PrisarenValue> Keys(int index)
-        {
-            // Keys follow the table's key order: quest id, then the scope name when the collection
-            // has a scope column, then the row index.
-            var keys = new List<PrisarenValue> { PrisarenValue.FromInt64(QuestId) };
-            if (Child.Collection.ScopeColumn != null) keys.Add(PrisarenValue.FromString(ScopeName));
-            keys.Add(PrisarenValue.FromInt64(index));
-            return keys;
-        }
-
-        public bool Matches(PrisarenRecordLocator locator, PrisarenOperationKind kind)
-        {
-            // A locator matches only when the kind, the table (ignoring case) and the guard all
-            // agree; without a set guard, the stable guard of this row's keys stands in.
-            if (kind != Kind
-                || !string.Equals(locator.Table, Child.Table.Name, StringComparison.OrdinalIgnoreCase)
-                || !string.Equals(locator.Guard, Guard ?? TaskRootTables.StableGuard(Child.Table.Name, KeyValues()),
-                    StringComparison.Ordinal)) return false;
-            var keys = KeyValues();
-            // Then the key cells must agree one by one and in order: quest, scope when the table
-            // has one, and index.
-            if (keys.Count != locator.KeyValues.Count) return false;
-            for (int i = 0; i < keys.Count; i++)
-                if (!keys[i].Equals(locator.KeyValues[i])) return false;
-            return true;
-        }
-    }
-
-    /// <summary>
-    /// The rows and members the relational store holds for a record, edited beside the record
-    /// and compared with what a re-read gives back.
-    /// </summary>
-    internal sealed class TaskRootCollectionsImage
-    {
-        private readonly TaskRootTables _tables;
-        private readonly Dictionary<string, List<PrisarenValue[]>> _rows = new Dictionary<string, List<PrisarenValue[]>>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, PrisarenValue> _members = new Dictionary<string, PrisarenValue>(StringComparer.Ordinal);
-        private readonly List<string> _memberOrder = new List<string>();
-
-        private TaskRootCollectionsImage(TaskRootTables tables) { _tables = tables; }
+        private const string Editor = "sTASKedit MainWindow.cs ";
 
         /// <summary>
-        /// Reads <paramref name="record"/> and the quests beneath it into the tables, and remembers
-        /// every member a present list derives from its rows.
+        /// Built once, when the class is first used. Every later lookup shares the same array, so
+        /// nothing here should be changed per pass.
         /// </summary>
-        public static TaskRootCollectionsImage Capture(TaskRootTables tables, tasks.ATaskTempl record)
+        public static IReadOnlyList<TaskRootCollection> All { get; } = Build();
+
+        // The collections no shape serves, each with its reason.
+        public static IReadOnlyList<KeyValuePair<string, string>> Withheld { get; } = new KeyValuePair<string, string>[0];
+
+        public static TaskRootCollection Find(string table)
         {
-            var image = new TaskRootCollectionsImage(tables);
-            var quests = TaskGraphInventory.Flatten(new[] { record });
-            foreach (var child in tables.Children)
+            foreach (TaskRootCollection collection in All)
             {
-                var rows = new List<PrisarenValue[]>();
-                var collected = new List<TaskRootRow>();
-                foreach (var quest in quests)
-                {
-                    // Opaque records carry no readable lists and add neither rows nor members.
-                    if (quest.IsOpaqueRecord) continue;
-                    child.Collect(quest, collected);
-                    foreach (var list in child.Lists)
-                    {
-                        // Derived members are remembered only for lists the schema marks as
-                        // present, so Compare checks only those.
-                        if (!list.Present) continue;
-                        var view = new TaskRootListView(quest, list);
-                        foreach (var path in view.FollowerPaths())
-                            image.Remember(((tasks.ATaskTemplFixedData)quest).m_ID, path, TaskGraphMutator.ToValue(TaskGraphPath.Get(quest, path)));
-                        foreach (var path in list.SectionScalars)
-                            image.Remember(((tasks.ATaskTemplFixedData)quest).m_ID, path, TaskGraphMutator.ToValue(TaskGraphPath.Get(quest, path)));
-                    }
-                }
-                foreach (var row in collected)
-                {
-                    var cells = new PrisarenValue[child.Readers.Length];
-                    for (int i = 0; i < cells.Length; i++) cells[i] = child.Readers[i](row);
-                    rows.Add(cells);
-                }
-                image._rows[child.Table.Name] = rows;
+                // The match ignores case, so "TASK_REGIONS" finds Regions. Two shapes whose table
+                // names differ only in case could not both be reached.
+                if (string.Equals(collection.Table, table, StringComparison.OrdinalIgnoreCase))
+                    return collection;
             }
-            return image;
-        }
-
-        public IReadOnlyList<PrisarenValue[]> Rows(string table) { return _rows[table]; }
-
-        public PrisarenValue[] Find(TaskRootChildSchema child, int questId, int list, int position)
-        {
-            int indexColumn = child.Table.IndexOfColumn(child.Collection.IndexColumn);
-            foreach (var row in _rows[child.Table.Name])
-                if (InList(child, questId, list, row) && row[indexColumn].AsInt64 == position) return row;
+            // An unknown or null table gives null rather than throwing, so callers must check the
+            // result.
             return null;
         }
 
-        public void Insert(TaskRootChildSchema child, int questId, int list, int position, PrisarenValue[] cells)
+        private static TaskRootCollection[] Build()
         {
-            int indexColumn = child.Table.IndexOfColumn(child.Collection.IndexColumn);
-            var rows = _rows[child.Table.Name];
-            // Rows at or after position in the same list move down by one before the new row is
-            // added, so indexes stay unique. Rows are appended, not kept sorted; Compare matches
-            // them by key.
-            foreach (var row in rows)
-                if (InList(child, questId, list, row) && row[indexColumn].AsInt64 >= position)
-                    row[indexColumn] = PrisarenValue.FromInt64(row[indexColumn].AsInt64 + 1);
-            rows.Add(cells);
-        }
+            // These limits ignore the version. They exist as Func values so they can sit in the
+            // same EditorLimit slot as the version-dependent ones.
+            Func<int, int?> Max10 = version => 10;
+            // Below v80 the limit is 0, so no region row can be written. From v80 the cap comes
+            // from GetMaxTaskRegion for that version.
+            Func<int, int?> RegionLimit = version => version >= 80 ? GlobalFunctions.GetMaxTaskRegion(version) : 0;
+            Func<int, int?> Max255 = version => 255;
 
-        public void Delete(TaskRootChildSchema child, int questId, int list, int position)
-        {
-            int indexColumn = child.Table.IndexOfColumn(child.Collection.IndexColumn);
-            var rows = _rows[child.Table.Name];
-            // The row at position is removed first; the later rows of the same list then move up
-            // by one to close the gap.
-            rows.RemoveAll(row => InList(child, questId, list, row) && row[indexColumn].AsInt64 == position);
-            foreach (var row in rows)
-                if (InList(child, questId, list, row) && row[indexColumn].AsInt64 > position)
-                    row[indexColumn] = PrisarenValue.FromInt64(row[indexColumn].AsInt64 - 1);
-        }
+            // The array size must match the highest index filled below. Adding a collection means
+            // raising this count, or a slot stays null and Find fails on it.
+            var collections = new TaskRootCollection[21];
 
-        public void SetCell(TaskRootChildSchema child, int questId, int list, int position, string column, PrisarenValue value)
-        {
-            var row = Find(child, questId, list, position)
-                ?? throw new InvalidOperationException("The image holds no such row of " + child.Table.Name + ".");
-            row[child.Table.IndexOfColumn(column)] = value;
-        }
-
-        public int RowCount(TaskRootChildSchema child, int questId, int list)
-        {
-            int count = 0;
-            foreach (var row in _rows[child.Table.Name]) if (InList(child, questId, list, row)) count++;
-            return count;
-        }
-
-        public int Count(TaskRootChildSchema child, int questId, int list, string column, PrisarenValue value)
-        {
-            int index = child.Table.IndexOfColumn(column);
-            int count = 0;
-            foreach (var row in _rows[child.Table.Name])
-                if (index >= 0 && InList(child, questId, list, row) && row[index].Equals(value)) count++;
-            return count;
-        }
-
-        public PrisarenValue Member(int questId, string path) { return _members[Key(questId, path)]; }
-        public bool HasMember(int questId, string path) { return _members.ContainsKey(Key(questId, path)); }
-
-        public void SetMember(int questId, string path, PrisarenValue value)
-        {
-            string key = Key(questId, path);
-            if (!_members.ContainsKey(key)) throw new InvalidOperationException("The image does not hold " + path + ".");
-            _members[key] = value;
-        }
-
-        /// <returns>The first mismatch, or null when the two hold the same tables.</returns>
-        public static string Compare(TaskRootCollectionsImage expected, TaskRootCollectionsImage actual)
-        {
-            foreach (var child in expected._tables.Children)
-            {
-                var table = child.Table;
-                var was = new Dictionary<string, PrisarenValue[]>(StringComparer.Ordinal);
-                foreach (var row in expected._rows[table.Name])
+            collections[0] = new TaskRootCollection(
+                WantedItems,
+                "Items a quest asks the player to collect (ATaskTempl.m_ItemsWanted) or to hand in"
+                    + " (m_SubmitItemsWanted): one row per item. item_list names the stored list: wanted or submit.",
+                "item_index", "item_list",
+                new TaskRootList("wanted", Structs("m_ItemsWanted"), "m_ulItemsWanted")
                 {
-                    string key = RowKey(table, row);
-                    // A duplicate key in the expected image means the edit would break the table's
-                    // key.
-                    if (was.ContainsKey(key)) return table.Name + " would hold two rows at " + key;
-                    was[key] = row;
-                }
-                var read = new HashSet<string>(StringComparer.Ordinal);
-                foreach (var row in actual._rows[table.Name])
+                    EditorLimit = Max10, EditorLimitSource = "sTASKedit: GlobalData.MAX_ITEM_WANTED",
+                    Required = new[] { "m_ulItemTemplId" },
+                },
+                new TaskRootList("submit", Structs("m_SubmitItemsWanted"), "m_ulSubmitItemsWanted")
                 {
-                    string key = RowKey(table, row);
-                    if (!read.Add(key)) return table.Name + " reads back two rows at " + key;
-                    if (!was.TryGetValue(key, out var expectedRow))
-                        return table.Name + " reads back a row at " + key + " that the edit does not produce";
-                    for (int i = 0; i < expectedRow.Length; i++)
-                        if (!expectedRow[i].Equals(row[i]))
-                            return table.Name + "." + table.Columns[i].Name + " of row " + key + " reads back as "
-                                + row[i] + " instead of " + expectedRow[i];
-                }
-                foreach (var key in was.Keys)
-                    if (!read.Contains(key)) return table.Name + " does not read back the row at " + key;
-            }
-            // Members are compared in the order they were first remembered, so the first mismatch
-            // reported is the same from run to run.
-            foreach (var member in expected._memberOrder)
+                    Required = new[] { "m_ulItemTemplId" },
+                });
+
+            collections[1] = new TaskRootCollection(
+                WantedMonsters,
+                "Monsters a quest asks the player to kill (ATaskTempl.m_MonsterWanted): one row per monster.",
+                "monster_index", null,
+                new TaskRootList("monsters", Structs("m_MonsterWanted"), "m_ulMonsterWanted")
+                {
+                    EditorLimit = version => GlobalFunctions.GetMaxMonsterWanted(version),
+                    EditorLimitSource = "sTASKedit: GlobalFunctions.GetMaxMonsterWanted(version)",
+                    Required = new[] { "m_ulMonsterTemplId" },
+                });
+
+            collections[2] = new TaskRootCollection(
+                PremiseItems,
+                "Items a player must hold to take a quest (ATaskTempl.m_PremItems): one row per item.",
+                "item_index", null,
+                new TaskRootList("premise", Structs("m_PremItems"), "m_ulPremItems")
+                {
+                    EditorLimit = Max10, EditorLimitSource = "sTASKedit: GlobalData.MAX_ITEM_WANTED",
+                    Required = new[] { "m_ulItemTemplId" },
+                });
+
+            collections[3] = new TaskRootCollection(
+                GivenItems,
+                "Items a quest gives the player when it is taken (ATaskTempl.m_GivenItems) and its relic items"
+                    + " (m_GivenRelicItems): one row per item. item_list names the stored list: given or relic.",
+                "item_index", "item_list",
+                new TaskRootList("given", Structs("m_GivenItems"), "m_ulGivenItems")
+                {
+                    EditorLimit = Max10, EditorLimitSource = "sTASKedit: GlobalData.MAX_ITEM_WANTED",
+                    Required = new[] { "m_ulItemTemplId" },
+                    Totals = new[]
+                    {
+                        new TaskRootTotal("m_ulGivenCmnCount", "m_bCommonItem", counted: true, Editor + ":14060 Count_m_ulGivenCmnCount_m_ulGivenTskCount"),
+                        new TaskRootTotal("m_ulGivenTskCount", "m_bCommonItem", counted: false, Editor + ":14060 Count_m_ulGivenCmnCount_m_ulGivenTskCount"),
+                    },
+                },
+                new TaskRootList("relic", Structs("m_GivenRelicItems"), "m_ulGivenRelicCount", "NewValue227_1")
+                {
+                    Required = new[] { "m_ulItemTemplId" },
+                });
+
+            collections[4] = new TaskRootCollection(
+                QuestLinks,
+                "Quests a quest refers to: one row per link. link_kind names the stored list: premise (quests that"
+                    + " must be finished first, m_ulPremise_Tasks), mutex (quests that exclude it, m_ulMutexTasks) or"
+                    + " needed (NeededTask). The rows are the positions below the stored count; the needed member is not"
+                    + " a count on v219+ layouts - there the rows are the non-zero ids. task_id 0 is a row.",
+                "link_index", "link_kind",
+                Links("premise", "m_ulPremise_Tasks", "PremiseTaskSpace", "m_ulPremise_Task_Count",
+                    version => GlobalFunctions.GetMaxPremTaskCount(version),
+                    "sTASKedit: GlobalFunctions.GetMaxPremTaskCount(version)"),
+                Links("mutex", "m_ulMutexTasks", "MutexTaskSpace", "m_ulMutexTaskCount",
+                    version => 20, "sTASKedit: GlobalData.MAX_MUTEX_TASK_COUNT"),
+                DenseLinks("needed", "NeededTask", "NeededTaskSpace", "NeededTaskCount",
+                    version => GlobalFunctions.GetMaxNeededTaskCount(version),
+                    "sTASKedit: GlobalFunctions.GetMaxNeededTaskCount(version)"));
+
+            collections[5] = new TaskRootCollection(
+                Occupations,
+                "Classes that may take a quest (ATaskTempl.m_Occupations): one row per class id. The rows are the"
+                    + " positions below the stored count (m_ulOccupations); class id 0 is a class, not an empty slot.",
+                "occupation_index", null,
+                new TaskRootList("occupations",
+                        new[] { new TaskRootArray("m_Occupations", TaskRootArrayKind.Fixed) }, "m_ulOccupations")
+                {
+                    // The class limit depends on the version. Class id 0 still takes one of the
+                    // counted positions.
+                    EditorLimit = version => GlobalFunctions.GetMaxOccupations(version),
+                    EditorLimitSource = "sTASKedit: GlobalFunctions.GetMaxOccupations(version)",
+                });
+
+            collections[6] = new TaskRootCollection(
+                TeamMembers,
+                "Team members a team quest requires (ATaskTempl.m_TeamMemsWanted): one row per member rule. The writer"
+                    + " stores the rows only while the quest's teamwork flag is set.",
+                "member_index", null,
+                new TaskRootList("members", Structs("m_TeamMemsWanted"), "m_ulTeamMemsWanted")
+                {
+                    Gate = "m_bTeamwork",
+                    GateSource = Editor + ":3897 add_m_TeamMemsWanted (checkBox_m_bTeamwork.Checked = true); :7027 remove_m_TeamMemsWanted leaves the flag",
+                    EditorLimit = version => GlobalFunctions.GetMaxTeamMemWanted(version),
+                    EditorLimitSource = "sTASKedit: GlobalFunctions.GetMaxTeamMemWanted(version)",
+                });
+
+            collections[7] = new TaskRootCollection(
+                Regions,
+                "Regions of a quest: one row per box. region_kind names the stored list: delv (where the quest is given,"
+                    + " m_pDelvRegion), enter (m_pEnterRegion), leave (m_pLeaveRegion), reach_site (m_pReachSite), leave_site"
+                    + " (m_pLeaveSite) or donglu (m_GivenDongluRegions).",
+                "region_index", "region_kind",
+                Region("delv", "m_pDelvRegion", "m_ulDelvRegionCnt", "m_ulDelvWorld", ":3532 add_m_pDelvRegion",
+                    RegionLimit, "sTASKedit: GlobalFunctions.GetMaxTaskRegion(version), no region rows below v80"),
+                Region("enter", "m_pEnterRegion", "m_ulEnterRegionCnt", "m_ulEnterRegionWorld", ":3561 add_m_pEnterRegion",
+                    RegionLimit, "sTASKedit: GlobalFunctions.GetMaxTaskRegion(version), no region rows below v80"),
+                Region("leave", "m_pLeaveRegion", "m_ulLeaveRegionCnt", "m_ulLeaveRegionWorld", ":3590 add_m_pLeaveRegion",
+                    RegionLimit, "sTASKedit: GlobalFunctions.GetMaxTaskRegion(version), no region rows below v80"),
+                Region("reach_site", "m_pReachSite", "m_ulReachSiteCnt", "m_ulReachSiteId", ":4043 add_m_pReachSite",
+                    RegionLimit, "sTASKedit: GlobalFunctions.GetMaxTaskRegion(version), no region rows below v80"),
+                Region("leave_site", "m_pLeaveSite", "m_ulLeaveSiteCnt", "m_ulLeaveSiteId", ":4072 add_m_pLeaveSite",
+                    RegionLimit, "sTASKedit: GlobalFunctions.GetMaxTaskRegion(version), no region rows below v80"),
+                new TaskRootList("donglu", Structs("m_GivenDongluRegions"), "m_ulGivenDongluCmnCount", "NewValue227_2"));
+
+            collections[8] = new TaskRootCollection(
+                Timetable,
+                "Time windows in which a quest can be taken (ATaskTempl.m_tmType, m_tmStart, m_tmEnd): one row per"
+                    + " window, its type and its start and end moments.",
+                "time_index", null,
+                new TaskRootList("timetable",
+                        new[]
+                        {
+                            new TaskRootArray("m_tmType", TaskRootArrayKind.Fixed),
+                            new TaskRootArray("m_tmStart", TaskRootArrayKind.Counted, "start"),
+                            new TaskRootArray("m_tmEnd", TaskRootArrayKind.Counted, "end"),
+                        },
+                        "m_ulTimetable")
+                {
+                    EditorLimit = version => GlobalFunctions.GetMaxTimetableSize(version),
+                    EditorLimitSource = "sTASKedit: GlobalFunctions.GetMaxTimetableSize(version)",
+                });
+
+            collections[9] = new TaskRootCollection(
+                WantedPlayers,
+                "Players a quest asks the player to kill (ATaskTempl.m_PlayerWanted): one row per rule.",
+                "player_index", null,
+                new TaskRootList("players", Structs("m_PlayerWanted"), "m_ulPlayerWanted")
+                {
+                    EditorLimit = version => GlobalFunctions.GetMaxPlayerWanted(version),
+                    EditorLimitSource = "sTASKedit: GlobalFunctions.GetMaxPlayerWanted(version)",
+                    Defaults = new[]
+                    {
+                        new TaskRootDefault("m_PlayerWanted", "m_Requirements.m_ulOccupations",
+                            (version, quest) => version >= 187 ? 32767 : version >= 147 ? 16383 : version >= 120 ? 4095 : 1023,
+                            Editor + ":3943 add_m_PlayerWanted"),
+                    },
+                });
+
+            collections[10] = new TaskRootCollection(
+                UnwantedMonsters,
+                "Monsters a quest forbids the player to kill (ATaskTempl.m_MonsterUnwanted): one row per monster.",
+                "monster_index", null,
+                new TaskRootList("monsters", Structs("m_MonsterUnwanted"), "m_ulMonsterUnwanted"));
+
+            collections[11] = new TaskRootCollection(
+                MonsterContrib,
+                "Monster contributions of a quest (ATaskTempl.m_MonstersContrib): one row per monster.",
+                "monster_index", null,
+                new TaskRootList("monsters", Structs("m_MonstersContrib"), "m_ulMonsterContribCnt")
+                {
+                    EditorLimit = version => 100, EditorLimitSource = "sTASKedit: GlobalData.MAX_CONTRIB_MONSTERS",
+                });
+
+            collections[12] = new TaskRootCollection(
+                HomeItems,
+                "Home items a quest asks for (ATaskTempl.m_HomeItemsWanted): one row per item.",
+                "item_index", null,
+                new TaskRootList("items", Structs("m_HomeItemsWanted"), "m_ulHomeItemsWanted")
+                {
+                    EditorLimit = Max10, EditorLimitSource = "sTASKedit: GlobalData.MAX_ITEM_WANTED",
+                });
+
+            collections[13] = new TaskRootCollection(
+                EventTargets,
+                "Event targets of a quest: one row per target. target_kind names the stored list: monster"
+                    + " (TaskEventMonsterData), mine (TaskEventMineData) or task (TaskEventTaskData).",
+                "target_index", "target_kind",
+                new TaskRootList("monster", Structs("TaskEventMonsterData"), "TaskEventMonsterCount"),
+                new TaskRootList("mine", Structs("TaskEventMineData"), "TaskEventMineCount"),
+                new TaskRootList("task", Structs("TaskEventTaskData"), "TaskEventTaskCount"));
+
+            collections[14] = new TaskRootCollection(
+                ChangeKeys,
+                "Variable changes a quest applies when it is taken: one row per change. key_scope names the stored"
+                    + " list: global (m_plChangeKey), person (PersonChangeKey) or history (HistoryChangeKey).",
+                "key_index", "key_scope",
+                Keys("global", "m_plChangeKey", "m_plChangeKeyValue", "m_plChangeKeyValue2", "m_pbChangeType",
+                    "m_ulChangeKeyCnt", Max255, "sTASKedit: GlobalData.TASK_AWARD_MAX_CHANGE_VALUE"),
+                Keys("person", "PersonChangeKey", "PersonChangeKeyValue", "PersonChangeKeyValue2", "PersonChangeType",
+                    "PersonChangeKeyCnt", Max255, "sTASKedit: GlobalData.TASK_AWARD_MAX_CHANGE_VALUE"),
+                Keys("history", "HistoryChangeKey", "HistoryChangeKeyValue", "HistoryChangeKeyValue2", "HistoryChangeType",
+                    "HistoryChangeKeyCnt", Max255, "sTASKedit: GlobalData.TASK_AWARD_MAX_CHANGE_VALUE"));
+
+            collections[15] = new TaskRootCollection(
+                PremiseTitles,
+                "Titles a player must hold to take a quest (ATaskTempl.m_PremTitles): one row per title id.",
+                "title_index", null,
+                new TaskRootList("titles",
+                        new[] { new TaskRootArray("m_PremTitles", TaskRootArrayKind.Counted) }, "m_iPremTitleNumTotal")
+                {
+                    EditorLimit = version => 10, EditorLimitSource = "sTASKedit: GlobalData.MAX_TITLE_NUM",
+                });
+
+            collections[16] = new TaskRootCollection(
+                SummonedMonsters,
+                "Monsters a quest summons when it is taken (ATaskTempl.PropMonsterSummoned.m_Monsters): one row per"
+                    + " entry. The rows are the positions below the stored count (PropMonsterSummonedCnt).",
+                "monster_index", null,
+                new TaskRootList("monsters",
+                        new[] { new TaskRootArray("PropMonsterSummoned.m_Monsters", TaskRootArrayKind.Padded) }, "PropMonsterSummonedCnt")
+                {
+                    // The mirror member is kept equal to the stored count PropMonsterSummonedCnt,
+                    // so both report the same number of summoned entries.
+                    Mirror = "PropMonsterSummoned.m_ulMonsterNum",
+                    EditorLimit = version => 32,
+                    EditorLimitSource = "sTASKedit: GlobalData.MAX_MONSTER_SUMMONED",
+                    Defaults = new[]
+                    {
+                        new TaskRootDefault("PropMonsterSummoned.m_Monsters", "m_ulMonsterNum", (version, quest) => 1,
+                            Editor + ":3755 add_PropMonsterSummoned_m_Monsters"),
+                        new TaskRootDefault("PropMonsterSummoned.m_Monsters", "m_fSummonProb", (version, quest) => 1f,
+                            Editor + ":3755 add_PropMonsterSummoned_m_Monsters"),
+                    },
+                });
+
+            collections[17] = new TaskRootCollection(
+                VaguePrompts,
+                "Vague prompt circles of a quest (ATaskTempl.m_pVaguePromptInfos): one row per circle.",
+                "prompt_index", null,
+                new TaskRootList("prompts", Structs("m_pVaguePromptInfos"), "m_ulVaguePromptNumbers"));
+
+            collections[18] = new TaskRootCollection(
+                NewData16,
+                "Records of four values whose purpose is not established (ATaskTempl.NewData16, from tasks v223):"
+                    + " one row per record.",
+                "record_index", null,
+                new TaskRootList("records", Structs("NewData16"), "NewValue223_6"));
+
+            collections[19] = new TaskRootCollection(
+                NewData8,
+                "Records of two values whose purpose is not established (ATaskTempl.NewData8, from tasks v223):"
+                    + " one row per record.",
+                "record_index", null,
+                new TaskRootList("records", Structs("NewData8"), "NewValue223_8"));
+
+            // Special parameters: the tagged entries and the two id lists they count; the view members
+            // are refreshed from the stored entries (SpecialParameterViews).
+            collections[20] = new TaskRootCollection(
+                SpecialParameters,
+                "Special parameters of a quest (ATaskTempl.SpecialParameters, tasks v146+): one row per tagged"
+                    + " parameter entry and per id of the two lists the entries describe. entry_list names the"
+                    + " stored list: parameters (the tagged entries; the type-3 entry's value counts use_items,"
+                    + " the type-6 entry's counts complete_tasks), use_items or complete_tasks.",
+                "entry_index", "entry_list",
+                new TaskRootList("parameters",
+                        new[]
+                        {
+                            new TaskRootArray("SpecialParameters.ParameterTypes", TaskRootArrayKind.Counted, null, "parameter_type"),
+                            new TaskRootArray("SpecialParameters.ParameterValues", TaskRootArrayKind.Counted, null, "parameter_value"),
+                            new TaskRootArray("SpecialParameters.unk176", TaskRootArrayKind.Counted, null, "unk176"),
+                        },
+                        "SpecialParametersCount")
+                {
+                    // A parameters row must give its type, since the view is keyed by type. A row
+                    // with no type could not be placed in any view member.
+                    Required = new[] { "SpecialParameters.ParameterTypes" },
+                    EditorLimit = version => 64,
+                    EditorLimitSource = "sTASKedit: SpecialParametersCount is capped at 64 (SPECIAL_PARAMETERS.Read)",
+                    Resync = SpecialParameterViews,
+                },
+                new TaskRootList("use_items",
+                        new[] { new TaskRootArray("SpecialParameters.UseItemIDs", TaskRootArrayKind.Counted, null, "item_id") },
+                        "SpecialParameters.UseItemCount")
+                {
+                    // The use_items count is also the value of the type-3 parameter entry, so
+                    // adding or removing an item changes that entry too.
+                    CountParameter = 3,
+                    EditorLimit = version => 1024,
+                    EditorLimitSource = "sTASKedit: UseItemCount is capped at 1024 (SPECIAL_PARAMETERS.Read)",
+                },
+                new TaskRootList("complete_tasks",
+                        new[]
+                        {
+                            new TaskRootArray("SpecialParameters.CompleteTaskIDs", TaskRootArrayKind.Counted, null, "task_id"),
+                            new TaskRootArray("SpecialParameters.CompleteTaskIDsSpace", TaskRootArrayKind.Counted, null, "task_space"),
+                        },
+                        "SpecialParameters.CompleteTaskCount")
+                {
+                    // The complete_tasks count is also the value of the type-6 entry, so changing
+                    // its rows changes that entry as well.
+                    CountParameter = 6,
+                    EditorLimit = version => 1024,
+                    EditorLimitSource = "sTASKedit: CompleteTaskCount is capped at 1024 (SPECIAL_PARAMETERS.Read)",
+                });
+
+            return collections;
+        }
+
+        private static TaskRootArray[] Structs(string member)
+        {
+            // Each of these struct lists is a single counted array, whose rows are the positions
+            // below the stored count.
+            return new[] { new TaskRootArray(member, TaskRootArrayKind.Counted) };
+        }
+
+        private static TaskRootList Links(string scope, string ids, string spaces, string count,
+            Func<int, int?> limit, string source)
+        {
+            // Link lists are fixed-size arrays of ids and spaces. Each row is one position in both
+            // arrays together, shown as task_id and task_space.
+            return new TaskRootList(scope,
+                    new[]
+                    {
+                        new TaskRootArray(ids, TaskRootArrayKind.Fixed, null, "task_id", "ATaskTempl.m_ulPremise_Tasks[*]"),
+                        new TaskRootArray(spaces, TaskRootArrayKind.Fixed, null, "task_space", "ATaskTempl.PremiseTaskSpace[*]"),
+                    },
+                    count)
+            { EditorLimit = limit, EditorLimitSource = source };
+        }
+
+        private static TaskRootList DenseLinks(string scope, string ids, string spaces, string count,
+            Func<int, int?> limit, string source)
+        {
+            // Dense links start from the plain link shape, so the limit, the source and the
+            // task_id/task_space columns stay the same; only the density and the required member
+            // are added.
+            TaskRootList list = Links(scope, ids, spaces, count, limit, source);
+            // Only from v219 are the needed-quest rows the non-zero ids instead of the positions
+            // below NeededTaskCount. A v218 quest keeps positional rows even where an id is 0.
+            list.DenseIds = version => version >= 219;
+            // Required replaces any list set by Links, and it names only the id array, not the
+            // space array.
+            list.Required = new[] { ids };
+            return list;
+        }
+
+        private static TaskRootList Keys(string scope, string key, string value, string value2, string type,
+            string count, Func<int, int?> limit, string source)
+        {
+            // All four change arrays are counted together, so one row holds the key, both values
+            // and the change type at the same position.
+            return new TaskRootList(scope,
+                    new[]
+                    {
+                        new TaskRootArray(key, TaskRootArrayKind.Counted, null, "change_key", "ATaskTempl.m_plChangeKey[*]"),
+                        new TaskRootArray(value, TaskRootArrayKind.Counted, null, "change_key_value", "ATaskTempl.m_plChangeKeyValue[*]"),
+                        new TaskRootArray(value2, TaskRootArrayKind.Counted, null, "change_key_value2", "ATaskTempl.m_plChangeKeyValue2[*]"),
+                        new TaskRootArray(type, TaskRootArrayKind.Counted, null, "change_type", "ATaskTempl.m_pbChangeType[*]"),
+                    },
+                    count)
+            { EditorLimit = limit, EditorLimitSource = source };
+        }
+
+        // A region's inserted row gets the editor's defaults: its world's id as MapID (where it has one)
+        // and -9999/9999 for each of the three minimum and maximum coordinates.
+        private static TaskRootList Region(string scope, string member, string count, string world,
+            string handler, Func<int, int?> limit, string source)
+        {
+            var defaults = new List<TaskRootDefault>();
+            string editor = Editor + handler;
+            // A list with no world member gets no MapID default. Where the world member can't be
+            // read, MapID falls back to 0.
+            if (world != null)
+                defaults.Add(new TaskRootDefault(member, "MapID", (version, quest) => TaskGraphPath.Get(quest, world) ?? 0, editor + " (MapID = " + world + ")"));
+            // Each of the three axes gets a box from -9999 to 9999. Index 1, for example, adds
+            // zvMin.v[1] = -9999 and zvMax.v[1] = 9999.
+            for (int i = 0; i < 3; i++)
             {
-                if (!actual._members.TryGetValue(member, out var actualValue))
-                    return "the re-read record does not hold " + member;
-                if (!expected._members[member].Equals(actualValue))
-                    return Describe(member) + " reads back as " + actualValue + " instead of "
-                        + expected._members[member];
+                // The invariant culture keeps the index digits the same on every machine, so the
+                // member path is always "[0]", "[1]" or "[2]".
+                string index = "[" + i.ToString(CultureInfo.InvariantCulture) + "]";
+                defaults.Add(new TaskRootDefault(member, "zvMin.v" + index, (version, quest) => -9999f, editor));
+                defaults.Add(new TaskRootDefault(member, "zvMax.v" + index, (version, quest) => 9999f, editor));
             }
-            // A member that appears only after the re-read is a mismatch as well.
-            foreach (var member in actual._memberOrder)
-                if (!expected._members.ContainsKey(member))
-                    return "the re-read record holds " + member + ", which the untouched record does not";
-            return null;
+            return new TaskRootList(scope, Structs(member), count)
+            { EditorLimit = limit, EditorLimitSource = source, Defaults = defaults.ToArray() };
         }
 
-        private void Remember(int questId, string path, PrisarenValue value)
+        // The view the tagged parameters are split into: each entry type and the member of
+        // SpecialParameters that shows its value.
+        internal static readonly (int Type, string Member)[] SpecialParameterViewMap =
         {
-            string key = Key(questId, path);
-            // The order list holds each key once even when a member is remembered again, as
-            // happens when two lists share a follower.
-            if (!_members.ContainsKey(key)) _memberOrder.Add(key);
-            _members[key] = value;
-        }
+            (0, "FailWhenGetOffCarrier"),
+            (1, "TimeWhenRideCarrier"),
+            (2, "UseItemTimes"),
+            (3, "UseItemCount"),
+            (4, "UseItemIDsPointer"),
+            (5, "CompleteTaskTimes"),
+            (6, "CompleteTaskCount"),
+            (7, "CompleteTaskIDsPointer"),
+            (8, "ByCompleteTask"),
+            (9, "Parameter9"),
+            (10, "GetOffCarrierID"),
+            (11, "RideCarrierID"),
+            (12, "need_story_book_collection"),
+            (13, "story_book_collection_count"),
+            (14, "CompleteTaskIDsSpacePointer"),
+        };
 
-        private static string Key(int questId, string path)
+        // Derives the view from the stored entries: each mapped member gets the value of the entry of
+        // its type, or zero when the quest holds no such entry.
+        private static void SpecialParameterViews(ATaskTempl quest)
         {
-            // The invariant culture keeps the key format the same whatever the thread culture is,
-            // and Describe splits the key at the first '|'.
-            return questId.ToString(CultureInfo.InvariantCulture) + "|" + path;
-        }
-
-        private static string Describe(string key)
-        {
-            int cut = key.IndexOf('|');
-            return key.Substring(cut + 1) + " of quest " + key.Substring(0, cut);
-        }
-
-        private static string RowKey(PrisarenTable table, PrisarenValue[] row)
-        {
-            var key = new System.Text.StringBuilder();
-            foreach (var column in table.KeyColumns) key.Append('/').Append(row[table.IndexOfColumn(column)]);
-            return key.ToString();
-        }
-
-        private static bool InList(TaskRootChildSchema child, int questId, int list, PrisarenValue[] row)
-        {
-            var table = child.Table;
-            if (row[table.IndexOfColumn("quest_id")].AsInt64 != questId) return false;
-            string scope = child.ScopeName(list);
-            // A null scope means the list fills the whole table, so the quest id alone places a
-            // row in it.
-            return scope == null
-                || string.Equals(row[table.IndexOfColumn(child.Collection.ScopeColumn)].AsString, scope, StringComparison.Ordinal);
+            // The cast reaches SpecialParameters through ATaskTemplFixedData; the view is rebuilt
+            // from ParameterTypes and ParameterValues alone, so any earlier value in a view member
+            // is overwritten, never merged.
+            SPECIAL_PARAMETERS parameters = ((ATaskTemplFixedData)quest).SpecialParameters;
+            var values = new System.Collections.Generic.Dictionary<int, int>();
+            int[] types = parameters.ParameterTypes;
+            int[] stored = parameters.ParameterValues;
+            // The loop stops at the shorter of the two arrays, so a type without a matching value,
+            // or a value without a type, adds nothing to the view.
+            for (int i = 0; i < types.Length && i < stored.Length; i++)
+                values[types[i]] = stored[i];
+            foreach ((int type, string member) in SpecialParameterViewMap)
+            {
+                int value;
+                // Every mapped member is written on every call, so a type the quest no longer
+                // holds sets its member back to 0 rather than leaving a stale value.
+                TaskGraphPath.Set(quest, "SpecialParameters." + member, values.TryGetValue(type, out value) ? value : 0);
+            }
         }
     }
 
-    /// <summary>
-    /// The operations one list schema permits.
-    /// </summary>
-    internal sealed class TaskRootListView
+    // The coherence state one writer pass shares across its staging operations: which lists a pass has
+    // rewritten and what they contain afterwards (the positions a row's cells are checked against), and
+    // which table of which quest the pass has changed.
+    public sealed class TaskRootCollectionsChangeSet
     {
-        private readonly tasks.ATaskTempl _quest;
-        private readonly TaskRootListSchema _schema;
+        private readonly Dictionary<string, TaskAwardChangeSet.ListState> _lists =
+            new Dictionary<string, TaskAwardChangeSet.ListState>(StringComparer.Ordinal);
 
-        public TaskRootListView(tasks.ATaskTempl quest, TaskRootListSchema schema)
+        private readonly List<TaskRootOp> _staged = new List<TaskRootOp>();
+        private readonly List<Touch> _touched = new List<Touch>();
+
+        public int StagedCount { get { return _staged.Count; } }
+
+        // Removes what a write that failed after staging left behind, so the caller's change set never
+        // claims a change the files do not hold.
+        public void Discard(PrisarenPreparedRecord record)
         {
-            _quest = quest;
-            _schema = schema;
+            // A null record is refused before anything is removed, so a bad call never clears
+            // operations it can't match.
+            if (record == null) throw new ArgumentNullException("record");
+            // Only the staged operations that match the record's locator and kind are dropped. The
+            // touched-table marks remain, so Touches may still report the quest.
+            _staged.RemoveAll(op => op.Matches(record.Locator, record.Kind));
         }
 
-        public TaskRootListSchema Schema { get { return _schema; } }
-        private TaskRootList Declared { get { return _schema.Declared; } }
-
-        public int Rows { get { return _schema.Rows(_quest); } }
-
-        public int FixedCapacity
+        // Whether a pass has changed any of the quest's root tables.
+        public bool Touches(int questId)
         {
-            get
+            foreach (Touch touch in _touched)
             {
-                // Stays int.MaxValue when the list has no stored fixed array, which leaves no
-                // limit.
-                int capacity = int.MaxValue;
-                for (int i = 0; i < Declared.Arrays.Count; i++)
-                    if (Declared.Arrays[i].Kind == TaskRootArrayKind.Fixed && _schema.Stored[i])
-                    {
-                        var array = _schema.ArrayOf(_quest, i);
-                        capacity = Math.Min(capacity, array == null ? 0 : array.Length);
-                    }
-                return capacity;
+                if (touch.QuestId == questId)
+                    return true;
             }
+            return false;
         }
 
-        public Array ArrayAt(int array)
+        // Whether a pass has changed the named table of the quest.
+        public bool Touches(int questId, string table)
         {
-            return _schema.ArrayOf(_quest, array)
-                ?? throw new InvalidOperationException(Declared.Arrays[array].Path + " is not allocated in this quest.");
-        }
-
-        /// <returns>A description of any internal disagreement, or null.</returns>
-        public string Inconsistency()
-        {
-            int accompanying = -1;
-            for (int i = 0; i < Declared.Arrays.Count; i++)
-                if (_schema.Stored[i])
-                {
-                    Array array = _schema.ArrayOf(_quest, i);
-                    if (array == null) return Declared.Arrays[i].Path + " is not allocated";
-                    if (Declared.Arrays[i].Kind == TaskRootArrayKind.Accompanying)
-                    {
-                        // Every stored accompanying array must share one length; the first one
-                        // seen sets it, and that length stands for the row count from then on.
-                        if (accompanying >= 0 && accompanying != array.Length)
-                            return Declared.Arrays[i].Path + " holds " + array.Length.ToString(CultureInfo.InvariantCulture)
-                                + " entries beside " + accompanying.ToString(CultureInfo.InvariantCulture)
-                                + " in " + Declared.Arrays[0].Path;
-                        accompanying = array.Length;
-                    }
-                }
-            long count = _schema.StoredCount(_quest);
-            // With no accompanying array the row count comes from the schema, and only a list that
-            // is not dense must have a count equal to it.
-            if (accompanying < 0)
+            foreach (Touch touch in _touched)
             {
-                accompanying = Rows;
-                if (!_schema.Dense && count != accompanying)
-                    return _schema.CountMember + " = " + count.ToString(CultureInfo.InvariantCulture)
-                        + " exceeds the " + accompanying.ToString(CultureInfo.InvariantCulture)
-                        + " position(s) of this layout — the record is inconsistent";
+                // The table name ignores case here, matching Find, while the list keys lower-case
+                // the name themselves.
+                if (touch.QuestId == questId && string.Equals(touch.Table, table, StringComparison.OrdinalIgnoreCase))
+                    return true;
             }
-            else if (count != accompanying)
-                return _schema.CountMember + " = " + count.ToString(CultureInfo.InvariantCulture)
-                    + " over " + accompanying.ToString(CultureInfo.InvariantCulture) + " row(s)";
-            for (int i = 0; i < Declared.Arrays.Count; i++)
-                if (Declared.Arrays[i].Kind != TaskRootArrayKind.Accompanying && _schema.Stored[i])
-                {
-                    Array array = ArrayAt(i);
-                    // A fixed or padded array may be longer than the row count but never shorter.
-                    if (array.Length < accompanying)
-                        return Declared.Arrays[i].Path + " holds " + array.Length.ToString(CultureInfo.InvariantCulture)
-                            + " position(s) under " + accompanying.ToString(CultureInfo.InvariantCulture) + " row(s)";
-                }
-            // Rows under a gate that is off are reported, because the writer drops them.
-            if (Declared.Gate != null && accompanying > 0 && !GateSet())
-                return Declared.Gate + " is not set over " + accompanying.ToString(CultureInfo.InvariantCulture)
-                    + " row(s), so the writer drops them";
-            return null;
+            return false;
         }
 
-        public bool GateSet()
+        // The staged operations the typed staging classes verify after applying a pass.
+        internal IReadOnlyList<TaskRootOp> Staged { get { return _staged; } }
+
+        internal void Stage(TaskRootOp op)
         {
-            return Declared.Gate == null
-                || Convert.ToBoolean(TaskGraphPath.Get(_quest, Declared.Gate), CultureInfo.InvariantCulture);
+            _staged.Add(op);
+            // Every staged operation also marks its quest's table as touched. Marks are never
+            // removed, so Touches can report a change a later Discard took back.
+            Note(op.QuestId, op.Child, op.List, structural: true);
         }
 
-        public Change InsertAt(int position, object[] values)
+        // Records the change a staging method made: the table it touched for the quest.
+        internal void Note(int questId, TaskRootChildSchema child, int list, bool structural)
         {
-            if (_schema.Dense) return InsertDense(position, values);
-            int rows = Rows;
-            var change = new Change { Position = position, Inserted = true };
-            // The state is remembered before anything moves, so Restore and Invert can put back
-            // the arrays, counts and totals as they were.
-            Remember(change);
-            // An empty list gains its first row only after the scalars describing the section have
-            // been zeroed, and the old values are kept in the change.
-            if (rows == 0) ResetSection(change);
-            for (int i = 0; i < Declared.Arrays.Count; i++)
-                if (_schema.Stored[i])
-                {
-                    TaskRootArray declared = Declared.Arrays[i];
-                    Array old = ArrayAt(i);
-                    // A padded array is edited in place only while it still has spare slots; once
-                    // its length equals the row count it is replaced by a longer copy like an
-                    // accompanying array.
-                    if (declared.Kind == TaskRootArrayKind.Fixed
-                        || (declared.Kind == TaskRootArrayKind.Padded && old.Length > rows))
-                    {
-                        // A fixed or spare-padded array is never grown, so an insert needs at
-                        // least one unused slot past the current rows.
-                        if (rows >= old.Length)
-                            throw new InvalidOperationException(declared.Path + " has no free position.");
-                        // Shifts the rows at and after position one slot right inside the same
-                        // array; Array.Copy handles the overlap, so the last used slot moves into
-                        // the first free one. With 3 rows and an insert at 1, entries 1..2 move to
-                        // 2..3.
-                        Array.Copy(old, position, old, position + 1, rows - position);
-                        old.SetValue(values[i], position);
-                    }
-                    else
-                    {
-                        Array array = Array.CreateInstance(old.GetType().GetElementType(), rows + 1);
-                        Array.Copy(old, 0, array, 0, position);
-                        array.SetValue(values[i], position);
-                        Array.Copy(old, position, array, position + 1, rows - position);
-                        TaskGraphPath.Set(_quest, declared.Path, array);
-                    }
-                }
-            // Counts are set before Recount, because the totals read Rows, which may come from the
-            // count member.
-            SetCounts(rows + 1);
-            // A gated list whose gate is off would be dropped by the writer, so the gate is
-            // switched on once the list holds rows; the gate member's own type is kept.
-            if (Declared.Gate != null && !GateSet())
+            // Duplicates are kept. The same table noted twice just adds a second mark, which
+            // Touches treats the same as one.
+            _touched.Add(new Touch { QuestId = questId, Table = child.Table.Name });
+        }
+
+        internal TaskRootCollectionsChangeSet CopyPositions()
+        {
+            var clone = new TaskRootCollectionsChangeSet();
+            // Each list state is cloned, so changes made to the copy during a trial pass leave
+            // this set's positions alone.
+            foreach (KeyValuePair<string, TaskAwardChangeSet.ListState> pair in _lists)
+                clone._lists[pair.Key] = pair.Value.Clone();
+            return clone;
+        }
+
+        internal void Adopt(TaskRootCollectionsChangeSet positions)
+        {
+            // Adopt replaces all known positions with the other set's state objects without
+            // cloning them, so the two sets share those objects afterwards.
+            _lists.Clear();
+            foreach (KeyValuePair<string, TaskAwardChangeSet.ListState> pair in positions._lists)
+                _lists[pair.Key] = pair.Value;
+        }
+
+        internal TaskAwardChangeSet.ListState Peek(string key)
+        {
+            TaskAwardChangeSet.ListState state;
+            // Peek never creates a state; a list the pass has not rewritten gives null.
+            return _lists.TryGetValue(key, out state) ? state : null;
+        }
+
+        internal TaskAwardChangeSet.ListState Touched(string key, int length)
+        {
+            TaskAwardChangeSet.ListState state;
+            // The first request for a key fixes its length. Later calls return the same state and
+            // ignore any new length.
+            if (!_lists.TryGetValue(key, out state))
             {
-                Type type = TaskGraphPath.Get(_quest, Declared.Gate).GetType();
-                TaskGraphPath.Set(_quest, Declared.Gate, Convert.ChangeType(true, type, CultureInfo.InvariantCulture));
-                change.GateSet = true;
+                state = new TaskAwardChangeSet.ListState(length);
+                _lists[key] = state;
             }
-            Recount();
-            return change;
+            return state;
         }
 
-        /// <summary>
-        /// A declaration whose arrays hold one entry per position the game keeps, never padded
-        /// and never grown. The rows are gathered in the game's order, the new row goes in at its
-        /// position, and the rest of each array is blanked.
-        /// </summary>
-        private Change InsertDense(int position, object[] values)
+        internal static string Key(int questId, string table, int list)
         {
-            int rows = Rows;
-            var change = new Change { Position = position, Inserted = true };
-            Remember(change);
-            // The dense capacity is the shortest fixed stored array; an unallocated fixed array
-            // gives 0, so no row can go in.
-            if (rows >= FixedCapacity) throw new InvalidOperationException(Declared.Arrays[0].Path + " has no free position.");
-            if (rows == 0) ResetSection(change);
-            int[] order = _schema.Positions(_quest);
-            for (int i = 0; i < Declared.Arrays.Count; i++)
-                if (_schema.Stored[i])
-                {
-                    Array array = ArrayAt(i);
-                    Type element = array.GetType().GetElementType();
-                    var column = new object[rows + 1];
-                    // Gathers the rows in the order the game reads them and leaves a hole at
-                    // position. With rows 3 and position 1, row 0 lands at 0 and rows 1..2 at
-                    // 2..3.
-                    for (int r = 0; r < rows; r++) column[r + (r >= position ? 1 : 0)] = array.GetValue(order[r]);
-                    column[position] = values[i];
-                    // Writes the new sequence from slot 0 and blanks every slot past it, so the
-                    // array keeps its length and the rows end up packed at the front.
-                    for (int r = 0; r < array.Length; r++) array.SetValue(r < column.Length ? column[r] : Blank(element), r);
-                }
-            Recount();
-            return change;
+            // The key joins the quest id, the lower-cased table and the list index with "|". Quest
+            // 42, table "Task_Regions", list 3 gives "42|task_regions|3".
+            return questId.ToString(CultureInfo.InvariantCulture) + "|" + table.ToLowerInvariant() + "|" + list.ToString(CultureInfo.InvariantCulture);
         }
 
-        private Change RemoveDense(int position)
+        private sealed class Touch
         {
-            int rows = Rows;
-            var change = new Change { Position = position, Removed = new object[Declared.Arrays.Count] };
-            Remember(change);
-            int[] order = _schema.Positions(_quest);
-            for (int i = 0; i < Declared.Arrays.Count; i++)
-                if (_schema.Stored[i])
-                {
-                    Array array = ArrayAt(i);
-                    // The removed value is taken through the game order, so position counts rows
-                    // as the game reads them, not array slots.
-                    change.Removed[i] = array.GetValue(order[position]);
-                    Type element = array.GetType().GetElementType();
-                    int write = 0;
-                    // Copies every row but the removed one to the front in game order; write ends
-                    // at rows - 1 and the rest is blanked.
-                    for (int r = 0; r < rows; r++) if (r != position) array.SetValue(array.GetValue(order[r]), write++);
-                    for (int r = write; r < array.Length; r++) array.SetValue(Blank(element), r);
-                }
-            // Emptying the list zeroes its section scalars as well; this runs after the arrays are
-            // rewritten, so the change holds the values from before.
-            if (rows - 1 == 0) ResetSection(change);
-            Recount();
-            return change;
+            public int QuestId;
+            public string Table = string.Empty;
         }
-
-        public Change RemoveAt(int position)
-        {
-            if (_schema.Dense) return RemoveDense(position);
-            int rows = Rows;
-            var change = new Change { Position = position, Removed = new object[Declared.Arrays.Count] };
-            Remember(change);
-            for (int i = 0; i < Declared.Arrays.Count; i++)
-                if (_schema.Stored[i])
-                {
-                    TaskRootArray declared = Declared.Arrays[i];
-                    Array old = ArrayAt(i);
-                    change.Removed[i] = old.GetValue(position);
-                    Type element = old.GetType().GetElementType();
-                    // A padded array that is exactly as long as its rows shrinks with them, as an
-                    // accompanying array does; otherwise the tail slot is blanked so the length
-                    // stays the same.
-                    if (declared.Kind == TaskRootArrayKind.Accompanying
-                        || (declared.Kind == TaskRootArrayKind.Padded && old.Length == rows))
-                    {
-                        Array array = Array.CreateInstance(element, rows - 1);
-                        Array.Copy(old, 0, array, 0, position);
-                        Array.Copy(old, position + 1, array, position, rows - position - 1);
-                        TaskGraphPath.Set(_quest, declared.Path, array);
-                    }
-                    else
-                    {
-                        // Closes the gap by shifting the later rows left in place, then blanks the
-                        // slot that fell free at the old end.
-                        Array.Copy(old, position + 1, old, position, rows - position - 1);
-                        old.SetValue(Blank(element), rows - 1);
-                    }
-                }
-            SetCounts(rows - 1);
-            if (rows - 1 == 0) ResetSection(change);
-            Recount();
-            return change;
-        }
-
-        public void Restore(Change change)
-        {
-            foreach (var pair in change.Arrays) TaskGraphPath.Set(_quest, pair.Key, pair.Value);
-            RestoreMembers(change);
-        }
-
-        public void Invert(Change change)
-        {
-            // A dense list is undone by putting back the captured arrays and members wholesale
-            // rather than by replaying the opposite edit.
-            if (_schema.Dense)
-            {
-                Restore(change);
-                return;
-            }
-            // A non-dense list is undone by the opposite edit at the same position, which
-            // re-derives counts and totals; the members recorded before the edit then overwrite
-            // whatever that replay derived.
-            if (change.Inserted) RemoveAt(change.Position);
-            else
-            {
-                var values = new object[change.Removed.Length];
-                for (int i = 0; i < values.Length; i++) values[i] = change.Removed[i];
-                InsertAt(change.Position, values);
-            }
-            // The Special parameter arrays belong to no declared list, and an insert or a delete rewrites them.
-            if (Declared.CountParameter.HasValue)
-                foreach (var pair in change.Arrays)
-                    if (pair.Key.StartsWith("SpecialParameters.Parameter", StringComparison.Ordinal)
-                        || pair.Key == "SpecialParameters.unk176")
-                        TaskGraphPath.Set(_quest, pair.Key, pair.Value);
-            RestoreMembers(change);
-        }
-
-        private void RestoreMembers(Change change)
-        {
-            foreach (var pair in change.Members) TaskGraphPath.Set(_quest, pair.Key, pair.Value);
-            foreach (var pair in change.Scalars) TaskGraphPath.Set(_quest, pair.Key, pair.Value);
-        }
-
-        internal static object Blank(Type element)
-        {
-            // Value types always yield a default instance; a reference type without a
-            // parameterless constructor throws MissingMethodException before the null check is
-            // reached.
-            return Activator.CreateInstance(element)
-                ?? throw new InvalidOperationException(element.Name + " has no parameterless constructor.");
-        }
-
-        /// <summary>
-        /// Every member re-derived from the rows when the rows change.
-        /// </summary>
-        public List<string> FollowerPaths()
-        {
-            var paths = new List<string>();
-            if (_schema.CountMember != null) paths.Add(_schema.CountMember);
-            if (Declared.Mirror != null) paths.Add(Declared.Mirror);
-            if (Declared.Gate != null) paths.Add(Declared.Gate);
-            foreach (var total in Declared.Totals) paths.Add(total.Member);
-            // A resync rewrites every mapped special parameter view, so all of them count as
-            // followers.
-            if (Declared.Resync != null)
-                foreach (var entry in TaskRootCollections.SpecialParameterViewMap)
-                    paths.Add("SpecialParameters." + entry.Item2);
-            if (Declared.CountParameter != null) paths.Add("SpecialParametersCount");
-            return paths;
-        }
-
-        private void Remember(Change change)
-        {
-            for (int i = 0; i < Declared.Arrays.Count; i++)
-                if (_schema.Stored[i])
-                {
-                    TaskRootArray declared = Declared.Arrays[i];
-                    Array array = ArrayAt(i);
-                    // An accompanying array is replaced, never written in place, by an insert or a
-                    // delete, so holding the reference is enough; the other kinds are edited in
-                    // place and have to be cloned.
-                    change.Arrays.Add(new KeyValuePair<string, Array>(declared.Path,
-                        declared.Kind == TaskRootArrayKind.Accompanying ? array : (Array)array.Clone()));
-                }
-            foreach (string path in FollowerPaths())
-                change.Members.Add(new KeyValuePair<string, object>(path, TaskGraphPath.Get(_quest, path)));
-            if (Declared.CountParameter != null)
-                foreach (string path in new[] { "SpecialParameters.ParameterTypes", "SpecialParameters.ParameterValues",
-                                               "SpecialParameters.unk176" })
-                {
-                    // Only int arrays are remembered; a missing or differently typed parameter
-                    // array is skipped and is not restored later.
-                    if (!TaskGraphPath.TryGet(_quest, path, out var value)) continue;
-                    if (value is int[] ints) change.Arrays.Add(new KeyValuePair<string, Array>(path, (int[])ints.Clone()));
-                }
-        }
-
-        private void SetCounts(int rows)
-        {
-            SetNumber(_schema.CountMember, rows);
-            SetNumber(Declared.Mirror, rows);
-            if (Declared.CountParameter is int countParameter) SyncCountParameter(rows, countParameter);
-        }
-
-        /// <summary>
-        /// Moves the value of the special parameter that holds this list's count to the new count,
-        /// or appends that parameter when the record does not declare it yet.
-        /// </summary>
-        private void SyncCountParameter(int rows, int countParameter)
-        {
-            if (TaskGraphPath.TryGet(_quest, "SpecialParameters.ParameterTypes", out var typesValue)
-                && typesValue is int[] types
-                && TaskGraphPath.TryGet(_quest, "SpecialParameters.ParameterValues", out var valuesValue)
-                && valuesValue is int[] values)
-            {
-                bool moved = false;
-                // Every entry that has the count parameter's type is moved to the new count, not
-                // only the first one. When none is found, a new entry is appended to both arrays
-                // and SpecialParametersCount is raised to the new length.
-                for (int i = 0; i < types.Length && i < values.Length; i++)
-                    if (types[i] == countParameter) { values[i] = rows; moved = true; }
-                if (moved) return;
-                int next = types.Length;
-                var typesGrown = new int[next + 1];
-                types.CopyTo(typesGrown, 0);
-                typesGrown[next] = countParameter;
-                TaskGraphPath.Set(_quest, "SpecialParameters.ParameterTypes", typesGrown);
-                var valuesGrown = new int[next + 1];
-                // Values shorter than types is copied only as far as it reaches; the entries
-                // beyond stay 0.
-                Array.Copy(values, 0, valuesGrown, 0, Math.Min(values.Length, next));
-                valuesGrown[next] = rows;
-                TaskGraphPath.Set(_quest, "SpecialParameters.ParameterValues", valuesGrown);
-                // An existing guard array is only lengthened; the new slot stays blank.
-                if (TaskGraphPath.TryGet(_quest, "SpecialParameters.unk176", out var guardValue) && guardValue is int[] guard)
-                {
-                    var guardGrown = new int[next + 1];
-                    Array.Copy(guard, 0, guardGrown, 0, Math.Min(guard.Length, next));
-                    TaskGraphPath.Set(_quest, "SpecialParameters.unk176", guardGrown);
-                }
-                object count = TaskGraphPath.Get(_quest, "SpecialParametersCount");
-                if (count != null)
-                    TaskGraphPath.Set(_quest, "SpecialParametersCount",
-                        Convert.ChangeType(next + 1, count.GetType(), CultureInfo.InvariantCulture));
-            }
-        }
-
-        private void SetNumber(string path, int value)
-        {
-            if (path == null) return;
-            object current = TaskGraphPath.Get(_quest, path);
-            // A member that reads back null is written as an int; otherwise the new number keeps
-            // the member's current type.
-            Type type = current == null ? typeof(int) : current.GetType();
-            TaskGraphPath.Set(_quest, path, Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
-        }
-
-        /// <summary>Re-derives the totals from the rows: each total counts the rows whose flag
-        /// equals the value the total is declared to count.</summary>
-        internal void Recount()
-        {
-            Declared.Resync?.Invoke(_quest);
-            if (Declared.Totals.Length == 0) return;
-            // Totals are read from the first declared array alone, over the first Rows entries.
-            Array first = ArrayAt(0);
-            int rows = Rows;
-            foreach (var total in Declared.Totals)
-            {
-                var leaf = TaskRootLeaf.Find(first.GetType().GetElementType(), total.Leaf)
-                    ?? throw new InvalidOperationException(total.Leaf + " is not a member of the rows of " + Declared.Arrays[0].Path + ".");
-                int count = 0;
-                for (int r = 0; r < rows; r++)
-                {
-                    object value = leaf.Get(first, r);
-                    // Only bool flags are counted; a leaf of any other type adds nothing to the
-                    // total.
-                    if (value is bool b && b == total.Counted) count++;
-                }
-                SetNumber(total.Member, count);
-            }
-        }
-
-        /// <summary>A count of zero implies the scalars that described the list are zeroed too.</summary>
-        private void ResetSection(Change change)
-        {
-            foreach (var path in _schema.SectionScalars)
-            {
-                object value = TaskGraphPath.Get(_quest, path);
-                // A null scalar has no type to zero from, so it is left alone and not recorded.
-                if (value == null) continue;
-                change.Scalars.Add(new KeyValuePair<string, object>(path, value));
-                TaskGraphPath.Set(_quest, path, Activator.CreateInstance(value.GetType()));
-            }
-        }
-
-        internal sealed class Change
-        {
-            public int Position;
-            public bool Inserted;
-            public bool GateSet;
-            public object[] Removed = new object[0];
-            public List<KeyValuePair<string, Array>> Arrays = new List<KeyValuePair<string, Array>>();
-            public List<KeyValuePair<string, object>> Members = new List<KeyValuePair<string, object>>();
-            public List<KeyValuePair<string, object>> Scalars = new List<KeyValuePair<string, object>>();
-        }
-    }
-
-    /// <summary>
-    /// What the apply left in the record, for the writer to invert.
-    /// </summary>
-    public sealed class TaskRootCollectionsApplyReceipt
-    {
-        internal TaskRootCollectionsApplyReceipt(PrisarenRecordLocator locator, PrisarenOperationKind kind, bool applied,
-            IReadOnlyList<PrisarenPreparedRecord> inverse, List<KeyValuePair<string, object>> membersBefore,
-            List<KeyValuePair<string, object>> scalarsBefore, List<KeyValuePair<string, Array>> arraysBefore,
-            IReadOnlyList<PrisarenFinding> findings)
-        {
-            Locator = locator; Kind = kind; Applied = applied; Inverse = inverse;
-            MembersBefore = membersBefore; ScalarsBefore = scalarsBefore; ArraysBefore = arraysBefore;
-            Findings = findings;
-        }
-
-        public PrisarenRecordLocator Locator { get; }
-        public PrisarenOperationKind Kind { get; }
-        public bool Applied { get; }
-        public IReadOnlyList<PrisarenPreparedRecord> Inverse { get; }
-        public IReadOnlyList<PrisarenFinding> Findings { get; }
-        internal List<KeyValuePair<string, object>> MembersBefore { get; }
-        internal List<KeyValuePair<string, object>> ScalarsBefore { get; }
-        internal List<KeyValuePair<string, Array>> ArraysBefore { get; }
     }
 }

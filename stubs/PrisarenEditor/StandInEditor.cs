@@ -2,7 +2,7 @@
 // its main window and bridge messages, its slot in the shared map PRISAREN_API_CONFIGURATION, the
 // shared maps of its answers, and its select-item dialog. Every answer is computed from the item
 // data it has loaded (ItemData). It runs as its own program (Program.cs) or inside a process.
-// Message ids, map names and layouts are the ones UdE's Module1 and API.2.cs use.
+// Message ids, map names and layouts are the ones UdE's Module1 and API.ItemBridge.cs use.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
