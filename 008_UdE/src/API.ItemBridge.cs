@@ -10,7 +10,7 @@ namespace UdE
     {
         private static PRISAREN.ELEMENTS_ITEM ReadNativePrisarenItemBridgeResponse(int responseSize, int itemId, int width, int height)
         {
-            byte[] data = API.ReadPrisarenItemBridgeResponse(Module1.ItemNativeMapName, responseSize);
+            byte[] data = API.ReadPrisarenItemBridgeResponse(EditorBridge.ItemNativeMapName, responseSize);
             int headerSize = PrisarenItemBridgeProtocol.NativeHeaderSize;
             if (data == null || data.Length < headerSize)
             {
@@ -22,7 +22,7 @@ namespace UdE
 
         private static PRISAREN.ELEMENTS_ITEM ReadLegacyPrisarenItemBridgeResponse(int responseSize, int itemId, int width, int height)
         {
-            byte[] data = API.ReadPrisarenItemBridgeResponse(Module1.ItemLegacyMapName, responseSize);
+            byte[] data = API.ReadPrisarenItemBridgeResponse(EditorBridge.ItemLegacyMapName, responseSize);
             int headerSize = PrisarenItemBridgeProtocol.LegacyHeaderSize;
             if (data == null || data.Length < headerSize + 4)
             {
@@ -82,7 +82,7 @@ namespace UdE
             result = 0;
             API.TaskToolTipRequestId++;
             int requestId = API.TaskToolTipRequestId;
-            using (MemoryMappedFile map = MemoryMappedFile.CreateOrOpen(Module1.TaskToolTipV2MapName, 32L + taskBytes.Length))
+            using (MemoryMappedFile map = MemoryMappedFile.CreateOrOpen(EditorBridge.TaskToolTipV2MapName, 32L + taskBytes.Length))
             {
                 using (MemoryMappedViewAccessor accessor = map.CreateViewAccessor())
                 {
@@ -95,7 +95,7 @@ namespace UdE
                     accessor.Write(24L, taskBytes.Length);
                     accessor.WriteArray(32L, taskBytes, 0, taskBytes.Length);
                 }
-                return API.TrySendTaskToolTipMessage(Module1.TaskToolTipV2, requestId, taskBytes.Length, ref result);
+                return API.TrySendTaskToolTipMessage(EditorBridge.TaskToolTipV2, requestId, taskBytes.Length, ref result);
             }
         }
 
@@ -126,7 +126,7 @@ namespace UdE
                     return false;
                 }
 
-                using (MemoryMappedFile map = MemoryMappedFile.CreateOrOpen(Module1.TaskToolTipLegacyMapName, 8L + taskBytes.Length))
+                using (MemoryMappedFile map = MemoryMappedFile.CreateOrOpen(EditorBridge.TaskToolTipLegacyMapName, 8L + taskBytes.Length))
                 {
                     using (MemoryMappedViewAccessor accessor = map.CreateViewAccessor())
                     {
@@ -135,7 +135,7 @@ namespace UdE
                         accessor.WriteArray(8L, taskBytes, 0, taskBytes.Length);
                     }
                     int result = 0;
-                    return API.TrySendTaskToolTipMessage(Module1.TaskToolTipLegacy, senderHandle, taskBytes.Length, ref result) && result == 1;
+                    return API.TrySendTaskToolTipMessage(EditorBridge.TaskToolTipLegacy, senderHandle, taskBytes.Length, ref result) && result == 1;
                 }
             }
             finally

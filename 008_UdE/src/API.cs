@@ -17,11 +17,11 @@ namespace UdE
             // Reentrancy guard: a nested call made while a lookup is in progress returns zero
             // instead of recursing, and the finally block clears the flag even when the lookup
             // throws.
-            if (Module1.gh)
+            if (EditorBridge.GettingElementsWindowHandle)
             {
                 return IntPtr.Zero;
             }
-            Module1.gh = true;
+            EditorBridge.GettingElementsWindowHandle = true;
             IntPtr elementsWindowHandleSafe;
             try
             {
@@ -33,7 +33,7 @@ namespace UdE
             }
             finally
             {
-                Module1.gh = false;
+                EditorBridge.GettingElementsWindowHandle = false;
             }
             return elementsWindowHandleSafe;
         }
@@ -59,16 +59,16 @@ namespace UdE
         private unsafe static IntPtr GetElementsWindowHandleFromMap()
         {
             IntPtr prisarenHandle = IntPtr.Zero;
-            IntPtr handle = Module1.OpenFileMapping(4, 0, "PRISAREN_API_CONFIGURATION");
+            IntPtr handle = EditorBridge.OpenFileMapping(4, 0, "PRISAREN_API_CONFIGURATION");
             if (handle == IntPtr.Zero)
             {
                 return prisarenHandle;
             }
 
-            IntPtr pointer = Module1.MapViewOfFile(handle, 4, 0, 0, 4096);
+            IntPtr pointer = EditorBridge.MapViewOfFile(handle, 4, 0, 0, 4096);
             if (pointer == IntPtr.Zero)
             {
-                Module1.CloseHandle(handle);
+                EditorBridge.CloseHandle(handle);
                 return prisarenHandle;
             }
 
@@ -83,7 +83,7 @@ namespace UdE
                 PRISAREN_API_WINDOW* ptr = (PRISAREN_API_WINDOW*)((byte*)API.ApiConf + 4 + index * 20);
                 IntPtr windowHandle = (IntPtr)(*(int*)ptr);
 
-                if (windowHandle != IntPtr.Zero && Module1.IsWindowVisible(windowHandle) && Module1.IsWindowEnabled(windowHandle))
+                if (windowHandle != IntPtr.Zero && EditorBridge.IsWindowVisible(windowHandle) && EditorBridge.IsWindowEnabled(windowHandle))
                 {
                     // Scoring prefers a window for the configured game (100), then a window whose
                     // flag at offset 8 equals 1 (50), then one whose low bit at offset 12 is clear
@@ -119,8 +119,8 @@ namespace UdE
 
             // The view and handle are released before returning, so the configuration pointer
             // stored above must not be read after this method returns.
-            Module1.UnmapViewOfFile(pointer);
-            Module1.CloseHandle(handle);
+            EditorBridge.UnmapViewOfFile(pointer);
+            EditorBridge.CloseHandle(handle);
             return prisarenHandle;
         }
 
@@ -149,14 +149,14 @@ namespace UdE
                 
                 if (API.IsElementsEditorRunning)
                 {
-                    API.ElementsWindow.PostMessage(Module1.ch, 0, 0);
+                    API.ElementsWindow.PostMessage(EditorBridge.HideToolTip, 0, 0);
                 }
                 return;
             }
 
             if (API.IsElementsEditorRunning)
             {
-                API.ElementsWindow.PostMessage(Module1.ch, 0, 0);
+                API.ElementsWindow.PostMessage(EditorBridge.HideToolTip, 0, 0);
             }
         }
 
@@ -173,8 +173,8 @@ namespace UdE
             }
             // The synchronous send goes first so the editor takes it before the posted tooltip
             // request; a zero owner handle is passed here.
-            API.ElementsWindow.SendMessage(Module1.es, 0, 0);
-            API.ElementsWindow.PostMessage(Module1.eh, (int)item_type, ItemID);
+            API.ElementsWindow.SendMessage(EditorBridge.ToolTipOwner, 0, 0);
+            API.ElementsWindow.PostMessage(EditorBridge.ToolTipById, (int)item_type, ItemID);
         }
 
         public static void ShowToolTip(ItemType item_type, string ItemID)
@@ -192,8 +192,8 @@ namespace UdE
                 return;
             }
             IntPtr handle = ((Control)sender).Handle;
-            API.ElementsWindow.SendMessage(Module1.es, handle.ToInt32(), 0);
-            API.ElementsWindow.PostMessage(Module1.cj, ListIndex, ItemIndex);
+            API.ElementsWindow.SendMessage(EditorBridge.ToolTipOwner, handle.ToInt32(), 0);
+            API.ElementsWindow.PostMessage(EditorBridge.ToolTipByIndex, ListIndex, ItemIndex);
         }
 
         public static void ShowToolTip(object sender, ItemType type, int ItemID)
@@ -203,8 +203,8 @@ namespace UdE
                 return;
             }
             IntPtr handle = ((Control)sender).Handle;
-            API.ElementsWindow.SendMessage(Module1.es, handle.ToInt32(), 0);
-            API.ElementsWindow.PostMessage(Module1.eh, (int)type, ItemID);
+            API.ElementsWindow.SendMessage(EditorBridge.ToolTipOwner, handle.ToInt32(), 0);
+            API.ElementsWindow.PostMessage(EditorBridge.ToolTipById, (int)type, ItemID);
         }
 
         public static void ShowToolTip(object sender, int ItemID)
@@ -218,7 +218,7 @@ namespace UdE
             {
                 return;
             }
-            API.ElementsWindow.PostMessage(Module1.ch, 0, 0);
+            API.ElementsWindow.PostMessage(EditorBridge.HideToolTip, 0, 0);
         }
 
         public static void SelectItem(int listIndex, int itemIndex)
@@ -227,7 +227,7 @@ namespace UdE
             {
                 return;
             }
-            API.ElementsWindow.PostMessage(Module1.ez, listIndex, itemIndex);
+            API.ElementsWindow.PostMessage(EditorBridge.SelectByIndex, listIndex, itemIndex);
         }
 
         public static void SelectItem(ItemType type, int ItemID)
@@ -236,7 +236,7 @@ namespace UdE
             {
                 return;
             }
-            API.ElementsWindow.PostMessage(Module1.bi, (int)type, ItemID);
+            API.ElementsWindow.PostMessage(EditorBridge.SelectById, (int)type, ItemID);
         }
 
         public static void SelectItem(int ItemID)
@@ -245,7 +245,7 @@ namespace UdE
             {
                 return;
             }
-            API.ElementsWindow.PostMessage(Module1.bi, 0, ItemID);
+            API.ElementsWindow.PostMessage(EditorBridge.SelectById, 0, ItemID);
         }
 
         public static void SelectField(int listIndex, int itemIndex, int fieldIndex)
@@ -256,8 +256,8 @@ namespace UdE
             }
             // Selecting the item is sent synchronously so it has finished before the posted field
             // selection arrives.
-            API.ElementsWindow.SendMessage(Module1.da, listIndex, itemIndex);
-            API.ElementsWindow.PostMessage(Module1.dg, fieldIndex, 0);
+            API.ElementsWindow.SendMessage(EditorBridge.SelectByIndexSync, listIndex, itemIndex);
+            API.ElementsWindow.PostMessage(EditorBridge.SelectField, fieldIndex, 0);
         }
 
         public static void CopyOctetToClipboard(ItemType type, int ItemID)
@@ -266,25 +266,25 @@ namespace UdE
             {
                 return;
             }
-            API.ElementsWindow.PostMessage(Module1.cb, (int)type, ItemID);
+            API.ElementsWindow.PostMessage(EditorBridge.CopyOctetsToClipboard, (int)type, ItemID);
         }
 
         public static void ShowGShopEditor()
         {
             API.ElementsWindow.PRISARENArguments = "-gshop";
-            API.ElementsWindow.SendMessage(Module1.du, 0, 0);
+            API.ElementsWindow.SendMessage(EditorBridge.GShopEditor, 0, 0);
         }
 
         public static void ShowNPCGenEditor()
         {
             API.ElementsWindow.PRISARENArguments = "-npcgen";
-            API.ElementsWindow.SendMessage(Module1.bl, 0, 0);
+            API.ElementsWindow.SendMessage(EditorBridge.NpcGenEditor, 0, 0);
         }
 
         public static void ShowPckProtector()
         {
             API.ElementsWindow.PRISARENArguments = "-pck";
-            API.ElementsWindow.SendMessage(Module1.dx, 0, 0);
+            API.ElementsWindow.SendMessage(EditorBridge.PckProtector, 0, 0);
         }
 
         public static bool ShowElementsEditor(string sArgs, bool bNewCopy, int iWait)
@@ -310,7 +310,7 @@ namespace UdE
                 // "-minimized".
                 if (!sArgs.Contains("-minimized") && !bNewCopy)
                 {
-                    API.ElementsWindow.SendMessage(Module1.cf, 0, 0);
+                    API.ElementsWindow.SendMessage(EditorBridge.BringForward, 0, 0);
                 }
                 return true;
             }
@@ -326,14 +326,14 @@ namespace UdE
         {
             if (API.IsElementsEditorRunning)
             {
-                return API.ElementsWindow.SendMessage(Module1.de, (int)setting_id, value) == 1;
+                return API.ElementsWindow.SendMessage(EditorBridge.SetSetting, (int)setting_id, value) == 1;
             }
             return false;
         }
 
         public static int SendMessage(IntPtr hWnd, int message)
         {
-            return Module1.SendMessage(hWnd, message, 0, 0);
+            return EditorBridge.SendMessage(hWnd, message, 0, 0);
         }
 
         public static int SendMessage(int message)
@@ -347,7 +347,7 @@ namespace UdE
 
         private static bool GenerateOctetsUnmanaged(int ItemID, ref ITEMOCTETS ItemOctets)
         {
-            if (API.ElementsWindow.SendMessage(Module1.cd, ItemID, 0) <= 0)
+            if (API.ElementsWindow.SendMessage(EditorBridge.Octets, ItemID, 0) <= 0)
             {
                 return false;
             }
@@ -375,23 +375,23 @@ namespace UdE
             }
 
             string resultString = "";
-            int sendResult = API.ElementsWindow.SendMessage(Module1.di, (int)item_type, ItemID);
+            int sendResult = API.ElementsWindow.SendMessage(EditorBridge.ItemName, (int)item_type, ItemID);
 
             // A positive reply means the name was written to shared memory as a null-terminated
             // UTF-16 string; -1 means no such item.
             if (sendResult > 0)
             {
-                IntPtr hMapFile = Module1.OpenFileMapping(6, 0, "PRISAREN_GetItemName");
+                IntPtr hMapFile = EditorBridge.OpenFileMapping(6, 0, "PRISAREN_GetItemName");
                 if (hMapFile != IntPtr.Zero)
                 {
                     // Maps 66 bytes, room for 32 UTF-16 characters and a terminator.
-                    IntPtr pMapView = Module1.MapViewOfFile(hMapFile, 983071, 0, 0, 66);
+                    IntPtr pMapView = EditorBridge.MapViewOfFile(hMapFile, 983071, 0, 0, 66);
                     if (pMapView != IntPtr.Zero)
                     {
                         resultString = Marshal.PtrToStringUni(pMapView);
-                        Module1.UnmapViewOfFile(pMapView);
+                        EditorBridge.UnmapViewOfFile(pMapView);
                     }
-                    Module1.CloseHandle(hMapFile);
+                    EditorBridge.CloseHandle(hMapFile);
                 }
             }
             else if (sendResult == -1)
@@ -430,7 +430,7 @@ namespace UdE
             accessor.Dispose();
 
             IdAndNameManaged[] returnedIds = null;
-            if (API.ElementsWindow.SendMessage(Module1.cz, (int)item_type, 0) > 0)
+            if (API.ElementsWindow.SendMessage(EditorBridge.ItemNames, (int)item_type, 0) > 0)
             {
                 MemoryMappedViewStream stream = shmFile.CreateViewStream();
                 BinaryReader reader = new BinaryReader(stream);
@@ -466,19 +466,19 @@ namespace UdE
             }
 
             string resultString = "";
-            if (API.ElementsWindow.SendMessage(Module1.gl, 0, ClassID) > 0)
+            if (API.ElementsWindow.SendMessage(EditorBridge.ClassName, 0, ClassID) > 0)
             {
-                IntPtr hMapFile = Module1.OpenFileMapping(6, 0, "PRISAREN_GetClassName");
+                IntPtr hMapFile = EditorBridge.OpenFileMapping(6, 0, "PRISAREN_GetClassName");
                 if (hMapFile != IntPtr.Zero)
                 {
                     // Maps 1026 bytes, room for 512 UTF-16 characters and a terminator.
-                    IntPtr pMapView = Module1.MapViewOfFile(hMapFile, 983071, 0, 0, 1026);
+                    IntPtr pMapView = EditorBridge.MapViewOfFile(hMapFile, 983071, 0, 0, 1026);
                     if (pMapView != IntPtr.Zero)
                     {
                         resultString = Marshal.PtrToStringUni(pMapView);
-                        Module1.UnmapViewOfFile(pMapView);
+                        EditorBridge.UnmapViewOfFile(pMapView);
                     }
-                    Module1.CloseHandle(hMapFile);
+                    EditorBridge.CloseHandle(hMapFile);
                 }
             }
             else
@@ -497,7 +497,7 @@ namespace UdE
 
             // Times out after 500 ms; a zero return means the message failed or timed out, and the
             // result is then left at zero.
-            if (Module1.SendMessageTimeout(handle, message, wParamPtr, lParamPtr, 34, 500, ref response) == IntPtr.Zero)
+            if (EditorBridge.SendMessageTimeout(handle, message, wParamPtr, lParamPtr, 34, 500, ref response) == IntPtr.Zero)
             {
                 return false;
             }
@@ -633,7 +633,7 @@ namespace UdE
                 // must then be sent before the item request, because the request reads back the
                 // icon at that size.
                 int size = 0;
-                if (!API.TrySendPrisarenItemBridgeMessage(hWnd, Module1.bn, 0, 0, ref size))
+                if (!API.TrySendPrisarenItemBridgeMessage(hWnd, EditorBridge.ItemHeaderSize, 0, 0, ref size))
                 {
                     return null;
                 }
@@ -646,7 +646,7 @@ namespace UdE
 
                 bool useNative = transport == PrisarenItemPayloadTransport.Native128;
                 int result = 0;
-                if (!API.TrySendPrisarenItemBridgeMessage(hWnd, Module1.fg, Width, Height, ref result))
+                if (!API.TrySendPrisarenItemBridgeMessage(hWnd, EditorBridge.IconSize, Width, Height, ref result))
                 {
                     return null;
                 }
@@ -661,14 +661,14 @@ namespace UdE
                 int responseSize = 0;
                 if (useNative)
                 {
-                    if (API.TrySendPrisarenItemBridgeMessage(hWnd, Module1.fd, (int)item_type, ItemID, ref responseSize) && responseSize > 0)
+                    if (API.TrySendPrisarenItemBridgeMessage(hWnd, EditorBridge.ItemNative, (int)item_type, ItemID, ref responseSize) && responseSize > 0)
                     {
                         return API.ReadNativePrisarenItemBridgeResponse(responseSize, ItemID, Width, Height);
                     }
                     return null;
                 }
 
-                if (!API.TrySendPrisarenItemBridgeMessage(hWnd, Module1.fb, (int)item_type, ItemID, ref responseSize))
+                if (!API.TrySendPrisarenItemBridgeMessage(hWnd, EditorBridge.ItemLegacy, (int)item_type, ItemID, ref responseSize))
                 {
                     return null;
                 }
@@ -709,7 +709,7 @@ namespace UdE
 
         public static bool IsSelectItemDialogCreated()
         {
-            return API.SelectItemDialog_hWnd != IntPtr.Zero && Module1.IsWindowEnabled(API.SelectItemDialog_hWnd);
+            return API.SelectItemDialog_hWnd != IntPtr.Zero && EditorBridge.IsWindowEnabled(API.SelectItemDialog_hWnd);
         }
 
         public static IntPtr CreateSelectItemDialog(Form OwnerForm)
@@ -726,7 +726,7 @@ namespace UdE
             {
                 // The editor returns the dialog's window handle as the message result; zero means
                 // no dialog was created.
-                API.SelectItemDialog_hWnd = (IntPtr)API.ElementsWindow.SendMessage(Module1.ef, (int)OwnerHandle, 1);
+                API.SelectItemDialog_hWnd = (IntPtr)API.ElementsWindow.SendMessage(EditorBridge.CreateSelectItemDialog, (int)OwnerHandle, 1);
                 if (API.SelectItemDialog_hWnd != IntPtr.Zero)
                 {
                     API.SelectItemDialog = new RSWindow(API.SelectItemDialog_hWnd);
@@ -752,7 +752,7 @@ namespace UdE
             API.LastSelectItemDialogBridgeFailure = false;
             int[] result = null;
 
-            if (API.SelectItemDialog_hWnd == IntPtr.Zero || !Module1.IsWindowEnabled(API.SelectItemDialog_hWnd))
+            if (API.SelectItemDialog_hWnd == IntPtr.Zero || !EditorBridge.IsWindowEnabled(API.SelectItemDialog_hWnd))
             {
                 API.LastSelectItemDialogBridgeFailure = true;
                 return null;
@@ -766,7 +766,7 @@ namespace UdE
             }
             else
             {
-                Module1.EnableWindow(API.SID_OwnerForm_hWnd, false);
+                EditorBridge.EnableWindow(API.SID_OwnerForm_hWnd, false);
             }
 
             API.bItemSelected = false;
@@ -780,7 +780,7 @@ namespace UdE
             memoryMappedViewStream.Write(new byte[4], 0, 4);
             memoryMappedViewStream.Close();
 
-            int windowMsgId = (!bMultiSelect) ? Module1.bq : Module1.gb;
+            int windowMsgId = (!bMultiSelect) ? EditorBridge.SelectItemDialogSingle : EditorBridge.SelectItemDialogMulti;
             
             if (API.SelectItemDialog.SendMessage(windowMsgId, (int)item_type, current_id) == 1)
             {
@@ -791,10 +791,10 @@ namespace UdE
                     // reported.
                     do
                     {
-                        Module1.Sleep(10u);
+                        EditorBridge.Sleep(10u);
                         Application.DoEvents();
                     }
-                    while (Module1.IsWindowVisible(API.SelectItemDialog_hWnd) && !API.bItemSelected);
+                    while (EditorBridge.IsWindowVisible(API.SelectItemDialog_hWnd) && !API.bItemSelected);
                 }
 
                 BinaryReader binaryReader = new BinaryReader(shmFile.CreateViewStream());
@@ -830,7 +830,7 @@ namespace UdE
             }
             else
             {
-                Module1.EnableWindow(API.SID_OwnerForm_hWnd, true);
+                EditorBridge.EnableWindow(API.SID_OwnerForm_hWnd, true);
             }
             
             return result;
@@ -849,7 +849,7 @@ namespace UdE
             IntPtr lParamPtr = (IntPtr)lParam;
             IntPtr wParamPtr = (IntPtr)wParam;
 
-            if (Module1.SendMessageTimeout(hWnd, message, wParamPtr, lParamPtr, 34, 1000, ref response) == IntPtr.Zero)
+            if (EditorBridge.SendMessageTimeout(hWnd, message, wParamPtr, lParamPtr, 34, 1000, ref response) == IntPtr.Zero)
             {
                 return false;
             }
@@ -880,12 +880,12 @@ namespace UdE
         {
             // A null byte array, no editor, or a call already in progress returns false at once;
             // the flag is cleared in finally so an exception does not leave it set.
-            if (taskBytes == null || !IsElementsEditorRunning || Module1.gq)
+            if (taskBytes == null || !IsElementsEditorRunning || EditorBridge.ShowingTaskToolTip)
             {
                 return false;
             }
 
-            Module1.gq = true;
+            EditorBridge.ShowingTaskToolTip = true;
             try
             {
                 if (taskBytes.Length > 0)
@@ -920,20 +920,20 @@ namespace UdE
                 {
                     if (API.IsElementsEditorRunning)
                     {
-                        API.ElementsWindow.PostMessage(Module1.co, 151, 4000);
+                        API.ElementsWindow.PostMessage(EditorBridge.BackgroundMessage, 151, 4000);
                     }
                     return true;
                 }
 
                 if (API.IsElementsEditorRunning)
                 {
-                    API.ElementsWindow.PostMessage(Module1.ch, 0, 0);
+                    API.ElementsWindow.PostMessage(EditorBridge.HideToolTip, 0, 0);
                 }
                 return true;
             }
             finally
             {
-                Module1.gq = false;
+                EditorBridge.ShowingTaskToolTip = false;
             }
         }
 
@@ -955,7 +955,7 @@ namespace UdE
         public static int ShowSelectItemDialogByID_WM(ItemType item_type, int current_id)
         {
             API.LastSelectItemDialogBridgeFailure = false;
-            if (API.SelectItemDialog_hWnd == IntPtr.Zero || !Module1.IsWindowEnabled(API.SelectItemDialog_hWnd))
+            if (API.SelectItemDialog_hWnd == IntPtr.Zero || !EditorBridge.IsWindowEnabled(API.SelectItemDialog_hWnd))
             {
                 API.LastSelectItemDialogBridgeFailure = true;
                 return API.SID_ItemID;
@@ -967,7 +967,7 @@ namespace UdE
             }
 
             API.bItemSelected = false;
-            API.SelectItemDialog.SendMessage(Module1.bq, (int)item_type, current_id);
+            API.SelectItemDialog.SendMessage(EditorBridge.SelectItemDialogSingle, (int)item_type, current_id);
 
             if (!API.bItemSelected)
             {
@@ -975,9 +975,9 @@ namespace UdE
                 // dialog hides.
                 while (true)
                 {
-                    Module1.Sleep(10u);
+                    EditorBridge.Sleep(10u);
                     Application.DoEvents();
-                    if (API.bItemSelected || !Module1.IsWindowVisible(API.SelectItemDialog_hWnd))
+                    if (API.bItemSelected || !EditorBridge.IsWindowVisible(API.SelectItemDialog_hWnd))
                     {
                         break;
                     }
@@ -995,9 +995,9 @@ namespace UdE
         {
             // Clears the stored handle only when the dialog is still enabled; otherwise the old
             // handle is kept.
-            if (API.SelectItemDialog_hWnd != IntPtr.Zero && Module1.IsWindowEnabled(API.SelectItemDialog_hWnd))
+            if (API.SelectItemDialog_hWnd != IntPtr.Zero && EditorBridge.IsWindowEnabled(API.SelectItemDialog_hWnd))
             {
-                API.ElementsWindow.PostMessage(Module1.ej, (int)API.SelectItemDialog_hWnd, 0);
+                API.ElementsWindow.PostMessage(EditorBridge.DestroySelectItemDialog, (int)API.SelectItemDialog_hWnd, 0);
                 API.SelectItemDialog = null;
                 API.SelectItemDialog_hWnd = IntPtr.Zero;
             }
@@ -1027,7 +1027,7 @@ namespace UdE
             writer.Write(FileName);
             writer.Close();
 
-            API.ElementsWindow.PostMessage(Module1.bv, 0, 0);
+            API.ElementsWindow.PostMessage(EditorBridge.OpenFile, 0, 0);
         }
 
         public static void ShowBackgroundMessage(int str_id, int ShowTime)
@@ -1036,7 +1036,7 @@ namespace UdE
             {
                 return;
             }
-            API.ElementsWindow.PostMessage(Module1.co, str_id, ShowTime);
+            API.ElementsWindow.PostMessage(EditorBridge.BackgroundMessage, str_id, ShowTime);
         }
 
         public static void ShowBackgroundMessage(int str_id)
@@ -1045,7 +1045,7 @@ namespace UdE
             {
                 return;
             }
-            API.ElementsWindow.PostMessage(Module1.co, str_id, 4000);
+            API.ElementsWindow.PostMessage(EditorBridge.BackgroundMessage, str_id, 4000);
         }
 
         public static void ShowBackgroundMessage(string message, bool IsAlert, int ShowTime)
@@ -1061,7 +1061,7 @@ namespace UdE
             writer.Close();
 
             int wParam = IsAlert ? 1 : 0;
-            API.ElementsWindow.PostMessage(Module1.co, wParam, ShowTime);
+            API.ElementsWindow.PostMessage(EditorBridge.BackgroundMessage, wParam, ShowTime);
         }
 
         public static void ShowBackgroundMessage(string message)
@@ -1073,18 +1073,18 @@ namespace UdE
         {
             if (API.ShowElementsEditor("", false, 0))
             {
-                API.ElementsWindow.SendMessage(Module1.bj, 0, 0);
+                API.ElementsWindow.SendMessage(EditorBridge.ExportToTable, 0, 0);
             }
         }
 
         public static bool IsAdmin()
         {
-            return Module1.IsUserAnAdmin();
+            return EditorBridge.IsUserAnAdmin();
         }
 
         public static bool RegisterUdeProtocol(bool bRefreshAssocs)
         {
-            if (!Module1.IsUserAnAdmin())
+            if (!EditorBridge.IsUserAnAdmin())
             {
                 return false;
             }
@@ -1099,7 +1099,7 @@ namespace UdE
                 int eventId = 134217728; // SHCNE_ASSOCCHANGED
                 int flags = 0; // SHCNF_IDLIST
                 IntPtr emptyItem = IntPtr.Zero;
-                Module1.SHChangeNotify(eventId, flags, emptyItem, emptyItem);
+                EditorBridge.SHChangeNotify(eventId, flags, emptyItem, emptyItem);
             }
             return true;
         }
@@ -1132,7 +1132,7 @@ namespace UdE
 
         public static bool RegisterExtension(string ExtensionName, string Extension, string FileName, string Description, string FileIcon, string FriendlyTypeName)
         {
-            if (!Module1.IsUserAnAdmin())
+            if (!EditorBridge.IsUserAnAdmin())
             {
                 return false;
             }
@@ -1192,7 +1192,7 @@ namespace UdE
 
         public static bool AddContextMenu(string ExtentionName, string ContextTitle, string Command)
         {
-            if (!Module1.IsUserAnAdmin())
+            if (!EditorBridge.IsUserAnAdmin())
             {
                 return false;
             }
@@ -1239,7 +1239,7 @@ namespace UdE
                     flags = 0;
                     p1 = IntPtr.Zero;
                     p2 = IntPtr.Zero;
-                    Module1.SHChangeNotify(eventId, flags, p1, p2);
+                    EditorBridge.SHChangeNotify(eventId, flags, p1, p2);
                 }
                 return true;
             }
@@ -1265,7 +1265,7 @@ namespace UdE
                     flags = 0;
                     p1 = IntPtr.Zero;
                     p2 = IntPtr.Zero;
-                    Module1.SHChangeNotify(eventId, flags, p1, p2);
+                    EditorBridge.SHChangeNotify(eventId, flags, p1, p2);
                 }
                 return true;
             }
@@ -1290,7 +1290,7 @@ namespace UdE
                     flags = 0;
                     p1 = IntPtr.Zero;
                     p2 = IntPtr.Zero;
-                    Module1.SHChangeNotify(eventId, flags, p1, p2);
+                    EditorBridge.SHChangeNotify(eventId, flags, p1, p2);
                 }
                 newDataResult = true;
             }
@@ -1308,7 +1308,7 @@ namespace UdE
                     flags = 0;
                     p1 = IntPtr.Zero;
                     p2 = IntPtr.Zero;
-                    Module1.SHChangeNotify(eventId, flags, p1, p2);
+                    EditorBridge.SHChangeNotify(eventId, flags, p1, p2);
                 }
                 // Each step runs even when an earlier one failed; the result is true only when all
                 // three registrations succeeded.
@@ -1335,7 +1335,7 @@ namespace UdE
                     flags = 0;
                     p1 = IntPtr.Zero;
                     p2 = IntPtr.Zero;
-                    Module1.SHChangeNotify(eventId, flags, p1, p2);
+                    EditorBridge.SHChangeNotify(eventId, flags, p1, p2);
                 }
                 if (newItemsResult)
                 {
@@ -1370,7 +1370,7 @@ namespace UdE
                     flags = 0;
                     p1 = IntPtr.Zero;
                     p2 = IntPtr.Zero;
-                    Module1.SHChangeNotify(eventId, flags, p1, p2);
+                    EditorBridge.SHChangeNotify(eventId, flags, p1, p2);
                 }
                 if (API.RegisterExtension("ECMModelFile", ".ecm", Command, "PRISAREN Model Viewer", null, "Torrifen's Angelica Editor Model Viewer by QuanoNo") && 
                     API.AddContextMenu("ECMModelFile", "View in PRISAREN", Command))
@@ -1381,7 +1381,7 @@ namespace UdE
                         flags = 0;
                         p1 = IntPtr.Zero;
                         p2 = IntPtr.Zero;
-                        Module1.SHChangeNotify(eventId, flags, p1, p2);
+                        EditorBridge.SHChangeNotify(eventId, flags, p1, p2);
                     }
                     baseResult = true;
                 }
@@ -1414,7 +1414,7 @@ namespace UdE
                         int flags = 0;
                         IntPtr p1 = IntPtr.Zero;
                         IntPtr p2 = IntPtr.Zero;
-                        Module1.SHChangeNotify(eventId, flags, p1, p2);
+                        EditorBridge.SHChangeNotify(eventId, flags, p1, p2);
                     }
                     return true;
                 }
@@ -1477,13 +1477,13 @@ namespace UdE
             IntPtr handle = API.PinnedElementsWindowHandle;
             // Returns -2 when no window is pinned or it is hidden, and -1 when the 100 ms request
             // fails, so both stay apart from any revision the editor sends back.
-            if (handle == IntPtr.Zero || !Module1.IsWindowVisible(handle))
+            if (handle == IntPtr.Zero || !EditorBridge.IsWindowVisible(handle))
             {
                 return -2;
             }
 
             IntPtr response = IntPtr.Zero;
-            IntPtr intPtr = Module1.SendMessageTimeout(handle, Module1.fe, IntPtr.Zero, IntPtr.Zero, 2, 100, ref response);
+            IntPtr intPtr = EditorBridge.SendMessageTimeout(handle, EditorBridge.IconRevision, IntPtr.Zero, IntPtr.Zero, 2, 100, ref response);
             if (intPtr == IntPtr.Zero)
             {
                 return -1;
@@ -1493,13 +1493,13 @@ namespace UdE
 
         public static BridgeStatus ProbeElementsEditor(IntPtr handle)
         {
-            if (handle == IntPtr.Zero || !Module1.IsWindowVisible(handle))
+            if (handle == IntPtr.Zero || !EditorBridge.IsWindowVisible(handle))
             {
                 return BridgeStatus.NotRunning;
             }
 
             IntPtr interPid = IntPtr.Zero;
-            IntPtr sendResult = Module1.SendMessageTimeout(handle, Module1.cr, IntPtr.Zero, IntPtr.Zero, 2, 500, ref interPid);
+            IntPtr sendResult = EditorBridge.SendMessageTimeout(handle, EditorBridge.BridgeProbe, IntPtr.Zero, IntPtr.Zero, 2, 500, ref interPid);
             
             // A zero return means the call failed or timed out; the last Win32 error tells an
             // access denial apart from a plain timeout, so callers can report a window they cannot
@@ -1516,7 +1516,7 @@ namespace UdE
             if (interPid == IntPtr.Zero)
             {
                 IntPtr resVersion = IntPtr.Zero;
-                Module1.SendMessageTimeout(handle, Module1.fl, IntPtr.Zero, IntPtr.Zero, 2, 100, ref resVersion);
+                EditorBridge.SendMessageTimeout(handle, EditorBridge.VersionProbe, IntPtr.Zero, IntPtr.Zero, 2, 100, ref resVersion);
                 
                 int prisarenMagic = 1380008449;
                 int modernMagic = 1380008450;

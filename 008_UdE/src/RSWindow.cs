@@ -85,7 +85,7 @@ namespace UdE
         public int SendMessage(int msg, int wParam, int lParam)
         {
             IntPtr handle = this.GetHwnd();
-            return handle == IntPtr.Zero ? 0 : Module1.SendMessage(handle, msg, wParam, lParam);
+            return handle == IntPtr.Zero ? 0 : EditorBridge.SendMessage(handle, msg, wParam, lParam);
         }
 
         public bool PostMessage(int msg, int wParam, int lParam)

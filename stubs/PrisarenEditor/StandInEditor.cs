@@ -2,7 +2,7 @@
 // its main window and bridge messages, its slot in the shared map PRISAREN_API_CONFIGURATION, the
 // shared maps of its answers, and its select-item dialog. Every answer is computed from the item
 // data it has loaded (ItemData). It runs as its own program (Program.cs) or inside a process.
-// Message ids, map names and layouts are the ones UdE's Module1 and API.ItemBridge.cs use.
+// Message ids, map names and layouts are the ones UdE's EditorBridge and API.ItemBridge.cs use.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -22,7 +22,7 @@ namespace PrisarenEditorStandIn
         public const string WindowTitle = "Torrifen's Angelica Editor 20";
         public const string WindowClass = "WindowsForms10.Window.8.app.0.15a303f_r11_ad1";
 
-        // Bridge messages (same values as UdE.Module1).
+        // Bridge messages (same values as UdE.EditorBridge).
         private const int Probe = 0x8001, VersionProbe = 0x8002, IconRevision = 0x8003, ItemName = 0x8004,
             ItemNames = 0x8005, ClassName = 0x8006, ToolTipOwnerMessage = 0x8007, ToolTipById = 0x8008,
             ToolTipByIndex = 0x8009, HideToolTip = 0x800A, TaskToolTipV2 = 0x800B, TaskToolTipLegacy = 0x800C,
