@@ -1209,15 +1209,15 @@ namespace PRISAREN.Mcp.Tasks
                     // existing nonzero twin as it is.
                     if (twin != null && value is bool)
                     {
-                        bool flag = (bool)value;
+                        bool set = (bool)value;
                         object oldTwin = twin.Get(owner);
                         // A null twin is treated as clear.
                         bool twinClear = Convert.ToInt64(oldTwin ?? (object)0, CultureInfo.InvariantCulture) == 0;
-                        if (!flag && !twinClear)
+                        if (!set && !twinClear)
                         {
                             twin.Set(owner, Convert.ChangeType(0, twin.Type, CultureInfo.InvariantCulture));
                         }
-                        else if (flag && twinClear)
+                        else if (set && twinClear)
                         {
                             twin.Set(owner, Convert.ChangeType(1, twin.Type, CultureInfo.InvariantCulture));
                         }

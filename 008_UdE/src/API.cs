@@ -138,12 +138,12 @@ namespace UdE
                 // The ID is taken from the cell's text, so only a positive integer shows a
                 // tooltip; anything else hides the current tooltip.
                 string cellValue = Convert.ToString(dataGridView[e.ColumnIndex, e.RowIndex].Value);
-                int num = 0;
+                int itemId = 0;
                 
-                if (int.TryParse(cellValue, out num) && num > 0)
+                if (int.TryParse(cellValue, out itemId) && itemId > 0)
                 {
                     ItemType type = (e.ColumnIndex != id_column_index_1) ? type_2 : type_1;
-                    API.ShowToolTip(sender, type, num);
+                    API.ShowToolTip(sender, type, itemId);
                     return;
                 }
                 
@@ -293,18 +293,18 @@ namespace UdE
             API.ElementsWindow.RunNewCopy = bNewCopy;
             API.ElementsWindow.iWait = iWait;
 
-            bool flag;
+            bool running;
             if (bNewCopy)
             {
                 IntPtr hWnd = API.ElementsWindow.GetHwnd();
-                flag = hWnd != IntPtr.Zero;
+                running = hWnd != IntPtr.Zero;
             }
             else
             {
-                flag = API.IsElementsEditorRunning;
+                running = API.IsElementsEditorRunning;
             }
 
-            if (flag)
+            if (running)
             {
                 // The editor is brought forward only for an existing copy started without
                 // "-minimized".
@@ -422,10 +422,9 @@ namespace UdE
             uint requestId = 0u;
             MemoryMappedFile shmFile = MemoryMappedFile.CreateOrOpen("PRISAREN_GetItemNameMulti_" + requestId.ToString(), 4080002L);
             MemoryMappedViewAccessor accessor = shmFile.CreateViewAccessor();
-            int num = IDs.Length;
             // Request layout: an int32 count at offset 0, then the IDs packed as int32s from
             // offset 4.
-            accessor.Write(0L, num);
+            accessor.Write(0L, IDs.Length);
             accessor.WriteArray(4L, IDs, 0, IDs.Length);
             accessor.Dispose();
 
@@ -502,13 +501,13 @@ namespace UdE
                 return false;
             }
 
-            long num = response.ToInt64();
+            long reply = response.ToInt64();
             // Accepts the reply only if it fits in a signed 32-bit int: subtracting int.MinValue
             // shifts the range to 0..0xFFFFFFFF, so a 64-bit reply outside that range fails
             // instead of being truncated.
-            if ((ulong)(num - -2147483648L) <= 0xFFFFFFFFul)
+            if ((ulong)(reply - int.MinValue) <= uint.MaxValue)
             {
-                result = (int)num;
+                result = (int)reply;
                 return true;
             }
             return false;
@@ -685,7 +684,7 @@ namespace UdE
                 }
                 if (singleInstanceMutex != null)
                 {
-                    ((IDisposable)singleInstanceMutex).Dispose();
+                    singleInstanceMutex.Dispose();
                 }
             }
         }
@@ -738,11 +737,11 @@ namespace UdE
         public static int ShowSelectItemDialogByID(ItemType item_type, int current_id)
         {
             int listIndex = -1;
-            int[] array = API.ShowSelectItemDialogByID_Map(item_type, current_id, false, ref listIndex);
+            int[] selected = API.ShowSelectItemDialogByID_Map(item_type, current_id, false, ref listIndex);
             int result = -1;
-            if (array != null && array.Length > 0)
+            if (selected != null && selected.Length > 0)
             {
-                result = array[0];
+                result = selected[0];
             }
             return result;
         }
@@ -803,13 +802,13 @@ namespace UdE
                 if (API.bItemSelected)
                 {
                     result_l = binaryReader.ReadInt32();
-                    int num = binaryReader.ReadInt32();
+                    int count = binaryReader.ReadInt32();
                     // Result layout: a selected flag, the list index, a count, then that many
                     // int32 IDs; the count is bounded by the bytes left after the 12-byte header.
-                    if (num >= 0 && num <= (binaryReader.BaseStream.Length - 12L) / 4L)
+                    if (count >= 0 && count <= (binaryReader.BaseStream.Length - 12L) / 4L)
                     {
-                        result = new int[num];
-                        for (int i = 0; i < num; i++)
+                        result = new int[count];
+                        for (int i = 0; i < count; i++)
                         {
                             result[i] = binaryReader.ReadInt32();
                         }
@@ -822,7 +821,7 @@ namespace UdE
                 API.LastSelectItemDialogBridgeFailure = true;
             }
 
-            ((IDisposable)shmFile).Dispose();
+            shmFile.Dispose();
 
             if (API.SID_OwnerForm != null)
             {
@@ -1483,8 +1482,7 @@ namespace UdE
             }
 
             IntPtr response = IntPtr.Zero;
-            IntPtr intPtr = EditorBridge.SendMessageTimeout(handle, EditorBridge.IconRevision, IntPtr.Zero, IntPtr.Zero, 2, 100, ref response);
-            if (intPtr == IntPtr.Zero)
+            if (EditorBridge.SendMessageTimeout(handle, EditorBridge.IconRevision, IntPtr.Zero, IntPtr.Zero, 2, 100, ref response) == IntPtr.Zero)
             {
                 return -1;
             }
