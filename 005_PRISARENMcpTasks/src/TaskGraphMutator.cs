@@ -13,7 +13,7 @@ namespace PRISAREN.Mcp.Tasks
     /// <summary>
     /// Splices field edits into a quest's <em>graph</em>: <c>task_awards</c> scalar columns, the scale entry
     /// thresholds and trigger items of its award blocks, and the list cells of the award child tables.
-    /// Every structural edit (award entries, scale entries, idxs lists, extra descs) is package A4's.
+    /// Structural edits (award entries, scale entries, idxs lists, extra descs) are not made here.
     /// <para>
     /// Each batch is applied first to a decoded copy of the quest and verified cell-for-cell and
     /// byte-for-byte before the live quest is touched; the writer is
@@ -69,8 +69,8 @@ namespace PRISAREN.Mcp.Tasks
         /// Resolves one row of a child table — or one <c>task_awards</c> row, its <c>scale_threshold</c> and
         /// <c>trigger_item_id</c> the only identity-named columns settable — and one column to the quest's
         /// own storage. A column that is absent, an identity column, not verified, empty at that row, or not
-        /// stored at that locator is refused with a stable code. Every structural edit (award entries,
-        /// scale entries, idxs lists, extra descs) is package A4's.
+        /// stored at that locator is refused with a stable code. Structural edits (award entries,
+        /// scale entries, idxs lists, extra descs) are not made here.
         /// </summary>
         public TaskFieldAddress Resolve(tasks.ATaskTempl quest, string table, IReadOnlyList<string> keyColumns,
                                         IReadOnlyList<PrisarenValue> keyValues, string column)
