@@ -1,5 +1,5 @@
 // Stand-in for HelperProcess.exe, the external coordinate helper the NpcGen editor runs beside
-// itself (003_NpcGenDataEditor: GameCoordinateReader, AutoOffsetsResolver, OffsetsCacheManager).
+// itself (NpcGenDataEditor: GameCoordinateReader, AutoOffsetsResolver, OffsetsCacheManager).
 // It reads another process's memory for real, through /proc/<pid>/mem and /proc/<pid>/maps (the
 // Linux counterpart of OpenProcess/ReadProcessMemory; as root, or for a process of the same user).
 // One request per run, the reply on stdout, exit code 0 when answered; the request forms are the
