@@ -65,7 +65,7 @@ internal static class Program
                     if (timeout.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException("The existing npcgen editor did not publish its document window.");
                     Thread.Sleep(100);
                 }
-                var window = new Form1(prisarenHandle, documentPath);
+                var window = new MainForm(prisarenHandle, documentPath);
                 // Publishes the handle when it is created, so other instances can forward to this
                 // window. The check after it covers a handle that already exists.
                 window.HandleCreated += (_, _) => instance.Publish(window.Handle);
@@ -75,7 +75,7 @@ internal static class Program
             else
             {
                 // Without a usable owner window there is no single-instance coordination.
-                Application.Run(new Form1(prisarenHandle, documentPath));
+                Application.Run(new MainForm(prisarenHandle, documentPath));
             }
             Log.Information("NpcGen Editor shutting down normally");
         }

@@ -66,7 +66,7 @@ public sealed class PrisarenStandIn : IDisposable
 }
 
 /// <summary>
-/// The jobs of the NpcGen editor, through Form1 as Program starts it, against the stand-in PRISAREN
+/// The jobs of the NpcGen editor, through MainForm as Program starts it, against the stand-in PRISAREN
 /// editor. Needs a display (xvfb-run).
 /// </summary>
 public sealed class EditorTests : IClassFixture<PrisarenStandIn>
@@ -142,8 +142,8 @@ public sealed class EditorTests : IClassFixture<PrisarenStandIn>
         if (error != null) throw new Exception("on the UI thread", error);
     }
 
-    /// <summary>Shows Form1, runs act once it is shown, then closes it.</summary>
-    static void Run(string document, Action<Form1> act, Action<Form1>? beforeShow = null)
+    /// <summary>Shows MainForm, runs act once it is shown, then closes it.</summary>
+    static void Run(string document, Action<MainForm> act, Action<MainForm>? beforeShow = null)
     {
         LocalizationManager.Instance.SetLanguageByCode("en");
         Theme.CurrentMode = ThemeMode.Light;
@@ -152,7 +152,7 @@ public sealed class EditorTests : IClassFixture<PrisarenStandIn>
         Exception? error = null;
         OnUi(closed =>
         {
-            var form = new Form1(IntPtr.Zero, document) { Ask = _ => DialogResult.Yes };
+            var form = new MainForm(IntPtr.Zero, document) { Ask = _ => DialogResult.Yes };
             beforeShow?.Invoke(form);
             var timer = new System.Windows.Forms.Timer { Interval = 300 };
             timer.Tick += (_, _) =>
@@ -487,7 +487,7 @@ public sealed class EditorTests : IClassFixture<PrisarenStandIn>
                 box.Controls.OfType<Button>().Single().PerformClick();
             };
             timer.Start();
-            typeof(Form1).Assembly.GetType("NpcGenDataEditor.Program")!
+            typeof(MainForm).Assembly.GetType("NpcGenDataEditor.Program")!
                 .GetMethod("HandleFatalException", BindingFlags.NonPublic | BindingFlags.Static)!
                 .Invoke(null, new object[] { new InvalidOperationException("boom"), "test" });
             done();

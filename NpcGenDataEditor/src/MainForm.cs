@@ -17,7 +17,7 @@ namespace NpcGenDataEditor
     /// The main window. It creates the controls ThemeManager lays out by name and joins the
     /// document model (NpcGen), the lists, the save pipeline, the bridge gate, localisation and theme.
     /// </summary>
-    public partial class Form1 : Form
+    public partial class MainForm : Form
     {
         readonly IntPtr prisarenHandle;
         readonly string startDocument;
@@ -59,7 +59,7 @@ namespace NpcGenDataEditor
         readonly ToolStripLabel defaultMobName = new ToolStripLabel(), defaultMineName = new ToolStripLabel();
         Label? errorsStatus;
 
-        public Form1(IntPtr prisarenHandle, string documentPath)
+        public MainForm(IntPtr prisarenHandle, string documentPath)
         {
             this.prisarenHandle = prisarenHandle;
             startDocument = documentPath;
