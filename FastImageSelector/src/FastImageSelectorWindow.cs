@@ -27,6 +27,7 @@ namespace FastImageSelector
         /// Starts at -1 so the first CreateLayout call always builds the layout.
         /// </summary>
         private int _prevLayoutImageCount = -1;
+        private int _prevHImageCount = -1;
 
         public int ResultImageIndex { get; private set; } = -1;
 
@@ -90,9 +91,9 @@ namespace FastImageSelector
 
         /// <summary>
         /// The layout is stale when the grid capacity differs from the number of picture boxes
-        /// currently placed.
+        /// currently placed, or the same number of cells now comes in another shape.
         /// </summary>
-        public bool IsLayoutOutdated => _pictureBoxes.Count != LayoutImageCount;
+        public bool IsLayoutOutdated => _pictureBoxes.Count != LayoutImageCount || HImageCount != _prevHImageCount;
 
         private void InitEvents()
         {
@@ -267,8 +268,9 @@ namespace FastImageSelector
             if (WindowState == FormWindowState.Minimized)
                 return false;
 
-            // Skips the rebuild when the cell count is unchanged, even if the panel size changed.
-            if (LayoutImageCount == _prevLayoutImageCount)
+            // Skips the rebuild when the column and row counts are unchanged, even if the panel
+            // size changed.
+            if (LayoutImageCount == _prevLayoutImageCount && HImageCount == _prevHImageCount)
                 return false;
 
             _pictureBoxPoolIndex = 0;
@@ -301,6 +303,7 @@ namespace FastImageSelector
             UpdateScrollbar(VImageCount, HImageCount);
 
             _prevLayoutImageCount = LayoutImageCount;
+            _prevHImageCount = HImageCount;
 
             EndControlUpdate(this);
 

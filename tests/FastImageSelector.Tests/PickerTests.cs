@@ -67,4 +67,25 @@ public class PickerTests
         });
         Assert.Equal((DialogResult.Cancel, -1), cancelled);
     }
+
+    [Fact]
+    public void ResizeToSameCellCountOtherShape_RebuildsGrid()
+    {
+        Pick(window =>
+        {
+            // 3 columns by 2 rows, then 2 by 3: the same 6 cells in another shape (81 = line numbers + scrollbar).
+            foreach (var (columns, rows) in new[] { (3, 2), (2, 3) })
+            {
+                window.ClientSize = new Size(columns * 64 + 81 + 8, rows * 64 + 8);
+                for (int n = 0; n < 30; n++) { Application.DoEvents(); Thread.Sleep(20); }
+            }
+            var panels = window.Controls.Cast<Control>().Single().Controls.Cast<Control>().ToList();
+            Assert.Equal((2, 3), (window.HImageCount, window.VImageCount));
+            Assert.Equal(3, panels.Sum(p => p.Controls.OfType<Label>().Count()));
+            var third = panels.SelectMany(p => p.Controls.OfType<PictureBox>())
+                .Single(p => p.Visible && p.Tag is int i && i == window.FirstImageIndex + 2);
+            Assert.True(third.Left < 64 && third.Top >= 64, "the third image is not at the start of the second line");
+            window.Close();
+        });
+    }
 }
