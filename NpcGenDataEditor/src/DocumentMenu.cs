@@ -66,7 +66,7 @@ namespace NpcGenDataEditor
             // Every export dropdown item must be a ToolStripMenuItem with an int Tag; any other
             // item type would throw on this cast.
             foreach (ToolStripMenuItem item in export.DropDownItems)
-                item.Text = localization.LocalizeFormat("Document", "Version {0}...", item.Tag);
+                item.Text = localization.LocalizeFormatIn("Document", "Version {0}...", item.Tag);
         }
     }
 }

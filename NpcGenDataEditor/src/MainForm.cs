@@ -572,10 +572,10 @@ namespace NpcGenDataEditor
             if (doc == null || string.IsNullOrEmpty(path) || !bridgeAvailable) return false;
             int triggers = doc.TriggersList.Count, durations = NpcGenSaveGuard.CountTriggersWithDuration(doc.TriggersList);
             if (NpcGenSaveGuard.IsLossyV6TriggerSave(targetVersion, triggers)
-                && Ask(L.LocalizeFormat("Document", "Version {0} cannot store triggers: {1} triggers will be lost. Save anyway?", targetVersion, triggers)) != DialogResult.Yes)
+                && Ask(L.LocalizeFormatIn("Document", "Version {0} cannot store triggers: {1} triggers will be lost. Save anyway?", targetVersion, triggers)) != DialogResult.Yes)
                 return false;
             if (NpcGenSaveGuard.FileStoresTriggers(targetVersion) && NpcGenSaveGuard.IsLossyDurationSave(targetVersion, durations)
-                && Ask(L.LocalizeFormat("Document", "Version {0} cannot store trigger durations: {1} durations will be lost. Save anyway?", targetVersion, durations)) != DialogResult.Yes)
+                && Ask(L.LocalizeFormatIn("Document", "Version {0} cannot store trigger durations: {1} durations will be lost. Save anyway?", targetVersion, durations)) != DialogResult.Yes)
                 return false;
             bool becomesLoaded = saveAs || NpcgenDocumentSave.IsSamePath(path, loadedPath);
             var save = new NpcgenDocumentSave(doc, path, targetVersion);
@@ -774,10 +774,10 @@ namespace NpcGenDataEditor
             string unknown = L.Localize("Unknown id", "Errors");
             foreach (var g in doc!.NpcMobList)
                 foreach (var m in g.MobDops.Where(m => Elementsdata.GetMobName(m.Id) == "NOT FOUND!"))
-                    AddError(g, m, L.Localize("Mobs and NPCs", "UI"), unknown, L.LocalizeFormat("Errors", "Group {0}: id {1} is not known to PRISAREN.", doc.NpcMobList.IndexOf(g) + 1, m.Id));
+                    AddError(g, m, L.Localize("Mobs and NPCs", "UI"), unknown, L.LocalizeFormatIn("Errors", "Group {0}: id {1} is not known to PRISAREN.", doc.NpcMobList.IndexOf(g) + 1, m.Id));
             foreach (var g in doc.ResourcesList)
                 foreach (var r in g.ResExtra.Where(r => Elementsdata.GetMineName(r.Id) == "NOT FOUND!"))
-                    AddError(g, r, L.Localize("Resources", "UI"), unknown, L.LocalizeFormat("Errors", "Group {0}: id {1} is not known to PRISAREN.", doc.ResourcesList.IndexOf(g) + 1, r.Id));
+                    AddError(g, r, L.Localize("Resources", "UI"), unknown, L.LocalizeFormatIn("Errors", "Group {0}: id {1} is not known to PRISAREN.", doc.ResourcesList.IndexOf(g) + 1, r.Id));
             errorsScanned = true;
             UpdateState();
         }
@@ -875,7 +875,7 @@ namespace NpcGenDataEditor
                     OffsetsCacheManager.Store(process, found);
                     return found;
                 }, ct));
-                status.Text = L.LocalizeFormat("LiveCoordinates", "Offsets detected (confidence {0:0.00}).", result.Confidence);
+                status.Text = L.LocalizeFormatIn("LiveCoordinates", "Offsets detected (confidence {0:0.00}).", result.Confidence);
             }
             catch (CoordinateReadException ex)
             {
@@ -915,7 +915,7 @@ namespace NpcGenDataEditor
                 errorsStatus.Text = !hasDocument ? ContentEmptyStatePresenter.FormatMessage(ContentEmptyStateKind.NoFileLoaded, Loc)
                     : !errorsScanned ? ContentEmptyStatePresenter.FormatMessage(ContentEmptyStateKind.ErrorsNotChecked, Loc)
                     : errors.Count == 0 ? ContentEmptyStatePresenter.FormatMessage(ContentEmptyStateKind.ErrorsNoneAfterScan, Loc)
-                    : L.LocalizeFormat("Errors", "{0} errors found.", errors.Count);
+                    : L.LocalizeFormatIn("Errors", "{0} errors found.", errors.Count);
 
             foreach (var (name, list) in new[] { ("Existence", NpcMobsGrid), ("Resources", ResourcesGrid), ("DynObjects", DynamicGrid), ("Triggers", TriggersGrid) })
             {

@@ -455,6 +455,8 @@ public sealed class EditorTests : IClassFixture<PrisarenStandIn>
             Assert.Equal("Количество", amount.Text);
             form.Version_combobox.SelectedIndex = LocalizationManager.Instance.GetLanguageIndex("en");
             Assert.Equal("Amount", amount.Text);
+            // One string argument through the key-only overload is formatted into the key.
+            Assert.Equal("Opened npcgen.data", LocalizationManager.Instance.LocalizeFormat("Opened {0}", "npcgen.data"));
 
             form.Dark.Checked = true;
             Assert.Equal(ThemeMode.Dark, Theme.CurrentMode);

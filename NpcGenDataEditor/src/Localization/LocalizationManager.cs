@@ -477,9 +477,10 @@ public sealed class LocalizationManager
     }
 
     /// <summary>
-    /// Gets a localized format string by key with context
+    /// Gets a localized format string by key with context; named apart from LocalizeFormat so that
+    /// a single string argument is not taken for a key with a context.
     /// </summary>
-    public string LocalizeFormat(string context, string key, params object[] args)
+    public string LocalizeFormatIn(string context, string key, params object[] args)
     {
         if (string.IsNullOrEmpty(key))
             return key;
